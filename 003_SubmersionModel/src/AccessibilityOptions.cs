@@ -292,9 +292,9 @@ namespace Submersion.Model
                     // A missing value is passed as 0.
                     var r = engine.Use(p.Target, p.Action, p.Value == null ? 0 : Expr.Eval(p.Value, engine.Get));
                     // Any refusal by the device rules ends as Cancelled.
-                    Change(p, r == UseResult.Executed ? ProposalState.Executed : ProposalState.Cancelled, 0);
+                    Change(p, r == UseResult.Done ? ProposalState.Executed : ProposalState.Cancelled, 0);
                     // A trapped proposal that went through is reported with what was witnessed.
-                    if (r == UseResult.Executed && p.Trapped)
+                    if (r == UseResult.Done && p.Trapped)
                         effects.Add(new Effect { Name = "trap", Args = new JToken[] { p.Id, p.Witness ?? "" } });
                 }
                 else if (s == ProposalState.Offered && Remaining(p.Id) == 0)
@@ -307,12 +307,12 @@ namespace Submersion.Model
                     if (Expr.True(p.When, engine.Get)) Offer(p);
                     else Change(p, ProposalState.Expired, 0);
                 }
-                else if (s == ProposalState.None
+                else if (s == ProposalState.Dormant
                     && Expr.True(p.When, engine.Get)
                     && proposals.Count(a => Active(State(a.Id))) < MaxActive
                     && !proposals.Any(a => a.Ai == p.Ai && Active(State(a.Id))))
                 {
-                    // Only a None proposal starts, and only when its AI has no other active
+                    // Only a Dormant proposal starts, and only when its AI has no other active
                     // proposal. An unbridled Echo is offered at once, with no delay.
                     if (p.Ai == "echo")
                     {

@@ -60,6 +60,15 @@ namespace Submersion.Model
             return daily && s.Emergencies == 0 ? new System.Collections.Generic.List<string> { DailyNoEmergency } : new System.Collections.Generic.List<string>();
         }
 
+        /// <summary>Chaque vidéo du floor au catalogue est parmi les clips vus (un floor sans vidéo n'en gagne rien).</summary>
+        public static bool AllVideosOf(CampaignData data, IEnumerable<string> clips, string floor)
+        {
+            if (data == null) throw new ArgumentNullException("data");
+            var seen = new HashSet<string>(clips ?? new string[0]);
+            var videos = data.Videos.FindAll(v => v != null && v.Floor == floor);
+            return videos.Count > 0 && videos.TrueForAll(v => seen.Contains(v.Id));
+        }
+
         /// <summary>Défis gagnés sur un floor. Joué seul en Standard, il gagne solo_standard.</summary>
         public static List<string> ForFloor(string floor, FloorStats s, int players, Difficulty difficulty, bool allVideos)
         {

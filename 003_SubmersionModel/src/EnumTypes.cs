@@ -58,13 +58,6 @@ namespace Submersion.Model
         Extinguisher
     }
 
-    public enum Difficulty
-    {
-        Recit,
-        Standard,
-        Abyssal
-    }
-
     public enum StairMode
     {
         EchoLights,
@@ -146,32 +139,6 @@ namespace Submersion.Model
         public const string Lore = "lore";
         public const string Filler = "filler";
         public const string Rare = "rare";
-    }
-
-    /// <summary>
-    /// Each value is stored in one byte, and the values follow member order.
-    /// </summary>
-    public enum CrewGesture : byte
-    {
-        None,
-        Type,
-        Lever,
-        Push,
-        Boost,
-        Hand
-    }
-
-    public enum CrewPose : byte
-    {
-        Ground,
-        Swim,
-        Ladder,
-        Crawl,
-        Drag,
-        Revive,
-        Type,
-        Lever,
-        Push
     }
 
     public enum PlaybackState : byte

@@ -111,7 +111,7 @@ namespace Submersion.Model
         /// <summary>Salles atteignables et flags obtenus depuis <paramref name="start"/>, avec les
         /// portes franchissables d'un seul côté, les salles en feu et les salles mortes. Une action
         /// ne donne ses flags que quand ses conditions sont remplies.</summary>
-        public static (HashSet<string> reach, HashSet<string> flags) Closure(
+        public static (HashSet<string> Rooms, HashSet<string> Flags) Closure(
             FloorData floor, string start, IEnumerable<string> flags, ReachOptions options = null)
         {
             if (options == null)
@@ -199,7 +199,7 @@ namespace Submersion.Model
         public static bool ExitOpen(FloorData floor, ISet<string> reach, ISet<string> flags)
         {
             // With no exits this is true.
-            return floor.Exits.All(e => reach.Contains(e.Room) && flags.Contains(e.Flag));
+            return floor.Exits.All(e => reach.Contains(e.Room) && e.Requires.All(flags.Contains));
         }
     }
 }

@@ -204,15 +204,15 @@ namespace Submersion.Model
             {
                 throw new ArgumentNullException();
             }
-            // A null dossier counts as empty, so every question comes out NotStarted.
+            // A null dossier counts as empty, so every question comes out Open.
             var held = new HashSet<string>(dossier ?? Array.Empty<string>());
             var tracks = new List<InvestigationTrack>();
             foreach (InvestigationQuestion q in catalog.Questions)
             {
                 var known = q.Evidence.Where(held.Contains).ToList();
-                // Complete needs non-empty evidence, all of it held, and each clip placed
-                // correctly on the timeline. A question with no evidence is always NotStarted, and
-                // with null placements nothing gets past InProgress.
+                // Resolved needs non-empty evidence, all of it held, and each clip placed
+                // correctly on the timeline. A question with no evidence is always Open, and
+                // with null placements nothing gets past Illuminated.
                 bool solved = q.Evidence.Count > 0
                     && known.Count == q.Evidence.Count
                     && known.All(v =>
@@ -220,9 +220,9 @@ namespace Submersion.Model
                         && placements.TryGetValue(v, out string c)
                         && timeline.IsCorrect(v, c));
                 tracks.Add(new InvestigationTrack(q,
-                    solved ? InvestigationStatus.Complete
-                    : known.Count > 0 ? InvestigationStatus.InProgress
-                    : InvestigationStatus.NotStarted, known));
+                    solved ? InvestigationStatus.Resolved
+                    : known.Count > 0 ? InvestigationStatus.Illuminated
+                    : InvestigationStatus.Open, known));
             }
             return tracks;
         }

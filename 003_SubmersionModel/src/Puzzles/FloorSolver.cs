@@ -268,7 +268,7 @@ namespace Submersion.Model.Puzzles
         public static List<string> Validate(FloorSolution solution, PuzzleData data, string where, FloorData floor = null)
         {
             var issues = new List<string>();
-            var engine = new PuzzleEngine(data);
+            var engine = new PuzzleEngine(data, 0);
             for (var i = 0; i < solution.Steps.Count; i++)
             {
                 var step = solution.Steps[i];

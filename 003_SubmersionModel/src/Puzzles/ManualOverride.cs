@@ -42,7 +42,7 @@ namespace Submersion.Model.Puzzles
             d.Engine.Set(door + ".open", 1);
             d.Engine.Set(door + ".locked", 0);
             d.Emit("overridden");
-            d.Engine.Emit(door + ".opened");
+            d.Engine.Emit(door + ".opened", 0);
             return UseResult.Done;
         }
     }

@@ -134,7 +134,7 @@ namespace Submersion.Model.Puzzles
                 }
             }
 
-            return Finish(truncated ? SolverStatus.Inconclusive : SolverStatus.Unsolvable,
+            return Finish(truncated ? SolverStatus.LimitReached : SolverStatus.Exhausted,
                           truncated ? "Recherche tronquée (profondeur ou temps) ; résultat inconnu."
                                     : "Aucune solution dans le domaine de commandes fourni.");
         }
