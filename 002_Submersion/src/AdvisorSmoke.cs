@@ -147,7 +147,7 @@ namespace Submersion
                     "collecteur_" + target, "set", 0);
 
                 yield return Until(() =>
-                    Is(ProposalState.Accepted),
+                    Is(ProposalState.Warning),
                     "client accepted after holding");
 
                 if (failed)
@@ -216,7 +216,7 @@ namespace Submersion
             {
                 Use("schema_collecteur", "read");
 
-                yield return Until(() => Is(ProposalState.Waiting),
+                yield return Until(() => Is(ProposalState.Offered),
                     "offer replicated");
 
                 if (failed)
@@ -232,20 +232,20 @@ namespace Submersion
                 if (failed)
                     yield break;
 
-                // A 0.5 s press must not accept, so the proposal has to still be Waiting after
+                // A 0.5 s press must not accept, so the proposal has to still be Offered after
                 // release.
                 Use("poste_egide", "accept");
                 yield return new WaitForSeconds(.5f);
                 Use("poste_egide", "release");
 
-                if (!Is(ProposalState.Waiting))
+                if (!Is(ProposalState.Offered))
                 {
                     Debug.LogError(
                         "ADVISOR_FAIL short hold accepted");
                     yield break;
                 }
 
-                // The full hold should accept. The host is waiting for Accepted before it cancels.
+                // The full hold should accept. The host is waiting for Warning before it cancels.
                 yield return Hold("poste_egide", "accept");
 
                 yield return Until(

@@ -69,15 +69,15 @@ namespace Submersion
                         v.transform.position.z),
                     new Vector2(player.transform.position.x,
                         player.transform.position.z)) < 2.2f);
-            // Only Waiting or Accepted proposals count. They match either at their own station, or
+            // Only Offered or Warning proposals count. They match either at their own station, or
             // at a door whose Between() includes the station's room.
             proposal = nearby == null ? null :
                 net.Data.Advisors.FirstOrDefault(p =>
                 {
                     var state = net.Runtime.Advisor.State(p.Id);
 
-                    if (state != ProposalState.Waiting &&
-                        state != ProposalState.Accepted)
+                    if (state != ProposalState.Offered &&
+                        state != ProposalState.Warning)
                         return false;
 
                     if (p.Station == nearby.Device)
@@ -125,11 +125,11 @@ namespace Submersion
                 return;
             }
 
-            // Accepting is only offered at an advisor station while the proposal is still Waiting.
+            // Accepting is only offered at an advisor station while the proposal is still Offered.
             bool station = proposal != null &&
                 nearby.Type == "advisor_station" &&
                 net.Runtime.Advisor.State(proposal.Id) ==
-                    ProposalState.Waiting;
+                    ProposalState.Offered;
 
             if (Controls.Holding("ia", Act.Interact,
                 consoleNear || station ? nearby : null))
@@ -199,9 +199,9 @@ namespace Submersion
 
             if (proposal != null)
             {
-                // True for Accepted, which shows the countdown instead of the accept prompt.
+                // True for Warning, which shows the countdown instead of the accept prompt.
                 bool waiting = net.Runtime.Advisor.State(
-                    proposal.Id) == ProposalState.Accepted;
+                    proposal.Id) == ProposalState.Warning;
                 string cancel = Controls.Display(Act.Emergency);
                 string action = waiting ?
                     string.Format(Loc.L("Exécution dans {0} s · {1} : ANNULER"),

@@ -621,7 +621,7 @@ namespace Submersion
         /// "extincteur" item is needed.
         /// </summary>
         static bool Portable(NetworkPlayer player) =>
-            player.TryGetComponent<PlayerKit>(out var kit) && kit.Kit.Ready(SpecialtyTool.PortableExtinguisher) && kit.Kit.Variant(SpecialtyTool.PortableExtinguisher) == null;
+            player.TryGetComponent<PlayerKit>(out var kit) && kit.Kit.Ready(SpecialtyTool.Extinguisher) && kit.Kit.Variant(SpecialtyTool.Extinguisher) == null;
 
         static bool CanExtinguish(NetworkPlayer player) => Portable(player) || player.Carries("extincteur");
 

@@ -54,9 +54,9 @@ public sealed class ChapterMap : MonoBehaviour {
         var nameStyle = new GUIStyle(GUI.skin.label) { fontSize = 11, alignment = TextAnchor.MiddleCenter, wordWrap = true };
         nameStyle.normal.textColor = Color.white;
         foreach (var r in rooms) {
-            var cd = rt.Condemn != null ? rt.Condemn.State(r.Id) : Condemnation.Free;
-            var col = cd == Condemnation.Sealed ? new Color(0.55f, 0.12f, 0.12f, 0.9f)
-                : cd == Condemnation.Danger ? new Color(0.75f, 0.45f, 0.10f, 0.9f)
+            var cd = rt.Condemn != null ? rt.Condemn.State(r.Id) : Condemnation.Open;
+            var col = cd == Condemnation.Condemned ? new Color(0.55f, 0.12f, 0.12f, 0.9f)
+                : cd == Condemnation.Warned ? new Color(0.75f, 0.45f, 0.10f, 0.9f)
                 : r.HasTag("refuge") ? new Color(0.15f, 0.38f, 0.25f, 0.9f)
                 : new Color(0.22f, 0.25f, 0.28f, 0.9f);
             // The local player's room is lightened 25% toward white, on top of its state colour.

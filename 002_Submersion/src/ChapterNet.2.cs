@@ -31,9 +31,9 @@ namespace Submersion
             if (CampaignJson == null)
                 throw new ContentException("ChapterNet : campaign.json non référencé (régénérer les scènes)");
             return campaign = ContentLoader.FromJson(CampaignJson.text,
-                id => Bind(FloorJson, id) ?? throw new ContentException("étage " + id + " non référencé"),
-                id => Bind(PuzzlesJson, id + ".puzzles"),
-                id => Bind(SolutionsJson, id + ".solution"),
+                id => ik(FloorJson, id) ?? throw new ContentException("étage " + id + " non référencé"),
+                id => ik(PuzzlesJson, id + ".puzzles"),
+                id => ik(SolutionsJson, id + ".solution"),
                 AdvisorJson != null ? AdvisorJson.text : null);
         }
 
@@ -208,7 +208,7 @@ namespace Submersion
             airlocks = null;
             runtime = new FloorRuntime(content.Floor(floorId), Data,
                     ChapterState.FloorSeed(seed, floorId), players,
-                    content.Data.Rules.OpeningFloor, (Difficulty)((int?)Campaign?.Difficulty ?? 1),
+                    content.Data.Rules.OpeningFloor, (Difficulty)((int?)Campaign?.Difficulty ?? 0),
                     Campaign?.Memory);
             runtime.UseRetries(Campaign?.Retries);
             if (Campaign?.NgPlus == true && runtime.Incidents != null)
@@ -236,17 +236,17 @@ namespace Submersion
 
         public UseResult HostUse(string device, string action, int value, NetworkPlayer actor = null)
         {
-            if (!IsServer || runtime == null) return UseResult.NoDevice;
+            if (!IsServer || runtime == null) return UseResult.UnknownDevice;
             var dev = Data.Devices.FirstOrDefault(d => d.Id == device);
             if (dev != null && (dev.Type == "advisor_station" || dev.Type == "access_console"))
             {
-                if (actor == null || !actor.CanAct || dev.At == null) return UseResult.Blocked;
+                if (actor == null || !actor.CanAct || dev.At == null) return UseResult.Refused;
                 Vector3 at = new Vector3((float)dev.At[0], Lift, (float)dev.At[1]);
                 if (Vector2.Distance(new Vector2(actor.transform.position.x, actor.transform.position.z),
                         new Vector2(at.x, at.z)) > 2.4f
-                    || Mathf.Abs(actor.transform.position.y - Lift) > 3f) return UseResult.Blocked;
+                    || Mathf.Abs(actor.transform.position.y - Lift) > 3f) return UseResult.Refused;
                 var key = (actor.OwnerClientId, device);
-                if (action == "release") { advisorHolds.Remove(key); return UseResult.Ok; }
+                if (action == "release") { advisorHolds.Remove(key); return UseResult.Done; }
                 // "cancel" skips the hold and acts at once; "release" only drops the hold entry.
                 if (action != "cancel")
                 {
@@ -260,7 +260,7 @@ namespace Submersion
                         hold = (action, value, now, now);
                     hold.Ping = now;
                     advisorHolds[key] = hold;
-                    if (now - hold.Start < 3.0) return UseResult.Ok;
+                    if (now - hold.Start < 3.0) return UseResult.Done;
                 }
                 if (dev.Type == "access_console")
                 {
@@ -280,7 +280,7 @@ namespace Submersion
                         + runtime.Engine.Get("advisor.security") > 0)
                         Campaign?.MarkDelegation();
                     Publish();
-                    return accepted ? UseResult.Ok : UseResult.Blocked;
+                    return accepted ? UseResult.Done : UseResult.Refused;
                 }
             }
             /// Levier en vote : la bascule vient du quorum, pas du geste unique.
@@ -295,7 +295,7 @@ namespace Submersion
             if (dev?.Type == "leak" && action == "repair" && actor != null
                 && dev.Params.ContainsKey("keySeconds"))
             {
-                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Aqualung);
+                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
                 value = aqualung ? 1 : 0;
                 if (aqualung) holdSubject = dev.Id;
             }
@@ -304,7 +304,7 @@ namespace Submersion
             int leakBefore = holdSubject != null ? runtime.Engine.Get(holdSubject + ".fixed") : 0;
             if (dev?.Type == "manual_override" && action == "hold" && actor != null)
             {
-                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Aqualung);
+                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
                 value = aqualung ? 1 : 0;
                 holdToken = dev.Text("door");
             }
@@ -318,13 +318,13 @@ namespace Submersion
             bool extinct = false;
             if (dev?.Type == "fire" && action == "extinguish" && actor != null)
             {
-                extinct = kit != null && kit.ServerReady(SpecialtyTool.ExtinguisherCo2);
+                extinct = kit != null && kit.ServerReady(SpecialtyTool.Extinguisher);
                 // Without a ready CO2 kit, the actor must carry "extincteur". The actor is cleared
                 // before the early return so no later use is attributed to this player.
                 if (!extinct && !actor.Carries("extincteur"))
                 {
                     runtime.Actor = null;
-                    return UseResult.Blocked;
+                    return UseResult.Refused;
                 }
             }
             var result = actor == null
@@ -332,28 +332,28 @@ namespace Submersion
                 : runtime.Use(device, action, value, actor.OwnerClientId.ToString());
             if (aqualung && holdToken != null
                 && doorBefore == 0 && runtime.Engine.Get(holdToken + ".open") != 0)
-                kit.ServerSpend(SpecialtyTool.Aqualung);
+                kit.ServerSpend(SpecialtyTool.Passkey);
             if (holdSubject != null
                 && leakBefore == 0 && runtime.Engine.Get(holdSubject + ".fixed") != 0)
-                kit.ServerSpend(SpecialtyTool.Aqualung);
+                kit.ServerSpend(SpecialtyTool.Passkey);
             if (extinct && burning)
             {
-                kit.ServerSpend(SpecialtyTool.ExtinguisherCo2);
+                kit.ServerSpend(SpecialtyTool.Extinguisher);
                 CloudHold(device, kit);
             }
             else if (burning && action == "extinguish" && actor != null
                 && runtime.Engine.Get(device + ".burning") == 0)
                 actor.TryConvertItem("extincteur", "extincteur_co2_vide");
-            if (result == UseResult.Ok && actor != null
+            if (result == UseResult.Done && actor != null
                 && dev?.Type == "advisor_station" && action == "accept")
             {
                 int m = (int)(actor.OwnerClientId % 4);
                 tally.Accepted(m);
             }
-            else if (result == UseResult.Ok && actor != null
+            else if (result == UseResult.Done && actor != null
                 && dev?.Type == "advisor_station" && action == "cancel")
                 tally.Cancelled((int)(actor.OwnerClientId % 4));
-            else if (result == UseResult.Ok && dev?.Type == "document"
+            else if (result == UseResult.Done && dev?.Type == "document"
                 && action == "read")
                 RecordDocument(dev.Text("text"), dev.Title, actor?.OwnerClientId);
             Publish();
@@ -398,11 +398,11 @@ namespace Submersion
         private UseResult HostVote(DeviceData dev, string action, NetworkPlayer actor)
         {
             var key = (actor.OwnerClientId, dev.Id);
-            if (action == "release") { voteHolds.Remove(key); return UseResult.Ok; }
-            if (action != "vote" || !actor.CanAct || dev.At == null) return UseResult.Blocked;
+            if (action == "release") { voteHolds.Remove(key); return UseResult.Done; }
+            if (action != "vote" || !actor.CanAct || dev.At == null) return UseResult.Refused;
             Vector2 at = new Vector2((float)dev.At[0], (float)dev.At[1]);
             if (Vector2.Distance(new Vector2(actor.transform.position.x, actor.transform.position.z), at) > 2.4f)
-                return UseResult.Blocked;
+                return UseResult.Refused;
             double now = NetworkManager.ServerTime.Time;
             // Same hold rule as the consoles: a gap over 0.9 s restarts the 3 s count. Credited
             // stays true for the rest of the hold, so one continuous hold casts at most one vote.
@@ -425,10 +425,10 @@ namespace Submersion
                 bool on = runtime.VoteLever(dev.Id, actor.OwnerClientId, voters);
                 Debug.Log($"CHAPTER_VOTE {dev.Id} : {Get(dev.Id + ".yes")}/{Get(dev.Id + ".voters")} oui → {(Get(dev.Id + ".on") != 0 ? "OUI" : "non")}");
                 Publish();
-                return on ? UseResult.Ok : UseResult.Blocked;
+                return on ? UseResult.Done : UseResult.Refused;
             }
             voteHolds[key] = hold;
-            return UseResult.Ok;     // le maintien suffit (action répétée)
+            return UseResult.Done;     // le maintien suffit (action répétée)
         }
 
         /// <summary>L'effectif connecté a changé (mi-partie) : le moteur de l'étage prend le

@@ -54,8 +54,8 @@ namespace Submersion
                 // Axis "x", Inward 1 and the link at (10, 5), step is (0, 1) and atSea is (10,
                 // 4.2).
                 var step = a.Link.Axis == "x" ? new Vector2(0f, a.Inward) : new Vector2(a.Inward, 0f);
-                var atSea = new Vector2(a.Link.X.Value, a.Link.Z.Value) - step * 0.8f;
-                var atHome = new Vector2(a.InnerX, a.InnerZ) + step * 0.8f;
+                var atSea = new Vector2((float)a.Link.X.Value, (float)a.Link.Z.Value) - step * 0.8f;
+                var atHome = new Vector2((float)a.InnerX, (float)a.InnerZ) + step * 0.8f;
                 bool seaFouled = HazardField.Exposed(Data.Devices, Get, a.Other, atSea.x, atSea.y, "aerosol", "contamination");
                 bool homeFouled = HazardField.Exposed(Data.Devices, Get, a.Room, atHome.x, atHome.y, "aerosol", "contamination");
                 // && binds tighter than ||. The vent is fouled when the outer door is open to
@@ -239,7 +239,7 @@ namespace Submersion
             if (!CanChangeDifficultyHere || d == Campaign.Difficulty || !Campaign.ChangeDifficulty(d)) return;
             runtime.SetDifficulty(d);
             SaveCampaign();
-            SayRpc(0, new FixedString64Bytes(d == Difficulty.Story ? "difficulte.recit" : "difficulte.standard"));
+            SayRpc(0, new FixedString64Bytes(d == Difficulty.Recit ? "difficulte.recit" : "difficulte.standard"));
         }
 
         public void AskHint()
@@ -423,7 +423,7 @@ namespace Submersion
             string text;
             if (Campaign == null || runtime == null) text = NetLoc.L("Relecture impossible.");
             else if (here == null || !here.HasTag("refuge")) text = NetLoc.L("On ne revoit une archive qu'au terminal d'un refuge.");
-            else if (!Campaign.Notebook.Entries.Any(e => e != null && e.Clip == clip.ToString() && (e.Flags & NotebookFlags.Seen) != 0))
+            else if (!Campaign.Notebook.Entries.Any(e => e != null && e.Clip == clip.ToString() && (e.Flags & EntryFlags.Seen) != 0))
                 text = NetLoc.L("Cette archive n'a pas encore été vue.");
             else
             {

@@ -70,12 +70,12 @@ namespace Submersion
                     lines.Add("— " + floorId + " —");
                     foreach (var it in floorItems)
                     {
-                        var watched = (it.Flags & NotebookFlags.Watched) != 0;
+                        var watched = (it.Flags & EntryFlags.Seen) != 0;
                         // Precedence is corrupt, then restored, then watched, then downloaded,
                         // then merely found.
-                        var state = (it.Flags & NotebookFlags.Corrupt) != 0 ? Loc.L("corrompue (ÉCHO peut la restaurer au refuge)")
-                            : (it.Flags & NotebookFlags.Restored) != 0 ? Loc.L("restaurée") + (watched ? Loc.L(", vue") : "")
-                            : watched ? Loc.L("vue") : (it.Flags & NotebookFlags.Downloaded) != 0 ? Loc.L("téléchargée") : Loc.L("trouvée, pas encore vue");
+                        var state = (it.Flags & EntryFlags.Corrupted) != 0 ? Loc.L("corrompue (ÉCHO peut la restaurer au refuge)")
+                            : (it.Flags & EntryFlags.Restored) != 0 ? Loc.L("restaurée") + (watched ? Loc.L(", vue") : "")
+                            : watched ? Loc.L("vue") : (it.Flags & EntryFlags.Downloaded) != 0 ? Loc.L("téléchargée") : Loc.L("trouvée, pas encore vue");
                         var roomName = Content().Floor(floorId)?.Room(it.Room ?? "")?.Name ?? it.Room;
                         lines.Add(it.Clip + " · " + roomName + " · " + state + (string.IsNullOrEmpty(it.FoundBy) ? "" : string.Format(Loc.L(" · trouvée par {0}"), it.FoundBy)));
                         var subtitles = ChapterVideo.SubtitlePath(it.Clip);
@@ -83,10 +83,10 @@ namespace Submersion
                         // exists. The path loses its last extension, then its next one is
                         // replaced: "b.fr.vtt" becomes "b.fr", then "b.webm". Otherwise a watched
                         // clip falls back to its storyboard.
-                        if ((it.Flags & NotebookFlags.Watched) != 0 && File.Exists(subtitles)
+                        if ((it.Flags & EntryFlags.Seen) != 0 && File.Exists(subtitles)
                             && File.Exists(Path.ChangeExtension(Path.ChangeExtension(subtitles, null), ".webm")))
                             lines.Add(TwistSubject.Apply(Subtitles.Parse(File.ReadAllText(subtitles)).Transcript(), Campaign?.TwistSlot ?? -1));
-                        else if ((it.Flags & NotebookFlags.Watched) != 0)
+                        else if ((it.Flags & EntryFlags.Seen) != 0)
                         {
                             var board = ChapterVideo.Board(it.Clip);
                             if (board != null)
@@ -103,9 +103,9 @@ namespace Submersion
                 if (lines.Count == 0) lines.Add(Loc.L("Aucune archive trouvée pour l'instant."));
                 // Marker lines follow the readable text. Corrupt clips are listed for restoring,
                 // and watched clips that aren't corrupt are listed for replaying.
-                foreach (var broken in Campaign.Notebook.Entries.Where(e => e != null && (e.Flags & NotebookFlags.Corrupt) != 0))
+                foreach (var broken in Campaign.Notebook.Entries.Where(e => e != null && (e.Flags & EntryFlags.Corrupted) != 0))
                     lines.Add("#RESTAURABLE|" + broken.Clip);
-                foreach (var seen in Campaign.Notebook.Entries.Where(e => e != null && (e.Flags & NotebookFlags.Watched) != 0 && (e.Flags & NotebookFlags.Corrupt) == 0))
+                foreach (var seen in Campaign.Notebook.Entries.Where(e => e != null && (e.Flags & EntryFlags.Seen) != 0 && (e.Flags & EntryFlags.Corrupted) == 0))
                     lines.Add("#REVOIR|" + seen.Clip);
             }
             else // Chronique de l'équipe
@@ -261,6 +261,10 @@ namespace Submersion
 
         private List<string> ChronicleOf(string floorId, List<ChronicleEvent> events)
             => events.Select(e => Chronicle.Line(new ChronicleEvent { Seconds = e.Seconds, Kind = e.Kind, Args = e.Args.Select(a => NameIn(floorId, a)).ToList() }, RawText)).ToList();
+
+        /// <summary>La chronique de toute la campagne sauvegardée, étage par étage (menu Chronique).</summary>
+        public List<string> CampaignChronicleLines(CampaignState save)
+            => save == null ? new List<string>() : Debrief.CampaignChronicle(save, Content().Data.FloorOrder, RawText);
 
         // Bilan du dernier étage précédent qui a une chronique.
         private string BuildRecap(string current)

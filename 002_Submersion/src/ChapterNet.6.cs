@@ -18,22 +18,20 @@ namespace Submersion
     /// </summary>
     public sealed partial class ChapterNet : NetworkBehaviour
     {
-        bool failureOffer;
-
         byte HostFailureMode()
         {
             switch (CommandLine.Value("--echec"))
             {
-                case "refuge": return (byte)Submersion.Model.FailureMode.Refuge;
-                case "etage": return (byte)Submersion.Model.FailureMode.Floor;
-                case "jalon": return (byte)Submersion.Model.FailureMode.Milestone;
-                case "debut": return (byte)Submersion.Model.FailureMode.StartOfGame;
+                case "refuge": return RefugeMode;
+                case "etage": return (byte)(1 + FailureRestart.Floor);
+                case "jalon": return (byte)(1 + FailureRestart.Milestone);
+                case "debut": return (byte)(1 + FailureRestart.Campaign);
                 default:
-                    Submersion.Model.Difficulty d = Campaign != null ? Campaign.Difficulty : Submersion.Model.Difficulty.Normal;
-                    // The difficulty's rule value is added to Floor, so FailureMode's enum order
-                    // must line up with what FailureRules.For returns. A rule of 0 gives Floor
-                    // mode. With no campaign, the Normal difficulty is used.
-                    return (byte)((int)Submersion.Model.FailureMode.Floor + (int)FailureRules.For(d));
+                    Submersion.Model.Difficulty d = Campaign != null ? Campaign.Difficulty : Submersion.Model.Difficulty.Standard;
+                    // The mode is 0 for refuge, else 1 + the FailureRestart that FailureRules.For
+                    // returns: a rule of Floor gives 1, the floor mode. With no campaign, the
+                    // Standard difficulty is used.
+                    return (byte)(1 + FailureRules.For(d));
             }
         }
 
@@ -45,8 +43,8 @@ namespace Submersion
             // restarts itself. Refuge and any unknown mode keep the current floor.
             return FailureMode.Value switch
             {
-                (byte)Submersion.Model.FailureMode.Milestone => here - (here % 2),
-                (byte)Submersion.Model.FailureMode.StartOfGame => 0,
+                (byte)(1 + FailureRestart.Milestone) => here - (here % 2),
+                (byte)(1 + FailureRestart.Campaign) => 0,
                 _ => here, // refuge et étage
             };
         }
@@ -108,7 +106,7 @@ namespace Submersion
                 // Refuge wording needs the refuge mode and a clock, or no runtime at all. Refuge
                 // mode without a clock falls through to the floor restart, because RestartTarget
                 // returns here.
-                string verb = FailureMode.Value == (byte)Submersion.Model.FailureMode.Refuge && (runtime == null || runtime.HasClock)
+                string verb = FailureMode.Value == RefugeMode && (runtime == null || runtime.HasClock)
                                     ? Loc.L("[1] Reprendre au dernier refuge")
                     : target >= here ? Loc.L("[1] Recommencer l'étage")
                     : target == 0 ? Loc.L("[1] Retour au début du jeu (N−7)")
@@ -477,11 +475,11 @@ namespace Submersion
         {
             switch (id)
             {
-                case "cellule": return ItemKind.MemoryCell;
-                case "volant": return ItemKind.YokeFragment;
-                case "badge1": return ItemKind.BadgeYellow;
-                case "badge2": return ItemKind.BadgeBlue;
-                case "badge3": return ItemKind.BadgeRed;
+                case "cellule": return ItemKind.Cell;
+                case "volant": return ItemKind.Wheel;
+                case "badge1": return ItemKind.Badge1;
+                case "badge2": return ItemKind.Badge2;
+                case "badge3": return ItemKind.Badge3;
                 default: return null;
             }
         }
@@ -539,7 +537,7 @@ namespace Submersion
             if (id != null && runtime.Floor.Final && !Content().Solutions.ContainsKey(id))
             {
                 Debug.Log($"CHAPTER_AUTOPLAY épilogue {id}");
-                yield return AutoplayEpilogue();
+                yield return EpilogueRoute();
                 yield break;
             }
             if (id == null || !Content().Solutions.TryGetValue(id, out FloorSolution sol))

@@ -328,15 +328,15 @@ namespace Submersion
                     Heaters.Add(new Vector4(at.x, at.y, at.z, (float)(NetworkManager.ServerTime.Time + 40)));
                     kit.Tell("Chaufferette posée : 40 s de chaleur.");
                     break;
-                case SpecialtyTool.Homing:
+                case SpecialtyTool.Beacons:
                     kit.ServerSpend(tool);
                     // w packs the beacon's colour cycle 0–3 plus 4 when audible. The sixth beacon
                     // (Count 5), audible, gets 1 + 4 = 5.
                     Beacons.Add(new Vector4(at.x, at.y, at.z, Beacons.Count % 4 + (variant?.Audible == true ? 4 : 0)));
                     kit.Tell(string.Format(Loc.L("Balise posée ({0} restantes)."), Mathf.Max(0, kit.Kit.ChargesOf(tool))));
                     break;
-                // Without a variant, Override falls to the default branch and is refused here.
-                case SpecialtyTool.Override when variant != null:
+                // Without a variant, Passkey falls to the default branch and is refused here.
+                case SpecialtyTool.Passkey when variant != null:
                     // Nearest manual override whose door is still closed and whose distance the
                     // variant accepts. At holds x then z.
                     var door = Data.Devices

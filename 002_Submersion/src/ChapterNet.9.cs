@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Submersion.Model;
 using Submersion.Model.Puzzles;
-using Submersion.Model.Timeline;
 using Unity.Netcode;
 using UnityEngine;
 

@@ -105,7 +105,7 @@ namespace Submersion
                             SpawnItem(effect);
                     // WorkshopRoom is set only when the replay reached the room. Any other status
                     // leaves it null.
-                    if (replay.Status == ReplayStatus.Reached)
+                    if (replay.Status == ReplayStatus.Stopped)
                         WorkshopRoom = room.Id;
                     // Ticks are converted to seconds with the engine rate: 1200 ticks at 60 per
                     // second logs 20 s.
@@ -146,15 +146,15 @@ namespace Submersion
         {
             var args = Environment.GetCommandLineArgs();
             var index = Array.IndexOf(args, "--difficulty");
-            // A trailing "--difficulty" with no value, or an unknown value, gives Reflexion. The
+            // A trailing "--difficulty" with no value, or an unknown value, gives Standard. The
             // value is lowercased, so "RECIT" is accepted.
             if (index < 0 || index + 1 >= args.Length)
-                return Difficulty.Reflexion;
+                return Difficulty.Standard;
             return args[index + 1].ToLowerInvariant() switch
             {
                 "recit" => Difficulty.Recit,
                 "abyssal" => Difficulty.Abyssal,
-                _ => Difficulty.Reflexion,
+                _ => Difficulty.Standard,
             };
         }
 
@@ -256,7 +256,7 @@ namespace Submersion
         /// <summary>La reprise de la sauvegarde demandée au menu.</summary>
         public static bool ResumeRequested;
 
-        private Dictionary<string, ItemData> catalog = new();
+        private Dictionary<string, ItemData> catalog;
 
         private bool autoplaying;
 

@@ -194,8 +194,8 @@ namespace Submersion
         // Positions tirées indépendamment par pièce : deux badges, la cellule et le volant.
         static readonly (ItemKind, Vector3[])[] ItemSpots =
         {
-            (ItemKind.BadgeL1, new Vector3[] { new(-1f, 0.8f, 16.6f), new(10f, 0.8f, 16.8f), new(16.8f, 0.8f, 11.4f) }),
-            (ItemKind.BadgeL2, new Vector3[] { new(-16.8f, 0.8f, 12f), new(-13.2f, 0.8f, 16.6f) }),
+            (ItemKind.Badge1, new Vector3[] { new(-1f, 0.8f, 16.6f), new(10f, 0.8f, 16.8f), new(16.8f, 0.8f, 11.4f) }),
+            (ItemKind.Badge2, new Vector3[] { new(-16.8f, 0.8f, 12f), new(-13.2f, 0.8f, 16.6f) }),
             (ItemKind.Cell, new Vector3[] { new(28.6f, 0.8f, 11.4f), new(20.2f, 0.8f, 16.6f), new(26f, 0.8f, 16.8f) }),
             (ItemKind.Wheel, new Vector3[] { new(13.6f, 0.8f, 32f), new(28.6f, 0.8f, 32f), new(21f, 0.8f, 42.8f) }),
         };
@@ -221,7 +221,7 @@ namespace Submersion
         // Cible d'une étape : (salle, station, item) ; -1 quand aucune station n'est visée.
         public (int room, int station, ItemKind? item) HintTarget(ComplexStep step) => step switch
         {
-            ComplexStep.Threshold => (4, -1, ItemKind.BadgeL1),
+            ComplexStep.Threshold => (4, -1, ItemKind.Badge1),
             ComplexStep.ReadExit => (5, 0, null),
             ComplexStep.CabinCode => (7, 1, null),
             ComplexStep.Vault => (9, 5, null),

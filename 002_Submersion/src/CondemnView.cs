@@ -38,11 +38,11 @@ namespace Submersion
                 // in a powered-off zone (0.08) gives 0.012.
                 var c = (Condemnation)net.Get(CondemnDirector.StateVar(kv.Key));
                 // Scintille en alarme, mort en condamnation. La scintillation respecte l'accessibilité.
-                float scale = c == Condemnation.Alarm
+                float scale = c == Condemnation.Warned
                     ? (GameSettings.ReduceFlashes
                         ? 0.45f + 0.3f * Mathf.Sin(Time.time * 1.5f)
                         : (Mathf.PingPong(Time.time * 4f, 1f) > 0.5f ? 1f : 0.15f))
-                    : c == Condemnation.Locked ? 0f : 1f;
+                    : c == Condemnation.Condemned ? 0f : 1f;
                 // Zone d'alimentation coupée (hors refuge) : la pièce tombe presque dans le noir.
                 if (zoneOf.TryGetValue(kv.Key, out var z) && !refuges.Contains(kv.Key) && net.Get(z + ".on") == 0)
                     scale *= 0.08f;

@@ -37,12 +37,12 @@ namespace Submersion
         {
             climbing = false;
             // Without a spawned network player, no pose decision is made.
-            if (player == null || !player.IsSpawned) return CrewPose.Default;
+            if (player == null || !player.IsSpawned) return CrewPose.Ground;
             var p = transform.position;
             // Le geste est calculé chez le propriétaire puis diffusé aux autres joueurs.
             if (player.IsOwner)
             {
-                var g = ChapterFlow.CageAid != CrewGesture.Default ? ChapterFlow.CageAid
+                var g = ChapterFlow.CageAid != CrewGesture.None ? ChapterFlow.CageAid
                     : CrewPoses.Gesture(ChapterInteraction.DeviceOpen, ChapterInteraction.ReadingNow != null,
                         ChapterFlow.AtGrid, Controls.Held(Act.Interact) && player.CanAct, player.Focus != null);
                 // Written only on change, so the network variable is not dirtied every frame.
@@ -76,11 +76,7 @@ namespace Submersion
                 if (other != null && other.IsSpawned && other.gameObject != gameObject && other.Downed.Value
                     && other.RescueProgress.Value > 0 && (other.transform.position - p).sqrMagnitude < 1.8f * 1.8f)
                 { haul = true; break; }
-            bool hospital = false;
-            if (ChapterNet.Instance != null)
-                foreach (var b in ChapterNet.Instance.InteractablesAt(p))
-                    if (b.Action == "hospital") { hospital = true; break; }
-            return CrewPoses.Pick(climbing, passage, upright, player.Dragging, haul, (CrewGesture)player.Gesture.Value, hospital);
+            return CrewPoses.Pick(climbing, passage, upright, player.Dragging, haul, (CrewGesture)player.Gesture.Value);
         }
 
         void Awake()
@@ -124,7 +120,7 @@ namespace Submersion
                 {
                     var pose = !down
                         ? (TestPose >= 0 ? (CrewPose)TestPose : CurrentPose(out _))
-                        : CrewPose.Default;
+                        : CrewPose.Ground;
                     Animated.SetInteger(PoseId, (int)pose);
                     // A forced test pose always plays at climb rate 1.
                     Animated.SetFloat(ClimbId, TestPose >= 0 ? 1f : CrewPoses.ClimbRate(climbSpeed, pose));
@@ -141,10 +137,10 @@ namespace Submersion
                     down ? new Vector3(0.6f, 0.25f, 0f) : Vector3.zero, Time.deltaTime * 8f);
             }
             // Même mesure que pour l'Animator : horizontale, plafonnée, lissée.
-            var delta = transform.position - previous;
-            delta.y = 0f;
+            var moved = transform.position - previous;
+            moved.y = 0f;
             previous = transform.position;
-            float measured = delta.magnitude / Mathf.Max(0.001f, Time.deltaTime);
+            float measured = moved.magnitude / Mathf.Max(0.001f, Time.deltaTime);
             speed = Mathf.Lerp(speed, measured > 12f ? 0f : measured, Time.deltaTime * 12f);
             stride += speed * Time.deltaTime * 3f;
             // Swing reaches its full 27° from 2 m/s upward. At 1 m/s it peaks at 13.5°.

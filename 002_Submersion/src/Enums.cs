@@ -21,6 +21,11 @@ namespace Submersion
         StartGenerator, Allocate, FindWheel, OpenValve, Purge, Done
     }
 
+    /// <summary>
+    /// Why a floor failed, as ChapterNet.Failure holds it; None is zero, the value when nothing failed.
+    /// </summary>
+    public enum FailureKind { None, ObservationTimeout, Dive, Locked }
+
     public enum ItemKind : byte { Fuse, Crate, Badge1, Badge2, Badge3, Cell, Wheel, Prop }
 
     public enum LinkKind : byte { Door, Open }

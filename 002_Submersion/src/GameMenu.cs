@@ -745,7 +745,7 @@ namespace Submersion
             // is forced and is the only level offered.
             bool ngPlus = ChapterNet.NewNgPlus && NgPlusRules.Available(CosmeticsStore.Profile);
             if (ngPlus) ChapterNet.NewDifficulty = Difficulty.Abyssal;
-            foreach (Difficulty level in new[] { Difficulty.Standard, Difficulty.Hard, Difficulty.Abyssal })
+            foreach (Difficulty level in new[] { Difficulty.Standard, Difficulty.Recit, Difficulty.Abyssal })
             {
                 if (ngPlus && level != Difficulty.Abyssal) continue;   // en NG+ le niveau est imposé, pas proposé
                 Button pick = new Button(() => { ChapterNet.NewDifficulty = level; Show(Screen.NewGame); }) { text = DifficultyText.Label(level) };
@@ -1255,10 +1255,10 @@ namespace Submersion
 
             // Le choix de difficulté n'apparaît que là où la partie le permet.
             ChapterNet net = ChapterNet.Instance;
-            // Only Standard and Hard are offered from the pause menu, and only where ChapterNet
+            // Only Standard and Recit are offered from the pause menu, and only where ChapterNet
             // allows a change. The current level is disabled.
             if (net != null && net.CanChangeDifficultyHere)
-                foreach (Difficulty level in new[] { Difficulty.Standard, Difficulty.Hard })
+                foreach (Difficulty level in new[] { Difficulty.Standard, Difficulty.Recit })
                 {
                     bool current = net.CurrentDifficulty == level;
                     MenuButton((current ? "▶ " : "") + "Difficulté : " + DifficultyText.Label(level),
@@ -1396,7 +1396,7 @@ namespace Submersion
             SliderRow(list, "Taille des sous-titres", 0.8f, 1.6f, GameSettings.SubtitleScale, v => GameSettings.SubtitleScale = v, Percent);
             var languages = Localisation.Languages;
             // An unknown language code selects the first language.
-            DropRow(list, "Langue des textes et sous-titres", languages.Select(l => l.Native).ToList(), Mathf.Max(0, System.Array.FindIndex(languages, l => l.Code == GameSettings.Language)),
+            DropRow(list, "Langue des textes et sous-titres", languages.Select(l => l.Name).ToList(), Mathf.Max(0, System.Array.FindIndex(languages, l => l.Code == GameSettings.Language)),
                 i => GameSettings.Language = languages[i].Code);
             Text("ACCESSIBILITÉ", "groupe", list);
             ToggleRow(list, "Actions maintenues : un appui pour commencer, un appui pour arrêter", GameSettings.HoldToggle, v => GameSettings.HoldToggle = v);

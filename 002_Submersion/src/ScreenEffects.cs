@@ -67,7 +67,7 @@ namespace Submersion
             "N-1" => new Grade(-6f, 0f, -4f, 8f, 0.18f, Grey(0.46f, 0.49f, 0.53f), Grey(0.53f, 0.51f, 0.49f)),
             // The way up: not warm, but no longer pure grey either.
             "Surface" => new Grade(-4f, 0f, -2f, 4f, 0.21f, Grey(0.46f, 0.49f, 0.53f), Grey(0.54f, 0.52f, 0.48f)),
-            _ => Neutral,
+            _ => Grade.Neutral,
         };
 
         public static ScreenEffects Instance { get; private set; }
