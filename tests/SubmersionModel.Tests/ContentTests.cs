@@ -25,8 +25,8 @@ public class ContentTests
     public void LoadsShippedCampaignWithEveryTextItsFloorsUse()
     {
         var c = Load();
-        Assert.Equal(new[] { "N-7", "N-6" }, c.Floors.Select(f => f.Id));
-        Assert.Equal(2, c.Puzzles.Count);
+        Assert.Equal(new[] { "N-7", "N-6", "Surface" }, c.Floors.Select(f => f.Id));
+        Assert.Equal(3, c.Puzzles.Count);
         Assert.Equal(2, c.Solutions.Count);
         Assert.Contains("lampe", c.Items.Keys);
         var texts = ContentLoader.LoadTexts(Dir, "en");

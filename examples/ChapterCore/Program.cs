@@ -1,0 +1,172 @@
+// The game's start: does the engine's part and no more. It builds what the scene ChapterCore and the prefabs hold
+// (the NetworkManager, the session object, the camera, the chapter, player and item prefabs with the content as the
+// inspector's TextAssets), registers the floor scenes, and runs the stand-in's loop. The arguments are the game's own
+// (CommandLine reads Environment.GetCommandLineArgs). Typed lines on standard input are the player's hands and eyes:
+//   press <Key> · hold <Key> <seconds> · click <text> · type <text> · screen · wait <seconds> · quit (end of input: quit)
+// Commands run in order; each lets the loop run a few frames (simulated time), `wait` runs frames for that long.
+// SUBMERSION_DATA names the folder for saves and settings (Application.persistentDataPath); default: the user's
+// local application data folder, under Submersion.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Submersion;
+using Submersion.Model;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+var assets = Path.Combine(AppContext.BaseDirectory, "Assets");
+var content = ContentLoader.FindContentDirectory(AppContext.BaseDirectory);
+Application.dataPath = assets;
+Application.streamingAssetsPath = Path.Combine(assets, "StreamingAssets");
+EngineLoop.ResourcesFolder = Path.Combine(assets, "Resources");
+Application.persistentDataPath = Environment.GetEnvironmentVariable("SUBMERSION_DATA") is { Length: > 0 } data ? data
+    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Submersion");
+Directory.CreateDirectory(Application.persistentDataPath);
+EngineLoop.MaxSpeed = 20;   // Task.Delay waits are real time: at most 20 simulated seconds per real second
+EngineLoop.Initialize(typeof(GameBootstrap).Assembly, typeof(Application).Assembly);
+
+// ---- prefabs ----
+TextAsset Asset(string file) => File.Exists(Path.Combine(content, file))
+    ? new TextAsset(File.ReadAllText(Path.Combine(content, file))) { name = Path.GetFileNameWithoutExtension(file) } : null;
+TextAsset[] Assets(string folder, string pattern) => Directory.Exists(Path.Combine(content, folder))
+    ? Directory.GetFiles(Path.Combine(content, folder), pattern).OrderBy(f => f, StringComparer.Ordinal).Select(f => Asset(Path.GetRelativePath(content, f))).ToArray()
+    : Array.Empty<TextAsset>();
+
+GameObject ItemPrefab(ItemKind kind, string label)
+{
+    var item = EngineLoop.NewPrefab(label);
+    item.AddComponent<NetworkObject>();
+    item.AddComponent<Rigidbody>();
+    var networkItem = item.AddComponent<NetworkItem>();
+    networkItem.Kind = kind; networkItem.Label = label;
+    return item;
+}
+
+var player = EngineLoop.NewPrefab("Player");
+player.layer = 9;
+player.AddComponent<NetworkObject>();
+player.AddComponent<CharacterController>();
+player.AddComponent<NetworkPlayer>();
+player.AddComponent<PlayerSurvival>();
+player.AddComponent<PlayerKit>();
+player.AddComponent<OwnerNetworkTransform>();
+var crew = player.AddComponent<CrewAppearance>();
+Transform Part(string name, Transform parent) { var part = new GameObject(name); part.transform.SetParent(parent, false); return part.transform; }
+crew.VisualRoot = Part("Corps", player.transform);
+crew.Suit = new Renderer[] { crew.VisualRoot.gameObject.AddComponent<MeshRenderer>() };
+crew.Suit[0].sharedMaterial = new Material((Shader)null) { name = "Combinaison" };   // placeholder art
+crew.LeftLeg = Part("Jambe G", crew.VisualRoot); crew.RightLeg = Part("Jambe D", crew.VisualRoot);
+crew.LeftArm = Part("Bras G", crew.VisualRoot); crew.RightArm = Part("Bras D", crew.VisualRoot);
+
+var itemPrefabs = new GameObject[(int)ItemKind.Prop + 1];
+itemPrefabs[(int)ItemKind.Badge1] = ItemPrefab(ItemKind.Badge1, "Badge 1");
+itemPrefabs[(int)ItemKind.Badge2] = ItemPrefab(ItemKind.Badge2, "Badge 2");
+itemPrefabs[(int)ItemKind.Badge3] = ItemPrefab(ItemKind.Badge3, "Badge 3");
+itemPrefabs[(int)ItemKind.Cell] = ItemPrefab(ItemKind.Cell, "Cellule");
+itemPrefabs[(int)ItemKind.Wheel] = ItemPrefab(ItemKind.Wheel, "Volant");
+
+var chapter = EngineLoop.NewPrefab("Chapter");
+chapter.AddComponent<NetworkObject>();
+var net = chapter.AddComponent<ChapterNet>();
+chapter.AddComponent<ChapterFlow>();
+chapter.AddComponent<ChapterVideo>();
+net.CampaignJson = Asset("campaign.json");
+net.TextJson = Asset("text.fr.json");
+net.ItemsJson = Asset("items.json");
+net.TimelineJson = Asset("timeline.json");
+net.InvestigationJson = Asset("investigation.json");
+net.ToolVariantsJson = Asset("tool_variants.json");
+net.CosmeticsJson = Asset("cosmetics.json");
+net.AdvisorJson = Asset("ai.json");
+net.ReactionsJson = Asset("reactions.json");
+var floors = Assets("floors", "*.json");
+net.FloorJson = floors.Where(a => !a.name.Contains('.')).ToArray();
+net.PuzzlesJson = floors.Where(a => a.name.EndsWith(".puzzles")).ToArray();
+net.SolutionsJson = floors.Where(a => a.name.EndsWith(".solution")).ToArray();
+var texts = Assets("texts", "*.json");
+net.FloorTexts = texts.Where(a => a.name.EndsWith(".fr")).ToArray();
+net.TranslatedTexts = texts.Where(a => !a.name.EndsWith(".fr"))
+    .Concat(Directory.GetFiles(content, "text.*.json").Select(f => Asset(Path.GetFileName(f))).Where(a => a.name != "text.fr")).ToArray();
+net.FloorItems = Assets("items", "*.json");
+net.PropPrefab = ItemPrefab(ItemKind.Prop, "Objet");
+
+// ---- scenes: ChapterCore, and the floors (empty) that the content holds ----
+EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
+{
+    var networkObject = new GameObject("NetworkManager");
+    networkObject.AddComponent<UnityTransport>();
+    var network = networkObject.AddComponent<NetworkManager>();
+    network.NetworkConfig.PlayerPrefab = player;
+
+    var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+    camera.AddComponent<Camera>();
+    camera.AddComponent<AudioListener>();
+    camera.AddComponent<ThirdPersonCamera>();
+
+    var sessionObject = new GameObject("Session");
+    sessionObject.SetActive(false);   // the fields are set before Awake, as the inspector does
+    sessionObject.AddComponent<SessionController>().Network = network;
+    var bootstrap = sessionObject.AddComponent<GameBootstrap>();
+    bootstrap.Network = network; bootstrap.ChapterPrefab = chapter; bootstrap.ItemPrefabs = itemPrefabs;
+    sessionObject.SetActive(true);
+});
+foreach (var (id, scene) in ChapterFlow.FloorContent.Zip(ChapterFlow.FloorScenes))
+    if (net.FloorJson.Any(a => a.name == id)) EngineLoop.RegisterScene(scene, () => { });
+EngineLoop.OpenScene(ChapterFlow.CoreScene);
+
+// ---- the loop, driven by the typed commands ----
+const float Settle = 0.1f;
+string line;
+while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
+{
+    var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+    if (parts.Length == 0) continue;
+    string rest = parts.Length > 1 ? parts[1] : "";
+    switch (parts[0])
+    {
+        case "press" when Enum.TryParse(rest, true, out Key key):
+            Keyboard.current.SetKey(key, true); Keyboard.current.SetKey(key, false);
+            EngineLoop.Run(Settle);
+            break;
+        case "hold" when rest.Split(' ') is [var k, var s] && Enum.TryParse(k, true, out Key key)
+                         && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds):
+            Keyboard.current.SetKey(key, true);
+            EngineLoop.Run(seconds);
+            Keyboard.current.SetKey(key, false);
+            EngineLoop.Run(Settle);
+            break;
+        case "click":
+            if (!UIDriver.Click(rest))
+            {
+                EngineLoop.ClickButton(rest);   // the next IMGUI button drawn with that text
+                EngineLoop.Frame();
+                if (EngineLoop.ClickPending) Console.WriteLine("No button \"" + rest + "\".");
+            }
+            EngineLoop.Run(Settle);
+            break;
+        case "type":
+            if (!UIDriver.Type(rest)) Console.WriteLine("No text field.");
+            EngineLoop.Run(Settle);
+            break;
+        case "screen":
+            Console.WriteLine("--- screen ---");
+            foreach (var shown in EngineLoop.GuiLines.Concat(UIDriver.Screen())) Console.WriteLine(shown);
+            Console.WriteLine("---");
+            break;
+        case "wait" when float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds):
+            EngineLoop.Run(seconds);
+            break;
+        case "quit":
+            Application.Quit();
+            break;
+        default:
+            Console.WriteLine("Unknown command: " + line.Trim() + " (press <Key>, hold <Key> <seconds>, click <text>, type <text>, screen, wait <seconds>, quit)");
+            break;
+    }
+}
+if (!EngineLoop.QuitRequested) Application.Quit();
+return EngineLoop.QuitCode;

@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace ChapterCore.Tests;
+
+/// <summary>The jobs of the game's start, each run as a user runs it: `dotnet ChapterCore.dll` with the game's
+/// arguments and the typed commands on standard input, saves in a folder of its own.</summary>
+public class GameStartTests : IDisposable
+{
+    readonly string data = Path.Combine(Path.GetTempPath(), "submersion-start-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose() { if (Directory.Exists(data)) Directory.Delete(data, true); }
+
+    // examples/ChapterCore/bin/<configuration>/net10.0, the configuration being the tests' own.
+    static string Start()
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\'));
+        var root = bin;
+        while (!Directory.Exists(Path.Combine(root.FullName, "examples"))) root = root.Parent;
+        return Path.Combine(root.FullName, "examples", "ChapterCore", "bin", bin.Parent.Name, bin.Name, "ChapterCore.dll");
+    }
+
+    string Play(string arguments, string typed)
+    {
+        var info = new ProcessStartInfo("dotnet", "\"" + Start() + "\" " + arguments)
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+        };
+        info.Environment["SUBMERSION_DATA"] = data;
+        using var game = Process.Start(info);
+        var error = game.StandardError.ReadToEndAsync();
+        game.StandardInput.Write(typed);
+        game.StandardInput.Close();
+        string output = game.StandardOutput.ReadToEnd();
+        Assert.True(game.WaitForExit(60_000), "the game did not quit");
+        Assert.Equal("", error.Result);
+        Assert.DoesNotContain("Exception:", output);
+        return output;
+    }
+
+    const string Host = "--mode host --floor N-7 --seed 3 --no-intro";
+
+    [Fact]
+    public void HostOpensALocalSessionAndStartsFloorN7()
+    {
+        string output = Play(Host, "wait 1\nscreen\npress Escape\nscreen\n");
+        Assert.Contains("CHAPTER_LOGIC N-7", output);
+        Assert.Contains("box: N−7", output);
+        Assert.Contains("OBJECTIF — N−7 · Salle des pompes", output);
+        Assert.Contains("label: Session locale ouverte · 4 places", output);
+    }
+
+    [Fact]
+    public void AutoplayEndsN7WithDebriefSaveAndClimbToN6()
+    {
+        // F8 plays the solution; then walk to the foot of the ladder, climb it and wait for the ascent to end.
+        string output = Play(Host, "wait 1\npress F8\nwait 12\nhold W 5.6\nhold D 0.67\nwait 1\nhold W 6\nwait 8\nscreen\n");
+        Assert.Contains("CHAPTER_AUTOPLAY fin N-7 (étage gagné)", output);
+        Assert.Contains("box: BILAN — N−7", output);
+        Assert.Contains("\"floor\": \"N-6\"", File.ReadAllText(Path.Combine(data, "campagne_1.json")));
+        Assert.Contains("CHAPTER_LOGIC N-6", output);
+        Assert.Contains("box: N−6", output);
+    }
+
+    [Fact]
+    public void AutoplayOnTheLastFloorRunsTheFinale()
+    {
+        string output = Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\nscreen\n");
+        Assert.Contains("CHAPTER_AUTOPLAY épilogue Surface", output);
+        Assert.Contains("CHAPTER_END ", output);
+        Assert.Contains("label: FIN — ", output);
+    }
+
+    [Theory]
+    [InlineData("--mode client --address 127.0.0.1", "label: Personne ne répond à cette adresse.")]
+    [InlineData("--mode internet-host", "label: Le mode En ligne n'est pas encore activé dans cette version.")]
+    public void ASessionThatCannotStartSaysWhy(string arguments, string shown)
+    {
+        string output = Play(arguments, "wait 20\nscreen\n");
+        Assert.Contains(shown, output);
+    }
+}
