@@ -108,7 +108,8 @@ namespace Submersion
             {
                 if (kb?.escapeKey.wasPressedThisFrame == true)
                 { Close(); ClosedFrame = Time.frameCount; }
-                else if (open.Type == "keypad" || open.Type == "word_keypad") KeypadPad();
+                else if (open.Type == "keypad" || open.Type == "word_keypad")
+                { if (kb?.enterKey.wasPressedThisFrame == true) SubmitEntry(); KeypadPad(); }
                 return;
             }
             // a loose item under the aim is highlighted
@@ -211,6 +212,63 @@ namespace Submersion
                 case "document": Send(near, "read"); Open(near); break;
                 case "dials": case "keypad": case "word_keypad": case "shed_terminal": Open(near); break;
             }
+        }
+
+        void OnGUI()
+        {
+            // Drawn under the same conditions as Update acts: a ready session, no menu or notebook.
+            var net = ChapterNet.Instance;
+            if (net == null || !net.Ready || Player == null || GameMenu.Visible || ChapterNet.NotebookOpen) return;
+            HudSkin.Use();
+            OxygenGauge();
+            DoseGauge();
+            ColdGauge();
+            DangerCue();
+            // One window at a time, as Update opens them: the paper, else the backpack, else the device panel.
+            if (reading != null) Paper(net);
+            else if (backpack) Backpack();
+            else if (open != null) Panel(net);
+        }
+
+        /// <summary>The open device's panel: the code entry, the dials, the document's text or the rooms to reclaim.</summary>
+        void Panel(ChapterNet net)
+        {
+            var data = net.Data.Devices.FirstOrDefault(d => d.Id == open.Device);
+            var r = new Rect(Screen.width / 2f - 260, Screen.height / 2f - 200, 520, 400);
+            string status = open.Status();
+            GUI.Box(r, (open.Title ?? data?.Title ?? open.Device) + (string.IsNullOrEmpty(status) ? "" : " — " + status));
+            GUILayout.BeginArea(new Rect(r.x + 14, r.y + 30, r.width - 28, r.height - 44));
+            readScroll = GUILayout.BeginScrollView(readScroll);
+            rich ??= new GUIStyle(GUI.skin.label) { richText = true, wordWrap = true };
+            switch (open.Type)
+            {
+                case "keypad": case "word_keypad":
+                    entry = GUILayout.TextField(entry, 6);
+                    if (wordError != null) GUILayout.Label(wordError);
+                    if (GUILayout.Button(Loc.L("Valider (Entrée)"))) SubmitEntry();
+                    KeypadPadHelp();
+                    break;
+                case "dials":
+                    var labels = data?.List("labels") ?? new string[0];
+                    for (int c = 0; c < (data?.Number("channels", 3) ?? 3); c++)
+                    {
+                        int at = open.Get("c" + c);
+                        if (GUILayout.Button(string.Format(Loc.L("Molette {0} : {1}"), c + 1, at < labels.Length ? labels[at] : at.ToString()))) Send(open, "turn", c);
+                    }
+                    if (GUILayout.Button(Loc.L("Valider"))) Send(open, "submit");
+                    break;
+                case "document":
+                    GUILayout.Label(net.Text(data?.Text("text")), rich);
+                    break;
+                case "shed_terminal":
+                    var rooms = data?.List("rooms") ?? new string[0];
+                    for (int i = 0; i < rooms.Length; i++)
+                        if (GUILayout.Button(string.Format(Loc.L("Reprendre : {0}"), net.Runtime?.Floor.Room(rooms[i])?.Name ?? rooms[i]))) Send(open, "reclaim", i);
+                    break;
+            }
+            GUILayout.EndScrollView();
+            if (GUILayout.Button(Loc.L("Fermer (Échap)"))) { Close(); ClosedFrame = Time.frameCount; }
+            GUILayout.EndArea();
         }
 
         /// <summary>Is the device part of an airlock that purges by itself?</summary>

@@ -123,6 +123,7 @@ namespace Submersion
             if (GetComponent<CondemnView>() == null) gameObject.AddComponent<CondemnView>();
             if (GetComponent<AdvisorView>() == null) gameObject.AddComponent<AdvisorView>();
             if (GetComponent<ToolsView>() == null) gameObject.AddComponent<ToolsView>();
+            if (GetComponent<ChapterMap>() == null) gameObject.AddComponent<ChapterMap>();
             // The server drives state itself. Only guests request a copy and subscribe to
             // replicated changes.
             if (IsServer) return;

@@ -68,6 +68,8 @@ public sealed class SessionController : MonoBehaviour {
         // Only the server holds the slot map. Clients and unknown ids are skipped.
         if (Network.IsServer && slots.TryGetValue(id, out int slot) && Network.ConnectedClients.TryGetValue(id, out var client) && client.PlayerObject)
             client.PlayerObject.GetComponent<NetworkPlayer>().ResetForRound(CoopRules.SpawnPosition(slot));
+        // The floor's engine follows the connected count (server only).
+        if (Network.IsServer) ChapterNet.Instance?.HostSetPlayers(Network.ConnectedClientsIds.Count);
     }
 
     public async Task StartDirectAsync(bool host, string ip = "127.0.0.1", ushort port = 7777) {
@@ -250,6 +252,8 @@ public sealed class SessionController : MonoBehaviour {
     }
     void Disconnected(ulong id) {
         // Any id frees its slot. Only a client losing its own link changes Status.
+        // The floor's engine counts the others (the leaving id may still be listed).
+        if (Network.IsServer) ChapterNet.Instance?.HostSetPlayers(Network.ConnectedClientsIds.Count - (Network.ConnectedClients.ContainsKey(id) ? 1 : 0));
         slots.Remove(id); if (Network.IsServer || id != Network.LocalClientId || leaving) return;
         var reason = HostRefusal(); Status = reason != null && reason.Length > 0 ? reason : "Connexion à l'hôte perdue."; SetMenu(true);
     }
