@@ -1,44 +1,10 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 
 namespace ChapterCore.Tests;
 
-/// <summary>The jobs of the game's start, each run as a user runs it: `dotnet ChapterCore.dll` with the game's
-/// arguments and the typed commands on standard input, saves in a folder of its own.</summary>
-public class GameStartTests : IDisposable
+/// <summary>The jobs of the game's start with the game's own command line, each run as a user runs it.</summary>
+public class GameStartTests : GameRun
 {
-    readonly string data = Path.Combine(Path.GetTempPath(), "submersion-start-" + Guid.NewGuid().ToString("N"));
-
-    public void Dispose() { if (Directory.Exists(data)) Directory.Delete(data, true); }
-
-    // examples/ChapterCore/bin/<configuration>/net10.0, the configuration being the tests' own.
-    static string Start()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\'));
-        var root = bin;
-        while (!Directory.Exists(Path.Combine(root.FullName, "examples"))) root = root.Parent;
-        return Path.Combine(root.FullName, "examples", "ChapterCore", "bin", bin.Parent.Name, bin.Name, "ChapterCore.dll");
-    }
-
-    string Play(string arguments, string typed)
-    {
-        var info = new ProcessStartInfo("dotnet", "\"" + Start() + "\" " + arguments)
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-        };
-        info.Environment["SUBMERSION_DATA"] = data;
-        using var game = Process.Start(info);
-        var error = game.StandardError.ReadToEndAsync();
-        game.StandardInput.Write(typed);
-        game.StandardInput.Close();
-        string output = game.StandardOutput.ReadToEnd();
-        Assert.True(game.WaitForExit(60_000), "the game did not quit");
-        Assert.Equal("", error.Result);
-        Assert.DoesNotContain("Exception:", output);
-        return output;
-    }
-
     const string Host = "--mode host --floor N-7 --seed 3 --no-intro";
 
     [Fact]
