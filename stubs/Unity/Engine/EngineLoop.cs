@@ -10,6 +10,7 @@
 //   Run(seconds)                 frames until that much simulated time has passed or Application.Quit was called.
 //   QuitRequested                set by Application.Quit.
 //   ClickButton(text)            the next GUI.Button / GUILayout.Button drawn with that text returns true (once); ClickPending.
+//   TypeText(text)               the next GUILayout.TextField drawn takes that text as typed keys (once); TypePending.
 //   GuiLines                     what IMGUI drew in the last frame ("label: …", "button: …", "box: …", "toolbar: …", …).
 //   OpenScene(name)              loads a registered scene at once (the first scene).
 //   ResourcesFolder, PlayerPrefsFile; Application.persistentDataPath / streamingAssetsPath / dataPath are settable.
@@ -41,7 +42,10 @@ namespace UnityEngine
         public static int QuitCode { get; internal set; }
         public static event Action BeforeFrame, AfterFrame;
         public static IReadOnlyList<string> GuiLines => guiLast;
+        /// <summary>The font size of each line of GuiLines drawn with a style that sets one.</summary>
+        public static IReadOnlyDictionary<string, int> GuiSizes => sizesLast;
         public static bool ClickPending => clickText != null;
+        public static bool TypePending => typeText != null;
 
         internal static readonly List<GameObject> objects = new();
         internal static readonly Dictionary<string, Action> builders = new();
@@ -51,8 +55,9 @@ namespace UnityEngine
         static readonly LoopContext context = new();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new();
         internal static List<string> guiLines = new(), guiLast = new();
-        internal static string clickText;
-        static int clickAge;
+        internal static Dictionary<string, int> guiSizes = new(), sizesLast = new();
+        internal static string clickText, typeText;
+        static int clickAge, typeAge;
         internal static string pendingScene;
         static bool initialized;
 
@@ -60,6 +65,7 @@ namespace UnityEngine
         public static GameObject NewPrefab(string name) => new(name, true);
         public static void NextFrame(Action action) { lock (nextFrame) nextFrame.Add(action); }
         public static void ClickButton(string text) { clickText = text; clickAge = 0; }
+        public static void TypeText(string text) { typeText = text; typeAge = 0; }
         /// <summary>Loads a registered scene now (the start's first scene).</summary>
         public static void OpenScene(string name) { SynchronizationContext.SetSynchronizationContext(context); SceneManager.SwitchTo(name); }
 
@@ -111,11 +117,12 @@ namespace UnityEngine
             context.Drain();
             Broadcast("LateUpdate");
 
-            guiLines = new List<string>();
+            guiLines = new List<string>(); guiSizes = new Dictionary<string, int>();
             GUI.BeginFrame();
             Broadcast("OnGUI");
-            guiLast = guiLines;
+            guiLast = guiLines; sizesLast = guiSizes;
             if (clickText != null && ++clickAge > 1) clickText = null;
+            if (typeText != null && ++typeAge > 1) typeText = null;
 
             EndOfFrame();
             Guard(AfterFrame);

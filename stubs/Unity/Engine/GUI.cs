@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine: IMGUI. Nothing is drawn: each call records what it shows into EngineLoop.GuiLines
-// ("label: …", "box: …", "button: …", "toggle [x] …", "toolbar: a | [b] | c", "field: …"), rich-text tags removed.
-// A button returns true when the start asked to click its text (EngineLoop.ClickButton), once. Text sizes are approximate.
+// ("label: …", "box: …", "button: …", "toggle [x] …", "toolbar: a | [b] | c", "field: …"), rich-text tags removed; a styled
+// label's font size goes to EngineLoop.GuiSizes.
+// A button returns true when the start asked to click its text (EngineLoop.ClickButton), once; the next text field takes the
+// text the start typed (EngineLoop.TypeText). Text sizes are approximate.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -116,10 +118,12 @@ namespace UnityEngine
 
         internal static void BeginFrame() { color = Color.white; enabled = true; matrix = Matrix4x4.identity; }
         internal static string Plain(string text) => Regex.Replace(text ?? "", "<[^<>]+>", "");
-        internal static void Record(string kind, string text)
+        internal static void Record(string kind, string text, GUIStyle style = null)
         {
             var t = Plain(text).Trim();
-            if (t.Length > 0) EngineLoop.guiLines.Add(kind + ": " + t);
+            if (t.Length == 0) return;
+            EngineLoop.guiLines.Add(kind + ": " + t);
+            if (style != null && style.fontSize > 0) EngineLoop.guiSizes[kind + ": " + t] = style.fontSize;
         }
         /// <summary>True when the start asked to click this text (once), and the GUI is enabled.</summary>
         internal static bool Clicked(string text)
@@ -132,8 +136,8 @@ namespace UnityEngine
         internal static bool Button(string text) { Record(enabled ? "button" : "button (off)", text); return Clicked(text); }
 
         public static void Label(Rect r, string text) => Record("label", text);
-        public static void Label(Rect r, string text, GUIStyle style) => Record("label", text);
-        public static void Label(Rect r, GUIContent content, GUIStyle style) => Record("label", content?.text);
+        public static void Label(Rect r, string text, GUIStyle style) => Record("label", text, style);
+        public static void Label(Rect r, GUIContent content, GUIStyle style) => Record("label", content?.text, style);
         public static void Box(Rect r, string text) => Record("box", text);
         public static void Box(Rect r, string text, GUIStyle style) => Record("box", text);
         public static void Box(Rect r, GUIContent content, GUIStyle style) => Record("box", content?.text);
@@ -178,13 +182,22 @@ namespace UnityEngine
         public static void EndScrollView() { }
         public static void Space(float pixels) { }
         public static void Label(string text, params GUILayoutOption[] o) => GUI.Record("label", text);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Record("label", text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Record("label", text, style);
         public static bool Button(string text, params GUILayoutOption[] o) => GUI.Button(text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Button(text);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] o) => GUI.Toggle(default, value, text);
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] o) => GUI.Toggle(default, value, text, style);
         public static string TextField(string text, params GUILayoutOption[] o) => TextField(text, -1, o);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] o) { EngineLoop.guiLines.Add("field: " + text); return text; }
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] o)
+        {
+            if (EngineLoop.typeText != null)   // the keys typed into the field, at its end, as far as maxLength lets them
+            {
+                text = (text ?? "") + EngineLoop.typeText; EngineLoop.typeText = null;
+                if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
+            }
+            EngineLoop.guiLines.Add("field: " + text);
+            return text;
+        }
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] o) => TextField(text, maxLength, o);
     }
 }

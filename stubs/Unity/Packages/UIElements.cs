@@ -493,6 +493,27 @@ namespace UnityEngine.UIElements
             return true;
         }
 
+        /// Sets the first toggle (on / off), slider (a number) or drop-down (a choice, or its start) shown after the text
+        /// (a label, or its start; case ignored), as the hand does on it; false if there is none or the value does not fit.
+        public static bool Set(string label, string value)
+        {
+            label = label.Trim(); value = value.Trim();
+            var shown = Visible();
+            bool Is(string text, string wanted, bool start) => start ? text.Trim().StartsWith(wanted, StringComparison.OrdinalIgnoreCase)
+                : string.Equals(text.Trim(), wanted, StringComparison.OrdinalIgnoreCase);
+            int at = shown.FindIndex(v => v is TextElement t and not Button && Is(t.text, label, false));
+            if (at < 0) at = shown.FindIndex(v => v is TextElement t and not Button && Is(t.text, label, true));
+            switch (at < 0 ? null : shown.Skip(at + 1).FirstOrDefault(v => v is Toggle or Slider or DropdownField && v.enabledInHierarchy))
+            {
+                case Toggle t when value is "on" or "off": t.value = value == "on"; return true;
+                case Slider s when float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f):
+                    s.value = f; return true;
+                case DropdownField d when (d.choices.FirstOrDefault(c => Is(c, value, false)) ?? d.choices.FirstOrDefault(c => Is(c, value, true))) is { } choice:
+                    d.value = choice; return true;
+                default: return false;
+            }
+        }
+
         /// Sends a key-down event to the focused element (Return submits a code field, for instance).
         public static bool Key(KeyCode key)
         {
