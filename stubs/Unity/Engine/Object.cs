@@ -124,7 +124,7 @@ namespace UnityEngine
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = "Default-Material" };   // as Unity: the default material
             if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
             else go.AddComponent<SphereCollider>().radius = 0.5f;
             return go;
