@@ -91,15 +91,11 @@ public class MenuTests : GameRun
         Assert.Contains("CONTINUER\nemplacement 2 · étage N−6", screens[4]);
         Assert.Contains("\"floor\": \"N-6\"", Save(2));
         Assert.Contains("CRÉDITS\nPROJECT ECHO — nom de code « Submersion »", screens[5]);
-        // The week's challenge is offered only when its floor can be played (the content holds N-7 and N-6).
+        // The week's challenge: its floor (N-7 to N-1) is in the content, so it is offered every week with its two modifiers.
         var week = WeeklyChallenge.For(DateTimeOffset.UtcNow);
-        if (week.Floor is "N-7" or "N-6")
-        {
-            Assert.Contains("Défi de la semaine · semaine " + week.Week, screens[1]);
-            Assert.Contains($"DÉFI DE LA SEMAINE\nSemaine {week.Week} de {week.Year} · étage {week.Floor.Replace('-', '−')}", screens[6]);
-            Assert.Equal(2, Regex.Matches(screens[6], "^·  ", RegexOptions.Multiline).Count);
-        }
-        else Assert.DoesNotContain("Défi de la semaine", screens[1]);
+        Assert.Contains("Défi de la semaine · semaine " + week.Week, screens[1]);
+        Assert.Contains($"DÉFI DE LA SEMAINE\nSemaine {week.Week} de {week.Year} · étage {week.Floor.Replace('-', '−')}", screens[6]);
+        Assert.Equal(2, Regex.Matches(screens[6], "^·  ", RegexOptions.Multiline).Count);
     }
 
     [Fact]

@@ -25,9 +25,9 @@ public class ContentTests
     public void LoadsShippedCampaignWithEveryTextItsFloorsUse()
     {
         var c = Load();
-        Assert.Equal(new[] { "N-7", "N-6", "Surface" }, c.Floors.Select(f => f.Id));
-        Assert.Equal(3, c.Puzzles.Count);
-        Assert.Equal(2, c.Solutions.Count);
+        Assert.Equal(new[] { "N-7", "N-6", "N-5", "N-4", "N-3", "N-2", "N-1", "Surface" }, c.Floors.Select(f => f.Id));
+        Assert.Equal(8, c.Puzzles.Count);
+        Assert.Equal(7, c.Solutions.Count);
         Assert.Contains("lampe", c.Items.Keys);
         var texts = ContentLoader.LoadTexts(Dir, "en");
         var keys = c.Puzzles.Values.SelectMany(p =>
