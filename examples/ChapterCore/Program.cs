@@ -2,7 +2,8 @@
 // (the NetworkManager, the session object, the camera, the chapter, player and item prefabs with the content as the
 // inspector's TextAssets), registers the floor scenes, and runs the stand-in's loop. The arguments are the game's own
 // (CommandLine reads Environment.GetCommandLineArgs). Typed lines on standard input are the player's hands and eyes:
-//   press <Key> · hold <Key> <seconds> · click <text> · type <text> · screen · wait <seconds> · quit (end of input: quit)
+//   press <Key> · hold <Key> <seconds> · click <text> · type <text> · set <label> = <value> · mouse <dx> <dy> · screen · state
+//   · wait <seconds> · quit (end of input: quit)
 // Commands run in order; each lets the loop run a few frames (simulated time), `wait` runs frames for that long.
 // SUBMERSION_DATA names the folder for saves and settings (Application.persistentDataPath); default: the user's
 // local application data folder, under Submersion.
@@ -16,6 +17,8 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.UIElements;
 
 var assets = Path.Combine(AppContext.BaseDirectory, "Assets");
@@ -41,6 +44,7 @@ GameObject ItemPrefab(ItemKind kind, string label)
     var item = EngineLoop.NewPrefab(label);
     item.AddComponent<NetworkObject>();
     item.AddComponent<Rigidbody>();
+    item.AddComponent<BoxCollider>();   // unit box: the item's scale gives its size
     var networkItem = item.AddComponent<NetworkItem>();
     networkItem.Kind = kind; networkItem.Label = label;
     return item;
@@ -94,13 +98,17 @@ net.TranslatedTexts = texts.Where(a => !a.name.EndsWith(".fr"))
 net.FloorItems = Assets("items", "*.json");
 net.PropPrefab = ItemPrefab(ItemKind.Prop, "Objet");
 
-// ---- scenes: ChapterCore, and the floors (empty) that the content holds ----
+// ---- scenes: ChapterCore, and the floors that the content holds ----
 EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
 {
     var networkObject = new GameObject("NetworkManager");
     networkObject.AddComponent<UnityTransport>();
     var network = networkObject.AddComponent<NetworkManager>();
     network.NetworkConfig.PlayerPrefab = player;
+
+    var grade = new GameObject("Global Volume").AddComponent<Volume>();   // the scene's base grade
+    grade.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
+    grade.sharedProfile.Add<ColorAdjustments>().postExposure.Override(0.3f);
 
     var camera = new GameObject("Main Camera") { tag = "MainCamera" };
     camera.AddComponent<Camera>();
@@ -114,8 +122,43 @@ EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
     bootstrap.Network = network; bootstrap.ChapterPrefab = chapter; bootstrap.ItemPrefabs = itemPrefabs;
     sessionObject.SetActive(true);
 });
+// A floor scene holds the floor's authored views, placed from its content: a DeviceView per device (a HazardView for fires
+// and for hazard zones but the cold and warm ones, which have no view) at its `at`, else a door at its link, else its room's
+// centre; a WaterView per water room. No art.
+void FloorViews(string id, TextAsset floorAsset)
+{
+    var floor = ContentLoader.ParseFloor(floorAsset.text);
+    var puzzles = net.PuzzlesJson.FirstOrDefault(a => a.name == id + ".puzzles");
+    float height = Array.IndexOf(ChapterFlow.FloorContent, id) * ChapterFlow.FloorHeight;
+    Vector3 Centre(string room) => floor.Room(room ?? "")?.Rect is { } r ? new Vector3((float)(r[0] + r[2]) / 2, height, (float)(r[1] + r[3]) / 2) : new Vector3(0, height, 0);
+    foreach (var device in puzzles != null ? ContentLoader.ParsePuzzles(puzzles.text).Devices : new())
+    {
+        if (device.Type == "hazard_zone" && device.Text("kind") is "cold" or "warm") continue;
+        var view = new GameObject(device.Id);
+        var link = device.Between() is [var a, var b] ? floor.Links.FirstOrDefault(l => l.Joins(a, b) && l.X != null && l.Z != null) : null;
+        view.transform.position = device.At is [var x, var z, ..] ? new Vector3((float)x, height, (float)z)
+            : link != null ? new Vector3((float)link.X, height, (float)link.Z) : Centre(device.Room);
+        if (device.Type is "hazard_zone" or "fire")
+        {
+            var hazard = view.AddComponent<HazardView>();
+            hazard.Device = device.Id; hazard.Kind = device.Type == "fire" ? "fire" : device.Text("kind");
+            continue;
+        }
+        var shown = view.AddComponent<DeviceView>();
+        shown.Device = device.Id; shown.Type = device.Type; shown.Title = device.Title;
+    }
+    foreach (var room in floor.Rooms.Where(r => r.HasTag("water") && r.Rect != null))
+    {
+        var pool = new GameObject("Eau " + room.Id);
+        pool.transform.position = Centre(room.Id);
+        pool.transform.localScale = new Vector3((float)(room.Rect[2] - room.Rect[0]), 0.01f, (float)(room.Rect[3] - room.Rect[1]));
+        pool.AddComponent<MeshRenderer>();
+        var water = pool.AddComponent<WaterView>();
+        water.Room = room.Id; water.Floor = height;
+    }
+}
 foreach (var (id, scene) in ChapterFlow.FloorContent.Zip(ChapterFlow.FloorScenes))
-    if (net.FloorJson.Any(a => a.name == id)) EngineLoop.RegisterScene(scene, () => { });
+    if (net.FloorJson.FirstOrDefault(a => a.name == id) is { } floorAsset) EngineLoop.RegisterScene(scene, () => FloorViews(id, floorAsset));
 EngineLoop.OpenScene(ChapterFlow.CoreScene);
 
 // ---- the loop, driven by the typed commands ----
@@ -128,6 +171,10 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
     string rest = parts.Length > 1 ? parts[1] : "";
     switch (parts[0])
     {
+        case "press" when rest.Equals("LeftButton", StringComparison.OrdinalIgnoreCase):   // the mouse's left button
+            Mouse.current.leftButton.Set(true); Mouse.current.leftButton.Set(false);
+            EngineLoop.Run(Settle);
+            break;
         case "press" when Enum.TryParse(rest, true, out Key key):
             Keyboard.current.SetKey(key, true); Keyboard.current.SetKey(key, false);
             EngineLoop.Run(Settle);
@@ -149,8 +196,45 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
             EngineLoop.Run(Settle);
             break;
         case "type":
-            if (!UIDriver.Type(rest)) Console.WriteLine("No text field.");
+            if (!UIDriver.Type(rest))
+            {
+                EngineLoop.TypeText(rest);   // the next IMGUI text field drawn
+                EngineLoop.Frame();
+                if (EngineLoop.TypePending) Console.WriteLine("No text field.");
+            }
             EngineLoop.Run(Settle);
+            break;
+        case "set" when rest.Split('=', 2) is [var label, var value]:
+            if (!UIDriver.Set(label, value)) Console.WriteLine("Nothing to set for \"" + label.Trim() + "\".");
+            EngineLoop.Run(Settle);
+            break;
+        case "mouse" when rest.Split(' ') is [var x, var y] && float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var dx)
+                          && float.TryParse(y, NumberStyles.Float, CultureInfo.InvariantCulture, out var dy):
+            Mouse.current.delta.Add(new Vector2(dx, dy));
+            EngineLoop.Run(Settle);
+            break;
+        case "state":   // what the game set on the engine: water, loose items, sound, display, camera, text sizes, lights, post-processing
+            var view = Camera.main;
+            var followed = SessionController.Instance != null ? SessionController.Instance.LocalPlayer : null;
+            foreach (var pool in UnityEngine.Object.FindObjectsByType<WaterView>(FindObjectsSortMode.None))
+                Console.WriteLine(FormattableString.Invariant($"water {pool.Room}: {pool.Level:0.00} m"));
+            foreach (var item in UnityEngine.Object.FindObjectsByType<NetworkItem>(FindObjectsSortMode.None).Where(i => i.Holder.Value == ulong.MaxValue))
+                Console.WriteLine(FormattableString.Invariant($"item {item.Label} at {item.transform.position.x:0.#} {item.transform.position.z:0.#} · velocity {item.GetComponent<Rigidbody>().linearVelocity.magnitude:0.#}"));
+            Console.WriteLine(FormattableString.Invariant($"listener {AudioListener.volume:0.##} · screen {Screen.width}x{Screen.height} {Screen.fullScreenMode} · vsync {QualitySettings.vSyncCount} · quality {QualitySettings.GetQualityLevel()}"));
+            if (view != null)
+                Console.WriteLine(FormattableString.Invariant($"camera fov {view.fieldOfView:0.#} · angles {view.transform.eulerAngles.x:0.#} {view.transform.eulerAngles.y:0.#}")
+                    + (followed != null ? FormattableString.Invariant($" · {Vector3.Distance(view.transform.position, followed.transform.position):0.##} m from the player at {followed.transform.position.x:0.#} {followed.transform.position.y:0.#} {followed.transform.position.z:0.#}") : ""));
+            foreach (var (shown, size) in EngineLoop.GuiSizes)
+                Console.WriteLine("text " + size + " px: " + shown);
+            foreach (var source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
+                Console.WriteLine(FormattableString.Invariant($"audio {source.gameObject.name}: {source.volume:0.###}"));
+            foreach (var light in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
+                Console.WriteLine("light " + light.gameObject.name + (light.enabled ? ": on" : ": off"));
+            foreach (var volume in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsSortMode.None))
+                foreach (var part in volume.sharedProfile?.components ?? new())
+                    Console.WriteLine("volume " + volume.gameObject.name + " " + part.GetType().Name + (part.active ? "" : " (off)") + ": " + string.Join(", ",
+                        part.GetType().GetFields().Select(f => (f.Name, f.GetValue(part))).Where(f => f.Item2 is VolumeParameter<float>)
+                            .Select(f => f.Name + FormattableString.Invariant($" {((VolumeParameter<float>)f.Item2).value:0.###}"))));
             break;
         case "screen":
             Console.WriteLine("--- screen ---");
@@ -164,7 +248,7 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
             Application.Quit();
             break;
         default:
-            Console.WriteLine("Unknown command: " + line.Trim() + " (press <Key>, hold <Key> <seconds>, click <text>, type <text>, screen, wait <seconds>, quit)");
+            Console.WriteLine("Unknown command: " + line.Trim() + " (press <Key>, hold <Key> <seconds>, click <text>, type <text>, set <label> = <value>, mouse <dx> <dy>, screen, state, wait <seconds>, quit)");
             break;
     }
 }
