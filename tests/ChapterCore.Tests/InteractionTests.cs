@@ -115,4 +115,18 @@ public class InteractionTests : GameRun
         Assert.Contains("[1] Recommencer l'étage", output);
         Assert.Contains("CHAPTER_RESTART N-7", output);
     }
+
+    [Fact]
+    public void ClockRunOutFailsTheFloorAndTheSecondFailureOffersTheReinforcementTakenWithTwo()
+    {
+        // N−5's clock: 60 s (72 s alone), then 90 s at its end fail the floor; 1 restarts it. After the second failure
+        // 2 restarts it with the station's reinforcement: the clock runs 25 % longer (40 % at 36 s, not 50 %).
+        string output = Play("--mode host --floor N-5 --seed 3 --no-intro", "wait 1\npress T\nwait 35\nscreen\nwait 130\n"
+            + "press Digit1\nwait 165\nscreen\npress Digit2\nwait 36\nscreen\n");
+        Assert.Contains("label: Horloge de l'étage : 50 %", output);
+        Assert.Equal(2, Regex.Matches(output, @"CHAPTER_EFFECT fail\(""critical""\)").Count);
+        Assert.Contains("[1] Recommencer l'étage    [2] Reprendre avec le renfort de la station (+25 % d'horloge, une fois)", output);
+        Assert.Equal(2, Regex.Matches(output, "CHAPTER_RESTART N-5").Count);
+        Assert.Contains("label: Horloge de l'étage : 40 %", output);
+    }
 }

@@ -104,6 +104,25 @@ public class SettingsTests : GameRun
         Assert.All(pulses.Skip(6), p => Assert.InRange(p, 0.45, 0.55));
     }
 
+    /// Downed in the flooded hold (the fill valve opened, a dive until out of air), R is pressed once. By default held
+    /// actions last while held: the diver stays down. With hold-to-toggle one press keeps the emergency revival going.
+    /// The live cable's danger cue shows by default, and not once danger directions are off.
+    [Fact]
+    public void HoldToToggleKeepsAHeldActionGoingAndDangerDirectionsShowTheCue()
+    {
+        const string downed = "wait 1\nhold D 0.7\nhold W 4.2\npress E\nhold A 0.25\nhold W 1.95\nwait 5\nhold LeftCtrl 9\nwait 0.5\nscreen\npress R\nwait 2\n";
+        string held = Play(Host, downed);
+        Assert.Contains("label: À TERRE", held);
+        Assert.Contains("label: ⚠ Tension — ", held);
+        Assert.DoesNotContain("CHAPTER_EFFECT emergency", held);
+
+        Assert.DoesNotContain("Nothing to set", Play("", "wait 1\nclick Options\nclick Jeu\nset Actions maintenues = on\nset Indiquer la direction = off\nclick Retour\n"));
+        string toggled = Play(Host, downed);
+        Assert.Contains("label: À TERRE", toggled);
+        Assert.Contains("CHAPTER_EFFECT emergency(\"Marchand\")", toggled);
+        Assert.DoesNotContain("⚠", toggled);
+    }
+
     static (int Width, int Height) PngSize(string file)
     {
         var bytes = File.ReadAllBytes(file);
@@ -159,6 +178,12 @@ public class SettingsTests : GameRun
         Assert.Contains("CHAPTER_WORKSHOP refuge abri : Stopped", workshop);
         // The shipped N-6 has no condemnation cycle: the door list is read, and refused.
         Assert.Contains("CHAPTER_WORKSHOP condamnée reserve : non", workshop);
+
+        // --echec debut: N−5's clock runs out, and the failed floor goes back to the start of the game (by default it restarts).
+        string failed = Play("--mode host --floor N-5 --seed 3 --no-intro --echec debut", "wait 165\nscreen\npress Digit1\nwait 1\n");
+        Assert.Contains("[1] Retour au début du jeu (N−7)", failed);
+        Assert.Contains("CHAPTER_JUMP N-5 → N-7", failed);
+        Assert.Contains("CHAPTER_LOGIC N-7", failed);
 
         // Without --mode, --no-intro leaves the intro out of the launch from the lobby.
         string launched = Play("--no-intro", "wait 1\nclick Nouvelle partie\nclick Réseau local\nwait 1\nclick Lancer\nwait 2\n");
