@@ -2,7 +2,7 @@
 // (the NetworkManager, the session object, the camera, the chapter, player and item prefabs with the content as the
 // inspector's TextAssets), registers the floor scenes, and runs the stand-in's loop. The arguments are the game's own
 // (CommandLine reads Environment.GetCommandLineArgs). Typed lines on standard input are the player's hands and eyes:
-//   press <Key> · hold <Key> <seconds> · click <text> · type <text> · set <label> = <value> · mouse <dx> <dy> · screen · state
+//   press <Key> · hold <Key>[+<Key>…] <seconds> · click <text> · type <text> · set <label> = <value> · mouse <dx> <dy> · screen · state
 //   · wait <seconds> · quit (end of input: quit)
 // Commands run in order; each lets the loop run a few frames (simulated time), `wait` runs frames for that long.
 // SUBMERSION_DATA names the folder for saves and settings (Application.persistentDataPath); default: the user's
@@ -179,11 +179,13 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
             Keyboard.current.SetKey(key, true); Keyboard.current.SetKey(key, false);
             EngineLoop.Run(Settle);
             break;
-        case "hold" when rest.Split(' ') is [var k, var s] && Enum.TryParse(k, true, out Key key)
+        case "hold" when rest.Split(' ') is [var k, var s] && k.Split('+') is var names
+                         && names.All(n => Enum.TryParse(n, true, out Key _))
                          && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds):
-            Keyboard.current.SetKey(key, true);
+            var held = names.Select(n => Enum.Parse<Key>(n, true)).ToArray();   // W+E: keys held together
+            foreach (var key in held) Keyboard.current.SetKey(key, true);
             EngineLoop.Run(seconds);
-            Keyboard.current.SetKey(key, false);
+            foreach (var key in held) Keyboard.current.SetKey(key, false);
             EngineLoop.Run(Settle);
             break;
         case "click":

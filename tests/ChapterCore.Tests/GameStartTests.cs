@@ -30,6 +30,21 @@ public class GameStartTests : GameRun
     }
 
     [Fact]
+    public void OnePlayerClimbsTheConduitFromN5AndTheCageFromN4()
+    {
+        // N-5: walk to the conduit's foot, climb to the grille (W), push it open while climbing (W+E). N-4: at the cage's
+        // foot, W+E pushes a crate under each ledge (4 s each) and climbs on.
+        string output = Play("--mode host --floor N-5 --seed 3 --no-intro",
+            "wait 1\npress F8\nwait 3\nhold A 1.26\nhold W 1.2\nwait 1\nhold W 8\nhold W+E 4.3\nwait 14\n"
+            + "press F8\nwait 3\nhold D 1.59\nhold S 1.59\nwait 1\nhold W+E 14\nwait 3\nscreen\n");
+        Assert.Contains("CHAPTER_GRID ouverte", output);
+        Assert.Contains("CHAPTER_LOGIC N-4", output);
+        Assert.Contains("CHAPTER_CAGE caisse poussée au ressaut 1", output);
+        Assert.Contains("CHAPTER_LOGIC N-3", output);
+        Assert.Contains("box: N−3", output);
+    }
+
+    [Fact]
     public void AutoplayOnTheLastFloorRunsTheFinale()
     {
         string output = Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\nscreen\n");
