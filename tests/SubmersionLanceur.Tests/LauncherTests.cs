@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,7 +17,7 @@ namespace Submersion.Lanceur.Tests
     /// <summary>
     /// Runs the launcher as a user does: the release server stand-in publishes a temporary folder,
     /// then `mono SubmersionLanceur.exe --console --serveur ... --dossier ...` installs it into
-    /// another one.
+    /// another one. The window runs on an Xvfb display of its own, driven with xdotool.
     /// </summary>
     public sealed class LauncherTests : IDisposable
     {
@@ -27,6 +28,11 @@ namespace Submersion.Lanceur.Tests
         private readonly List<Running> started = new List<Running>();
         private Running server;
         private int port;
+        private string display;
+
+        // Centres of the window's buttons (MainForm's bounds), in its coordinates: the window has
+        // no frame under Xvfb, which has no window manager.
+        private const string PlayButton = "470 172", VerifyButton = "305 172", QuitButton = "70 172";
 
         private string Published { get { return Path.Combine(temp, "publie"); } }
         private string Game { get { return Path.Combine(temp, "jeu"); } }
@@ -189,12 +195,81 @@ namespace Submersion.Lanceur.Tests
             Run(Launcher);
             Damage("Data/notes.txt");
 
-            var xvfb = Start("Xvfb", "-displayfd 1 -screen 0 800x600x24", null);
-            Assert.True(xvfb.WaitFor(() => xvfb.Lines.Length > 0), "Xvfb ne démarre pas");
-            var window = Start("mono", Quote(Launcher) + " --verifier --serveur " + Url + " --dossier " + Quote(Game), ":" + xvfb.Lines[0]);
+            var window = OpenWindow("--verifier");
 
-            Assert.True(window.WaitFor(() => Read("Data/notes.txt") == "notes"), "la fenêtre n'a pas réparé le fichier");
+            Assert.True(WaitFor(() => Read("Data/notes.txt") == "notes"), "la fenêtre n'a pas réparé le fichier");
             Assert.False(window.Process.HasExited);
+        }
+
+        [Fact]
+        public void TheWindowAsksBeforeAFirstInstallThenJouerStartsTheGameAndCloses()
+        {
+            PublishGame();
+            Serve();
+            var window = OpenWindow();
+            var main = Find("lanceur$", null);
+
+            // Annuler (Escape) installs nothing and leaves the window open.
+            Xdotool("windowfocus --sync " + Find("^Installer Project ECHO$", main) + " key Escape");
+            Assert.True(WaitFor(() => Find("^Installer", main, false) == null), "la question reste ouverte");
+            Assert.False(Directory.Exists(Game) && Directory.EnumerateFileSystemEntries(Game).Any());
+            Assert.Empty(Blobs());
+            Assert.False(window.Process.HasExited);
+
+            // "Vérifier les fichiers" checks again and asks again; OK (Return) installs.
+            Assert.True(ClickUntil(main, VerifyButton, () => Find("^Installer Project ECHO$", main, false) != null), "pas de seconde question");
+            Xdotool("windowfocus --sync " + Find("^Installer Project ECHO$", main) + " key Return");
+            Assert.True(WaitFor(() => File.Exists(Path.Combine(Game, "lanceur-etat.json"))), "rien n'est installé");
+            Assert.Equal("notes", Read("Data/notes.txt"));
+
+            // Jouer starts the game (it writes "lance" in its working folder) and the launcher closes.
+            Assert.True(ClickUntil(main, PlayButton, () => File.Exists(Path.Combine(Game, "lance"))), "le jeu n'a pas démarré");
+            Assert.True(window.Process.WaitForExit(30000), "le lanceur reste ouvert");
+        }
+
+        [Fact]
+        public void VerifierLesFichiersRechecksEveryFile()
+        {
+            Serve();
+            Run(Launcher);
+            Damage("Data/notes.txt");
+            var fetched = Blobs().Length;
+            var window = OpenWindow();
+            var main = Find("lanceur$", null);
+
+            Assert.True(ClickUntil(main, VerifyButton, () => Read("Data/notes.txt") == "notes"), "le fichier n'est pas réparé");
+            Assert.Equal(fetched + 1, Blobs().Length);
+            Assert.False(window.Process.HasExited);
+        }
+
+        [Fact]
+        public void ClosingDuringACheckAsksFirst()
+        {
+            // A server that takes the connection and never answers keeps the check running.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                port = ((IPEndPoint)silent.LocalEndpoint).Port;
+                var window = OpenWindow();
+                Assert.True(WaitFor(silent.Pending), "la fenêtre ne cherche pas de mise à jour");
+                var main = Find("lanceur$", null);
+
+                // Quitter asks (the question bears the window's title); Non (Escape) keeps the window.
+                Assert.True(ClickUntil(main, QuitButton, () => Find("lanceur$", main, false) != null), "Quitter ne demande rien");
+                Xdotool("windowfocus --sync " + Find("lanceur$", main) + " key Escape");
+                Assert.True(WaitFor(() => Find("lanceur$", main, false) == null), "la question reste ouverte");
+                Assert.False(window.Process.HasExited);
+
+                // Oui (Return) cancels the check and closes.
+                Assert.True(ClickUntil(main, QuitButton, () => Find("lanceur$", main, false) != null), "Quitter ne demande plus rien");
+                Xdotool("windowfocus --sync " + Find("lanceur$", main) + " key Return");
+                Assert.True(window.Process.WaitForExit(30000), "le lanceur reste ouvert");
+            }
+            finally
+            {
+                silent.Stop();
+            }
         }
 
         private void Publish(string path, string text)
@@ -202,6 +277,70 @@ namespace Submersion.Lanceur.Tests
             var file = Path.Combine(Published, path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, text);
+        }
+
+        /// <summary>
+        /// Publishes a game that Jouer can start: a managed Submersion.exe (Mono's shell execute
+        /// runs a CLR image with mono itself) that writes "lance" into its working folder.
+        /// </summary>
+        private void PublishGame()
+        {
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Submersion"), AssemblyBuilderAccess.Save, Published);
+            var type = assembly.DefineDynamicModule("Submersion", "Submersion.exe").DefineType("Jeu");
+            var main = type.DefineMethod("Main", MethodAttributes.Static, typeof(void), Type.EmptyTypes);
+            var il = main.GetILGenerator();
+            il.Emit(OpCodes.Ldstr, "lance");
+            il.Emit(OpCodes.Ldstr, "");
+            il.Emit(OpCodes.Call, typeof(File).GetMethod("WriteAllText", new[] { typeof(string), typeof(string) }));
+            il.Emit(OpCodes.Ret);
+            type.CreateType();
+            assembly.SetEntryPoint(main);
+            assembly.Save("Submersion.exe");
+        }
+
+        /// <summary>
+        /// Opens the launcher's window on a display of its own.
+        /// </summary>
+        private Running OpenWindow(params string[] args)
+        {
+            var xvfb = Start("Xvfb", "-displayfd 1 -screen 0 800x600x24", null);
+            Assert.True(WaitFor(() => xvfb.Lines.Length > 0), "Xvfb ne démarre pas");
+            display = ":" + xvfb.Lines[0];
+            return Start("mono", Quote(Launcher) + " " + string.Join(" ", args) + " --serveur " + Url + " --dossier " + Quote(Game), display);
+        }
+
+        /// <summary>
+        /// Returns a visible window of the display whose title matches, other than the main one,
+        /// waiting for it unless told not to (null then when there is none).
+        /// </summary>
+        private string Find(string title, string main, bool wait = true)
+        {
+            string found = null;
+            Func<bool> seen = () => (found = Xdotool("search --onlyvisible --name \"" + title + "\"").FirstOrDefault(w => w != main)) != null;
+            if (wait) Assert.True(WaitFor(seen), "pas de fenêtre " + title);
+            else seen();
+            return found;
+        }
+
+        /// <summary>
+        /// Clicks a button of the main window (its centre, in the window's coordinates) until the
+        /// click shows: a button does nothing while disabled, during a check.
+        /// </summary>
+        private bool ClickUntil(string main, string button, Func<bool> shown)
+        {
+            return WaitFor(() =>
+            {
+                Xdotool("mousemove --window " + main + " " + button + " click 1");
+                return WaitFor(shown, 20);
+            }, 15);
+        }
+
+        private string[] Xdotool(string args)
+        {
+            var run = Start("xdotool", args, display);
+            Assert.True(run.Process.WaitForExit(30000), "xdotool " + args + " ne finit pas");
+            run.Process.WaitForExit();
+            return run.Lines;
         }
 
         private string Read(string path)
@@ -233,7 +372,7 @@ namespace Submersion.Lanceur.Tests
             if (server != null) server.Dispose();
             port = FreePort();
             server = Start("dotnet", Quote(ServerDll) + " " + Quote(Published) + " " + port + (launcher != null ? " " + Quote(launcher) : ""), null);
-            Assert.True(server.WaitFor(() => server.Lines.Length > 0), "le serveur ne démarre pas");
+            Assert.True(WaitFor(() => server.Lines.Length > 0), "le serveur ne démarre pas");
             return server.Lines[0].Split(new[] { " version " }, StringSplitOptions.None)[1].Split(',')[0];
         }
 
@@ -274,6 +413,15 @@ namespace Submersion.Lanceur.Tests
             return port;
         }
 
+        /// <summary>
+        /// Polls every 100 ms, 600 times at most by default.
+        /// </summary>
+        private static bool WaitFor(Func<bool> done, int tries = 600)
+        {
+            for (var i = 0; i < tries && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
+
         private static string Quote(string s)
         {
             return "\"" + s + "\"";
@@ -296,12 +444,6 @@ namespace Submersion.Lanceur.Tests
             public int Code { get { return Process.ExitCode; } }
             public string[] Lines { get { lock (lines) return lines.ToArray(); } }
             public string Output { get { return string.Join("\n", Lines); } }
-
-            public bool WaitFor(Func<bool> done)
-            {
-                for (var i = 0; i < 600 && !done(); i++) Thread.Sleep(100);
-                return done();
-            }
 
             public void Dispose()
             {
