@@ -17,7 +17,7 @@ namespace Submersion
     /// </summary>
     public sealed class ChapterFlow : NetworkBehaviour
     {
-        public enum Stage  { Loading, Ready, Preloading, Ascending, Unloading, Failed, Ended }
+        public enum Stage  { Loading, Ready, Preloading, Ascending, Unloading, Failed }
         public const string CoreScene = "ChapterCore";
 
         /// <summary>Floors in climbing order; each has a scene named <c>Chapter</c> + its id without dashes.</summary>

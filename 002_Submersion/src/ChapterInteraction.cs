@@ -108,8 +108,7 @@ namespace Submersion
             {
                 if (kb?.escapeKey.wasPressedThisFrame == true)
                 { Close(); ClosedFrame = Time.frameCount; }
-                else if (open.Type == "keypad" || open.Type == "word_keypad")
-                { if (kb?.enterKey.wasPressedThisFrame == true) SubmitEntry(); KeypadPad(); }
+                else if (open.Type == "keypad" || open.Type == "word_keypad") KeypadPad();
                 return;
             }
             // a loose item under the aim is highlighted
@@ -245,7 +244,7 @@ namespace Submersion
                 case "keypad": case "word_keypad":
                     entry = GUILayout.TextField(entry, 6);
                     if (wordError != null) GUILayout.Label(wordError);
-                    if (GUILayout.Button(Loc.L("Valider (Entrée)"))) SubmitEntry();
+                    if (GUILayout.Button(Loc.L("Valider"))) SubmitEntry();
                     KeypadPadHelp();
                     break;
                 case "dials":

@@ -356,7 +356,14 @@ namespace Submersion
                 tally.Cancelled((int)(actor.OwnerClientId % 4));
             else if (result == UseResult.Done && dev?.Type == "document"
                 && action == "read")
+            {
                 RecordDocument(dev.Text("text"), dev.Title, actor?.OwnerClientId);
+                if (actor != null) actor.AddFeat(NetworkPlayer.Feat.Read);
+            }
+            else if (result == UseResult.Done && actor != null && dev?.Type == "door" && action == "open")
+                actor.AddFeat(NetworkPlayer.Feat.Door);
+            else if (result == UseResult.Done && actor != null && dev?.Type is "keypad" or "word_keypad")
+                actor.AddFeat(NetworkPlayer.Feat.Key);
             Publish();
             // Cleared after every use so an actorless call from the host is never attributed to
             // the previous player.

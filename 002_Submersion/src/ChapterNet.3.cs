@@ -248,12 +248,17 @@ namespace Submersion
         }
 
         [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Everyone)]
-        void HintRpc()
+        void HintRpc(RpcParams rpcParams = default)
         {
             if (runtime == null) return;
             // State is only published when a hint was granted. Otherwise everyone is told there is
             // none.
-            if (runtime.RequestHint()) Publish();
+            if (runtime.RequestHint())
+            {
+                if (NetworkManager.ConnectedClients.TryGetValue(rpcParams.Receive.SenderClientId, out var client) && client.PlayerObject != null)
+                    client.PlayerObject.GetComponent<NetworkPlayer>().AddFeat(NetworkPlayer.Feat.Hint);
+                Publish();
+            }
             else SayRpc(0, new FixedString64Bytes("echo.pas_d_indice"));
         }
 

@@ -380,7 +380,7 @@ namespace Submersion
                 Show(Screen.Lobby);
 
             // L'hôte a quitté ou la partie s'est coupée : retour au principal.
-            if (!lobby && screen == Screen.Lobby)
+            if (!lobby && !session.Busy && screen == Screen.Lobby)
             {
                 Show(Screen.None);
                 if (session.Active) session.SetMenu(false);
@@ -504,6 +504,7 @@ namespace Submersion
             if (next != screen) selected = -1;   // l'ancien index visait un autre menu
             lit = null;
             screen = next;
+            refresh = 0.5f;   // the periodic rebuild starts again on each screen (BuildJoin pushes it out)
             if (document == null) return;
             if (next == Screen.None)
             {

@@ -40,9 +40,9 @@ namespace Submersion
         {
             if (!IsServer || !IsSpawned || DraggedBy.Value == ulong.MaxValue) return;
             NetworkObject donor;
-            if (Downed.Value && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(DraggedBy.Value, out donor) &&
+            if (!(Downed.Value && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(DraggedBy.Value, out donor) &&
                 donor != null && donor.TryGetComponent(out NetworkPlayer other) && other.CanAct &&
-                Vector3.Distance(other.transform.position,transform.position)<8f)
+                Vector3.Distance(other.transform.position,transform.position)<8f))
                 DraggedBy.Value = ulong.MaxValue;
         }
 

@@ -48,7 +48,7 @@ namespace Submersion.Model
             // partial campaign is ever returned.
             foreach (var id in campaign.Data.FloorOrder)
             {
-                var floor = Parse<FloorData>(floorJson(id), $"étage {id}");
+                var floor = ParseFloor(floorJson(id));
                 // This catches a floor file copied under another floor's name. Without it, two
                 // entries could share one id.
                 if (floor.Id != id)
@@ -59,11 +59,11 @@ namespace Submersion.Model
                 // An entry is created only when text is returned.
                 var puzzles = puzzlesJson?.Invoke(id);
                 if (puzzles != null)
-                    campaign.Puzzles[id] = Parse<PuzzleData>(puzzles, $"énigmes {id}");
+                    campaign.Puzzles[id] = ParsePuzzles(puzzles);
 
                 var solution = solutionJson?.Invoke(id);
                 if (solution != null)
-                    campaign.Solutions[id] = Parse<FloorSolution>(solution, $"solution {id}");
+                    campaign.Solutions[id] = Parse<FloorSolution>(solution, "solution");
             }
 
             // Proposals are attached only after every floor has loaded, so a proposal can target

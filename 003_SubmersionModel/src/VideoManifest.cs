@@ -4,7 +4,7 @@ namespace Submersion.Model
 {
     using System.Collections.Generic;
 
-    /// <summary>manifest.json : la durée de chaque vidéo (cf. Appendix F.8).</summary>
+    /// <summary>clips.json : la durée de chaque vidéo (cf. Appendix F.8).</summary>
     public static class VideoManifest
     {
         public static Dictionary<string, double> Parse(string json)

@@ -35,7 +35,7 @@ public class InteractionTests : GameRun
             + "hold D 0.7\npress E\nwait 0.3\npress E\n"                                    // the fill valve's lever: on, off
             + "hold W 0.45\npress E\n"                                                       // the control room's door
             + "hold D 1\npress E\nclick Molette 1 : 0\nclick Valider\nscreen\npress Escape\n"
-            + "hold D 0.4\npress E\ntype 1234\npress Enter\ntype 4715\npress Enter\nscreen\npress Escape\n"
+            + "hold D 0.4\npress E\ntype 1234\nclick Valider\ntype 4715\nclick Valider\nscreen\npress Escape\n"
             + "hold W 0.5\npress E\n"                                                        // the pump's lever
             + "hold A 0.98\npress E\n");                                                     // the purge valve
         Assert.Contains("label: Porte du puits — code : 4715. Ne pas oublier la pompe de cale.", output);
@@ -128,5 +128,15 @@ public class InteractionTests : GameRun
         Assert.Contains("[1] Recommencer l'étage    [2] Reprendre avec le renfort de la station (+25 % d'horloge, une fois)", output);
         Assert.Equal(2, Regex.Matches(output, "CHAPTER_RESTART N-5").Count);
         Assert.Contains("label: Horloge de l'étage : 40 %", output);
+    }
+
+    [Fact]
+    public void AFloorPlayedByHandGivesTheDebriefAnotherTitleThanTheQuietOne()
+    {
+        // Read the note, key its code, pull the pump: the hold drains and the floor ends.
+        string output = Play(Host, "wait 1\nhold W 3.9\npress E\npress Escape\nhold D 0.7\nhold W 0.45\npress E\nhold D 1.4\npress E\n"
+            + "type 4715\nclick Valider\npress Escape\nhold W 0.5\npress E\nwait 20\n");
+        Assert.Contains("clavier.submit(4715) -> Done", output);
+        Assert.Contains("T-1 Marchand : Équipier fiable", output);
     }
 }

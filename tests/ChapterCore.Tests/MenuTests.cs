@@ -66,13 +66,14 @@ public class MenuTests : GameRun
     public void JoinRefusesAShortCodeAndSaysWhyACodeOrAnAddressFails()
     {
         string output = Play(Menu, "wait 1\nclick Rejoindre une partie\ntype ab-\nclick Rejoindre\nscreen\ntype 12cd\nclick Rejoindre\nwait 5\nscreen\n"
-            + "click Réseau local ou VPN\ntype 127.0.0.1\nclick Rejoindre l'adresse\nwait 20\nscreen\n");
+            + "click Réseau local ou VPN\ntype 127.0.0.1\nclick Rejoindre l'adresse\nwait 1\nscreen\nwait 20\nscreen\n");
         string[] screens = output.Split("--- screen ---");
         Assert.Contains("REJOINDRE\nLe code s'affiche dans le salon de l'hôte : colle-le ici.\n<AB> (focus)\n[Coller]\n[Rejoindre]\n[Réseau local", screens[1]);
         Assert.Contains("<AB12CD>", screens[2]);
         Assert.Contains("Le mode En ligne n'est pas encore activé dans cette version.", screens[2]);
-        Assert.Contains("<127.0.0.1>", screens[3]);
-        Assert.Contains("Personne ne répond à cette adresse.", screens[3]);
+        Assert.Contains("SALON\nConnexion à l'équipe…", screens[3]);
+        Assert.Contains("<127.0.0.1>", screens[4]);
+        Assert.Contains("Personne ne répond à cette adresse.", screens[4]);
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public class ContentTests
             floor["sortie"] = "tour";
             File.WriteAllText(Path.Combine(copy, "floors", "N-6.json"), floor.ToString());
             var e = Assert.Throws<ContentException>(() => ContentLoader.FromDirectory(copy));
-            Assert.Contains("N-6", e.Message);
+            Assert.Contains("étage", e.Message);
             Assert.Contains("sortie", e.Message);
         }
         finally { Directory.Delete(copy, true); }

@@ -277,13 +277,6 @@ namespace UnityEngine
             Cast(ray.origin, ray.direction, 0, maxDistance, layerMask, q).ToArray();
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, direction, 0, maxDistance, layerMask, q).ToArray();
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            hit = Cast(origin, direction, 0, maxDistance, layerMask, q).FirstOrDefault();
-            return hit.collider != null;
-        }
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             hit = Cast(origin, direction, radius, maxDistance, layerMask, q).FirstOrDefault();
@@ -310,14 +303,13 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    /// <summary>Holds its modules' settings; emits nothing (particleCount counts Emit calls while playing).</summary>
+    /// <summary>Holds its modules' settings; emits nothing.</summary>
     public class ParticleSystem : Component
     {
         bool playing, emitting;
         int count;
         public bool isPlaying => playing;
         public bool isEmitting => emitting;
-        public int particleCount => count;
         public MainModule main { get; } = new();
         public EmissionModule emission { get; } = new();
         public ShapeModule shape { get; } = new();

@@ -227,8 +227,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.parentValue != null) t = t.parentValue; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentValue) if (t == p) return true; return false; }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 

@@ -2,7 +2,7 @@
 // optional gamepad whose state the start feeds. Fed states are applied one per control at the start of each frame (the
 // loop's BeforeFrame), so a press fed and released at once is down for exactly one frame; wasPressedThisFrame and
 // wasReleasedThisFrame hold for that frame. Feeding: Keyboard.current.SetKey(Key, bool), any ButtonControl.Set(bool),
-// Mouse.current.delta.Add(Vector2) / scroll.Add(Vector2), StickControl.Set(Vector2), Gamepad.Connect() / Disconnect().
+// Mouse.current.delta.Add(Vector2) / scroll.Add(Vector2), StickControl.Set(Vector2).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -104,12 +104,10 @@ namespace UnityEngine.InputSystem
         public ButtonControl leftButton { get; } = new("Left Button");
     }
 
-    /// No gamepad is plugged in until the start calls Connect().
+    /// No gamepad is plugged in.
     public class Gamepad
     {
         public static Gamepad current { get; private set; }
-        public static Gamepad Connect() => current = new Gamepad();
-        public static void Disconnect() => current = null;
 
         public ButtonControl buttonEast { get; } = new("Button East");
         public ButtonControl buttonNorth { get; } = new("Button North");

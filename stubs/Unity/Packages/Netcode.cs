@@ -179,7 +179,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId { get; private set; }
         public bool IsSpawned { get; private set; }
         public bool? IsSceneObject { get; private set; }
-        public bool IsPlayerObject { get; private set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
         public void Spawn(bool destroyWithScene = false) => SpawnFor(NetworkManager.ServerClientId, false);
@@ -191,7 +190,7 @@ namespace Unity.Netcode
             if (!manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects.");
             if (IsSpawned) throw new InvalidOperationException(name + " is already spawned.");
             NetworkObjectId = manager.SpawnManager.nextId++;
-            OwnerClientId = owner; IsPlayerObject = player; IsSceneObject = false; IsSpawned = true;
+            OwnerClientId = owner; IsSceneObject = false; IsSpawned = true;
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (var behaviour in GetComponentsInChildren<NetworkBehaviour>(true))
                 try { behaviour.OnNetworkSpawn(); } catch (Exception e) { Debug.LogException(e); }

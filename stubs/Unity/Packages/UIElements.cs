@@ -229,7 +229,6 @@ namespace UnityEngine.UIElements
         public string name { get; set; } = "";
         public VisualElement parent { get; private set; }
         public IEnumerable<VisualElement> Children() => children;
-        public int childCount => children.Count;
         public InlineStyle style { get; } = new();
         public ResolvedStyle resolvedStyle => new(style.display.keyword == StyleKeyword.Undefined ? style.display.value : DisplayStyle.Flex);
         public VisualElementStyleSheetSet styleSheets { get; } = new();
@@ -257,7 +256,6 @@ namespace UnityEngine.UIElements
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string className) => classes.Contains(className);
-        public IEnumerable<string> GetClasses() => classes;
 
         /// Trickles down from the root to the target, then bubbles back up; then the target's own default action.
         public override void SendEvent(EventBase e)
