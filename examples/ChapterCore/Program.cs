@@ -124,7 +124,7 @@ EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
 });
 // A floor scene holds the floor's authored views, placed from its content: a DeviceView per device (a HazardView for fires
 // and for hazard zones but the cold and warm ones, which have no view) at its `at`, else a door at its link, else its room's
-// centre; a WaterView per water room. No art.
+// centre; a PropView per prop; a WaterView per water room. No art.
 void FloorViews(string id, TextAsset floorAsset)
 {
     var floor = ContentLoader.ParseFloor(floorAsset.text);
@@ -146,6 +146,15 @@ void FloorViews(string id, TextAsset floorAsset)
         }
         var shown = view.AddComponent<DeviceView>();
         shown.Device = device.Id; shown.Type = device.Type; shown.Title = device.Title;
+    }
+    foreach (var prop in puzzles != null ? ContentLoader.ParsePuzzles(puzzles.text).Props : new())
+    {
+        var scripted = new GameObject(prop.Id);
+        scripted.SetActive(false);   // the fields are set before Awake, as the inspector does
+        scripted.transform.position = prop.At is [var x, var z, ..] ? new Vector3((float)x, height, (float)z) : Centre(prop.Room);
+        var shown = scripted.AddComponent<PropView>();
+        shown.Kind = prop.Kind; shown.WhileJson = prop.While?.ToString(Newtonsoft.Json.Formatting.None); shown.ValueJson = prop.Value?.ToString(Newtonsoft.Json.Formatting.None);
+        scripted.SetActive(true);
     }
     foreach (var room in floor.Rooms.Where(r => r.HasTag("water") && r.Rect != null))
     {
