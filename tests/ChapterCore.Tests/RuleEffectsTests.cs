@@ -10,7 +10,7 @@ public class RuleEffectsTests : GameRun
 {
     const string Host = "--mode host --floor N-3 --seed 3 --no-intro";
     // The keypad's panel button, by its label with or without the Enter reminder (the one that is not drawn prints a line).
-    const string Code = "wait 1\nhold A 1.53\npress E\ntype 7912\nclick Valider (Entrée)\nclick Valider\nscreen\npress Escape\n";
+    const string Code = "wait 1\nhold A 1.53\npress E\ntype 7912\nclick Valider\nscreen\npress Escape\n";
 
     static int Second(string output, string effect) => int.Parse(Regex.Match(output, Regex.Escape("CHAPTER_EFFECT " + effect) + @" @(\d+)s").Groups[1].Value);
 
