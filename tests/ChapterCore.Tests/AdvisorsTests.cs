@@ -47,7 +47,9 @@ public class AdvisorsTests : GameRun
         string stairs = Play(N1, "wait 1\nhold A 1.64\nhold W 0.47\nhold E 3.5\nwait 0.5\nscreen\npress F8\nwait 6\n");
         Assert.Contains("Maintenance : ÉCHO · Sûreté : personne", stairs);
         Assert.Contains("CHAPTER_EPILOGUE escalier la_sortie", stairs);
-        string end = Play(Surface, "wait 1\npress F8\nwait 60\nscreen\n");
+        // On the Surface, the hall's publishing terminal has nothing to publish for that ending.
+        string end = Play(Surface, "wait 1\nhold A 0.3\nhold S 0.18\npress E\nwait 1\npress F8\nwait 60\nscreen\n");
+        Assert.Contains("CHAPTER_NARRATE Le poste de publication reste muet", end);
         Assert.Contains("CHAPTER_EPILOGUE final la_sortie", end);
         Assert.Contains("label: FIN — La Sortie", end);
     }
@@ -71,10 +73,11 @@ public class AdvisorsTests : GameRun
         // The code opens the stairs and finds the corrupted archive of the grille; watched at the foot of the stairs, it
         // lights the lead; placed on its case of the timeline, it solves it.
         string output = Play(N1, "wait 1\npress J\nclick Enquête\nwait 0.5\nscreen\npress J\n" + Keypad
-            + "hold D 0.27\nhold W 1.67\nwait 22\npress J\nclick Enquête\nwait 0.5\nscreen\n"
+            + "hold D 0.27\nhold W 1.67\nwait 22\npress J\nclick Archives\nwait 0.5\nscreen\nclick Enquête\nwait 0.5\nscreen\n"
             + "click Chronologie\nwait 0.5\nclick n1_coupure\nclick Placer ici\nwait 0.5\nclick Enquête\nwait 0.5\nscreen\n");
         Assert.Contains("□ Qui a fermé la grille de l'escalier ? — ouverte", output);
         Assert.Contains("CHAPTER_EGIDE_CUT n1_coupure (son)", output);
+        Assert.Contains("n1_coupure · Pied de l'escalier · corrompue (ÉCHO peut la restaurer au refuge)", output);
         Assert.Contains("◧ Qui a fermé la grille de l'escalier ? — éclairée  (n1_coupure)", output);
         Assert.Contains("■ Qui a fermé la grille de l'escalier ? — résolue  (n1_coupure)", output);
     }
