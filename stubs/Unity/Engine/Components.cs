@@ -310,7 +310,9 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    /// <summary>Holds its modules' settings; emits nothing (particleCount counts Emit calls while playing).</summary>
+    /// <summary>Holds its modules' settings; emits nothing (particleCount counts Emit calls while playing). Its renderer
+    /// comes with it, as in Unity.</summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         bool playing, emitting;
