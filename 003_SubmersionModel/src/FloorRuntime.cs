@@ -870,6 +870,15 @@ public sealed class FloorRuntime
             }
             if (effect.Name == "siege")
                 this.Condemn?.StartSiege();
+            // A rule's condemn or reclaim names one room; the condemn effect that reaches the
+            // players is the one Apply adds, with the room's new state.
+            if (effect.Name == "condemn" && effect.Args.Length == 1)
+            {
+                this.CondemnNow(effect.Str(0));
+                continue;
+            }
+            if (effect.Name == "reclaim" && this.Condemn != null && this.Condemn.Reclaim(effect.Str(0)))
+                this.Apply(effect.Str(0), Condemnation.Reclaimed);
             this.pending.Add(effect);
         }
         this.WriteInputs();
