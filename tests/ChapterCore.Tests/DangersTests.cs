@@ -1,0 +1,103 @@
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace ChapterCore.Tests;
+
+/// <summary>The dangers of N−4 (the boiler room: a fire, a floor clock, a frost front up the cage) and N−2 (the machine room:
+/// CO2 and oil mist, a leak flooding the landing, incidents, condemnation and the breach siege), played by their keys from
+/// the game's start. The player arrives on the landing at (6.25, 12.25) facing +z and walks 4.5 m/s; the shelter lies south
+/// of the landing, the store room east of it, the shaft's room south of the store room.</summary>
+public class DangersTests : GameRun
+{
+    static string Host(string floor, int seed) => "--mode host --floor " + floor + " --seed " + seed + " --no-intro";
+
+    static float[] Water(string output) => Regex.Matches(output, @"water palier: (\S+) m")
+        .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+
+    [Fact]
+    public void CarbonDioxideStarvesTheAirOilMistRaisesTheDoseAndTheGasSpreadsThroughTheOpenDoor()
+    {
+        // N−2: open the store room's door from the landing, walk into its CO2 by the oil mist; the gas reaches the landing.
+        string output = Play(Host("N-2", 5), "wait 1\nhold W 0.17\nhold D 0.6\npress E\nwait 0.5\nhold D 1.5\nwait 3\nscreen\nwait 13\n");
+        Assert.Contains("porte_palier.open(0) -> Done", output);
+        Assert.Contains("label: OXYGÈNE\n", output);
+        Assert.Matches(@"label: DOSE [1-9]\d* / 100", output);
+        Assert.Contains("CHAPTER_EFFECT spread(\"co2_palier\", \"palier\")", output);
+    }
+
+    [Fact]
+    public void AFireIsPutOutWithTheLandingsExtinguisherAndTheDoorBehindItOpens()
+    {
+        // N−4: take the extinguisher, try the store room's door behind the fire, hold E at the fire, try the door again.
+        string output = Play(Host("N-4", 3), "wait 1\nhold D 0.5\nhold W 0.45\npress E\nhold D 1.09\nhold S 0.89\npress E\n"
+            + "hold W 0.4\nhold E 4\nwait 0.5\nhold S 0.4\npress E\npress E\nscreen\n");
+        Assert.Contains("porte_reserve.open(0) -> Refused", output);
+        Assert.Contains("feu.extinguish(0) -> Done", output);
+        Assert.Contains("label: ÉCHO — Le feu est éteint : la porte de la réserve se déverrouille.", output);
+        Assert.Contains("porte_reserve.open(0) -> Done", output);
+    }
+
+    [Fact]
+    public void TheRoomNamedByCondemnIsCondemnedThenReclaimedAtTheShelterTerminal()
+    {
+        string output = Play(Host("N-2", 3) + " --condemn reserve", "wait 1\nhold S 0.9\nhold A 0.3\npress E\nscreen\nclick Reprendre : Réserve\nwait 0.5\n");
+        Assert.Contains("CHAPTER_WORKSHOP condamnée reserve : oui", output);
+        Assert.Contains("CHAPTER_EFFECT condemn(\"reserve\", \"condemned\")", output);
+        Assert.Contains("box: Terminal de l'abri\nbutton: Reprendre : Réserve", output);
+        Assert.Contains("CHAPTER_EFFECT condemn(\"reserve\", \"reclaimed\")", output);
+        Assert.Contains("CHAPTER_SAY echo : La réserve est reprise : ses portes se déverrouillent.", output);
+    }
+
+    [Fact]
+    public void TheSiegeWarnsARoomThatIsSparedAtItsDoorAndIsBeatenWhenTheBreachIsArmed()
+    {
+        // N−2: the shelter's command lever starts the siege; 10 s later the shaft's room is warned, cancelled at its door;
+        // F8 meets the three conditions and arms the breach.
+        string output = Play(Host("N-2", 4), "wait 1\nhold S 1.6\nhold A 0.1\npress E\nhold D 0.78\nhold W 0.35\nwait 9\npress E\n"
+            + "wait 0.5\npress F8\nwait 8\n");
+        Assert.Contains("CHAPTER_EFFECT siege()", output);
+        Assert.Contains("CHAPTER_EFFECT condemn(\"gaine\", \"warned\")", output);
+        Assert.Contains("porte_gaine.cancel(0) -> Done", output);
+        Assert.Contains("CHAPTER_EFFECT breach_cancel(\"gaine\")", output);
+        Assert.Contains("CHAPTER_EFFECT end_chapter()", output);
+        Assert.Contains("épargnées : 1", output);
+    }
+
+    [Fact]
+    public void TheFrostFrontRisesUpTheCageAndASteadyClimberSlips()
+    {
+        // N−4 won by F8; at the cage's foot, W takes the ladder, then the climber stays still as the frost rises past.
+        string output = Play(Host("N-4", 3), "wait 1\npress F8\nwait 3\nhold D 1.59\nhold S 1.59\nwait 1\nhold W 0.5\nwait 30\n");
+        Assert.Contains("CHAPTER_AUTOPLAY fin N-4 (étage gagné)", output);
+        Assert.Matches(@"CHAPTER_FROST glissade : [\d.]+ m → [\d.]+ m", output);
+    }
+
+    [Fact]
+    public void TheThirdManualPageCostsFortyFiveSecondsOfTheFloorClock()
+    {
+        // N−4: H three times, 20 s apart; the second page costs 20 s, the third 45 s.
+        string output = Play(Host("N-4", 3), "wait 1\npress H\nwait 20.5\npress H\nwait 20.5\npress H\nwait 1\nscreen\n");
+        Assert.Contains("CHAPTER_SAY manuel : Le feu de la réserve barre le passage vers la cage.", output);
+        Assert.Contains("CHAPTER_SAY manuel : Page payée : vingt secondes de moins à l'horloge.", output);
+        Assert.Contains("label: MANUEL — Page payée : quarante-cinq secondes de moins à l'horloge.", output);
+        Assert.Contains("CHAPTER_SAY manuel : Extincteur en main, tenez E devant le feu de la réserve.", output);
+    }
+
+    [Fact]
+    public void IncidentsTripTheBreakerStickADoorAndBreakTheSealedLeakWhoseWaterRisesAgain()
+    {
+        // N−2 seed 3: the breaker and the landing's door at the arrival; the leak floods the landing, is sealed (the water
+        // drains), and gives way again when the shelter is reached.
+        string output = Play(Host("N-2", 3), "wait 1\nstate\nwait 4\nstate\nhold W 0.6\nhold A 0.3\nhold E 6\nwait 4\nstate\n"
+            + "hold S 1.8\nwait 6\nstate\nscreen\n");
+        Assert.Contains("CHAPTER_EFFECT incident(\"disjoncteur\", \"disjoncteur\")", output);
+        Assert.Contains("CHAPTER_EFFECT incident(\"porte_collee\", \"porte_palier\")", output);
+        Assert.Contains("CHAPTER_EFFECT incident(\"conduite_cede\", \"fuite\")", output);
+        Assert.Contains("label: ÉCHO — Une conduite cède à nouveau.", output);
+        var water = Water(output);
+        Assert.True(water[1] > water[0], "the leak floods the landing");
+        Assert.Equal(0, water[2]);
+        Assert.True(water[3] > 0, "the broken leak floods it again");
+    }
+}
