@@ -27,7 +27,7 @@ public class DangersTests : GameRun
     }
 
     [Fact]
-    public void AFireIsPutOutWithTheLandingsExtinguisherAndTheDoorBehindItOpens()
+    public void AFireIsPutOutWithTheLandingsExtinguisherOrTheCampaignsPortableOneAndTheDoorBehindItOpens()
     {
         // N−4: take the extinguisher, try the store room's door behind the fire, hold E at the fire, try the door again.
         string output = Play(Host("N-4", 3), "wait 1\nhold D 0.5\nhold W 0.45\npress E\nhold D 1.09\nhold S 0.89\npress E\n"
@@ -36,6 +36,14 @@ public class DangersTests : GameRun
         Assert.Contains("feu.extinguish(0) -> Done", output);
         Assert.Contains("label: ÉCHO — Le feu est éteint : la porte de la réserve se déverrouille.", output);
         Assert.Contains("porte_reserve.open(0) -> Done", output);
+
+        // A finished campaign gives the portable extinguisher: equipped, it puts the fire out without the landing's one.
+        Assert.Contains("CHAPTER_END ", Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\n"));
+        output = Play("--mode host --continue --floor N-4 --seed 3 --no-intro", "wait 1\npress B\n"
+            + "click Extincteur portatif — Éteint un foyer deux fois plus vite (trois charges par refuge).\nclick Équiper\nwait 0.5\npress B\n"
+            + "hold D 1.59\nhold E 2\nwait 0.5\nscreen\n");
+        Assert.Contains("feu.extinguish(0) -> Done", output);
+        Assert.Contains("label: Outil : Extincteur portatif (2)", output);
     }
 
     [Fact]
