@@ -82,14 +82,16 @@ public class DangersTests : GameRun
     }
 
     [Fact]
-    public void TheThirdManualPageCostsFortyFiveSecondsOfTheFloorClock()
+    public void TheThirdManualPageCostsFortyFiveSecondsOfTheFloorClockThatTheFireSlows()
     {
-        // N−4: H three times, 20 s apart; the second page costs 20 s, the third 45 s.
-        string output = Play(Host("N-4", 3), "wait 1\npress H\nwait 20.5\npress H\nwait 20.5\npress H\nwait 1\nscreen\n");
+        // N−4: H three times, 20 s apart; the second page costs 20 s, the third 45 s, both out of the clock's 300 s. The clock
+        // runs at half pace while the fire burns (720 s alone): 43 s give 6 %, the pages 21 % more.
+        string output = Play(Host("N-4", 3), "wait 1\npress H\nwait 20.5\npress H\nwait 20.5\npress H\nwait 1\npress T\nscreen\n");
         Assert.Contains("CHAPTER_SAY manuel : Le feu de la réserve barre le passage vers la cage.", output);
         Assert.Contains("CHAPTER_SAY manuel : Page payée : vingt secondes de moins à l'horloge.", output);
         Assert.Contains("label: MANUEL — Page payée : quarante-cinq secondes de moins à l'horloge.", output);
         Assert.Contains("CHAPTER_SAY manuel : Extincteur en main, tenez E devant le feu de la réserve.", output);
+        Assert.Contains("label: Horloge de l'étage : 27 %", output);
     }
 
     [Fact]
