@@ -18,8 +18,8 @@ public class TextTablesTests : GameRun
     string Campaign(string[] w) => Play("--seed 3", (w == English ? "wait 1\nclick Options\nclick Jeu\nset Langue = English\nclick Retour\n" : "")
         + $"wait 1\nclick {w[0]}\nclick {w[1]}\nwait 1\nclick {w[2]}\nwait 3\nscreen\nwait 6\nscreen\nhold Space 1.2\nwait 1\nscreen\nwait 9\n"
         + "press H\nwait 1\npress H\nwait 21\npress H\nwait 1\npress F8\nwait 12\n"
-        + $"press Escape\nclick {w[3]}\nwait 2\nclick {w[4]}\nclick {w[1]}\nwait 1\nclick {w[2]}\nwait 3\n"
-        + $"hold S 1.8\npress Escape\nclick {w[5]}\nclick {w[6]}\npress F8\nwait 30\npress Escape\nclick {w[3]}\nwait 2\nclick {w[7]}\nclick {w[8]}\nscreen\n");
+        + $"press Escape\nclick {w[3]}\nwait 5\nclick {w[4]}\nclick {w[1]}\nwait 1\nclick {w[2]}\nwait 3\n"
+        + $"hold S 1.8\npress Escape\nclick {w[5]}\nclick {w[6]}\npress F8\nwait 30\npress Escape\nclick {w[3]}\nwait 5\nclick {w[7]}\nclick {w[8]}\nscreen\n");
 
     string Surface() => Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\nscreen\n");
 
