@@ -54,12 +54,13 @@ public class TextTablesTests : GameRun
             string[] raw = Shown(output).Where(l => Regex.IsMatch(l, @"(?<![\w.])[a-z][a-z0-9_]*(\.[a-z0-9_]+)+(?![\w])|\d\d:\d\d — [a-z]+_[a-z_]+")).ToArray();
             Assert.Empty(raw);
         }
-        Assert.Contains("Nuit de la relève", french);
+        Assert.Contains("label: Station immergée", french);
         Assert.Contains("Pas d'autre indice pour l'instant", french);
         Assert.Contains("Page payante : les horloges avancent de 20 secondes.", french);
         Assert.Contains("Difficulté Facile", french);
         Assert.Contains("CHRONIQUE\n— N-7 —\n", french);
         Assert.Contains("Paid page: the clocks move forward 20 seconds.", english);
+        Assert.Contains("Difficulty Easy", english);
         Assert.Contains("CHRONICLE\n— N-7 —\n", english);
         // In English no sentence of the tables is left in French (a key missing from text.en.json shows its French text).
         // Only the autopilot (F8, a test key of the game) speaks a line written in its code.
