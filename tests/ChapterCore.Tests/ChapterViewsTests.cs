@@ -54,7 +54,7 @@ public class ChapterViewsTests : GameRun
         Assert.Contains("Technicienne : Et la vanne de la tour ? Elle force encore.", output);   // seen: its transcript
         Assert.Contains("toolbar: Archives | [Chronique] | Bilan", output);
         Assert.Contains("— N-6 —", output);
-        Assert.Contains("archive_found n6_quart", output);
+        Assert.Contains("Archive retrouvée : n6_quart.", output);
         Assert.Contains("label: BILAN — N−6 · Tour des vannes", output);
         Assert.Contains("label: Rien de privé pour l'instant.", output);
         Assert.Contains("toggle [ ]: n6_quart", output);

@@ -58,15 +58,15 @@ public class SettingsTests : GameRun
     }
 
     [Fact]
-    public void LanguageTranslatesTheMenuAndTheChapterTextsWithFrenchWhereATranslationIsMissing()
+    public void LanguageTranslatesTheMenuAndTheChapterTexts()
     {
         string menu = Play("", "wait 1\nclick Options\nclick Jeu\nset Langue = English\nclick Retour\nscreen\n");
         Assert.Contains("[New game]", menu);
-        Assert.Contains("[Rejoindre une partie]", menu);
+        Assert.Contains("[Join a game]", menu);
 
         string play = Play(Host, "wait 1\nscreen\n");
         Assert.Contains("label: ÉCHO — The airlock is sealed. The shaft door is at the back of the control room.", play);
-        Assert.Contains("label: Lead: Le code de la porte est noté quelque part dans le sas.", play);
+        Assert.Contains("label: Lead: The door code is written down somewhere in the airlock.", play);
     }
 
     [Fact]
