@@ -39,7 +39,7 @@ public class RuleEffectsTests : GameRun
         Assert.DoesNotContain("fail(", won);
         Assert.Contains("Indices d'ÉCHO : 1", won);
         Assert.Contains("Pièges d'ÉGIDE : 1 subi(s), 0 évité(s)", won);
-        Assert.Contains("trap_sprung_by Réserve Rappel d'urgence Marchand", won);
+        Assert.Contains("Marchand déclenche un piège d'ÉGIDE : Réserve.", won);
     }
 
     /// The autopilot leaves the recall alone: the trap counts as avoided. The accepted code raises the lab's own event, whose
@@ -52,7 +52,7 @@ public class RuleEffectsTests : GameRun
         Assert.Contains("CHAPTER_EFFECT objective(\"n3.objectif\")", output);
         Assert.Contains("CHAPTER_EFFECT checkpoint(\"puits\")", output);
         Assert.Contains("Pièges d'ÉGIDE : 0 subi(s), 1 évité(s)", output);
-        Assert.Contains("trap_avoided Réserve", output);
+        Assert.Contains("Piège d'ÉGIDE évité : Réserve.", output);
         Assert.Contains("item Fiole d'échantillon at 5 11 · velocity 0", output);
         Assert.DoesNotContain("déjà passés", output);
         Assert.Contains("\"n3_passages\": 1", File.ReadAllText(Path.Combine(data, "campagne_1.json")));
