@@ -210,7 +210,7 @@ namespace Submersion
                 // The read action is sent first, then the panel opens; DeviceOpen stays false for
                 // documents.
                 case "document": Send(near, "read"); Open(near); break;
-                case "dials": case "keypad": case "word_keypad": case "shed_terminal": Open(near); break;
+                case "dials": case "keypad": case "word_keypad": case "shed_terminal": case "display": Open(near); break;
             }
         }
 

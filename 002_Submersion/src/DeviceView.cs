@@ -257,6 +257,8 @@ namespace Submersion
                     return string.Format(Loc.L("ouverture {0} %"), Get("open"));
                 case "container":
                     return Get("searched") != 0 ? Loc.L("déjà fouillé") : Loc.L("à fouiller");
+                case "display":
+                    return ChapterNet.Instance?.Runtime?.Engine.Display(Device).ToString() ?? "";
             }
             return "";
         }
