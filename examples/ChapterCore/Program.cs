@@ -124,7 +124,8 @@ EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
 });
 // A floor scene holds the floor's authored views, placed from its content: a DeviceView per device (a HazardView for fires
 // and for hazard zones but the cold and warm ones, which have no view) at its `at`, else a door at its link, else its room's
-// centre; a PropView per prop; a WaterView per water room. No art.
+// centre; a PropView per prop; a WaterView per water room; on a floor chased by frost, a FrostView with a wall patch per room
+// that frosts in turn as the floor clock runs. No art.
 void FloorViews(string id, TextAsset floorAsset)
 {
     var floor = ContentLoader.ParseFloor(floorAsset.text);
@@ -165,6 +166,11 @@ void FloorViews(string id, TextAsset floorAsset)
         var water = pool.AddComponent<WaterView>();
         water.Room = room.Id; water.Floor = height;
     }
+    if (floor.Chase?.Kind != "frost") return;
+    var frost = new GameObject("Givre").AddComponent<FrostView>();
+    frost.Floor = id;
+    frost.Patches = floor.Rooms.Select(r => { var patch = new GameObject("Givre " + r.Id).AddComponent<MeshRenderer>(); patch.transform.position = Centre(r.Id); patch.sharedMaterial = new Material((Shader)null); return (Renderer)patch; }).ToArray();
+    frost.Thresholds = floor.Rooms.Select((r, i) => (float)i / floor.Rooms.Count).ToArray();
 }
 foreach (var (id, scene) in ChapterFlow.FloorContent.Zip(ChapterFlow.FloorScenes))
     if (net.FloorJson.FirstOrDefault(a => a.name == id) is { } floorAsset) EngineLoop.RegisterScene(scene, () => FloorViews(id, floorAsset));
@@ -224,11 +230,13 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
             Mouse.current.delta.Add(new Vector2(dx, dy));
             EngineLoop.Run(Settle);
             break;
-        case "state":   // what the game set on the engine: water, loose items, sound, display, camera, text sizes, lights, post-processing
+        case "state":   // what the game set on the engine: water, frost patches, loose items, sound, display, camera, text sizes, lights, post-processing
             var view = Camera.main;
             var followed = SessionController.Instance != null ? SessionController.Instance.LocalPlayer : null;
             foreach (var pool in UnityEngine.Object.FindObjectsByType<WaterView>(FindObjectsSortMode.None))
                 Console.WriteLine(FormattableString.Invariant($"water {pool.Room}: {pool.Level:0.00} m"));
+            foreach (var patch in UnityEngine.Object.FindObjectsByType<FrostView>(FindObjectsSortMode.None).SelectMany(f => f.Patches))
+                Console.WriteLine("frost " + patch.gameObject.name + (patch.enabled ? ": on" : ": off"));
             foreach (var item in UnityEngine.Object.FindObjectsByType<NetworkItem>(FindObjectsSortMode.None).Where(i => i.Holder.Value == ulong.MaxValue))
                 Console.WriteLine(FormattableString.Invariant($"item {item.Label} at {item.transform.position.x:0.#} {item.transform.position.z:0.#} · velocity {item.GetComponent<Rigidbody>().linearVelocity.magnitude:0.#}"));
             Console.WriteLine(FormattableString.Invariant($"listener {AudioListener.volume:0.##} · screen {Screen.width}x{Screen.height} {Screen.fullScreenMode} · vsync {QualitySettings.vSyncCount} · quality {QualitySettings.GetQualityLevel()}"));
