@@ -166,11 +166,13 @@ void FloorViews(string id, TextAsset floorAsset)
         var water = pool.AddComponent<WaterView>();
         water.Room = room.Id; water.Floor = height;
     }
-    if (floor.Chase?.Kind != "frost") return;
-    var frost = new GameObject("Givre").AddComponent<FrostView>();
-    frost.Floor = id;
-    frost.Patches = floor.Rooms.Select(r => { var patch = new GameObject("Givre " + r.Id).AddComponent<MeshRenderer>(); patch.transform.position = Centre(r.Id); patch.sharedMaterial = new Material((Shader)null); return (Renderer)patch; }).ToArray();
-    frost.Thresholds = floor.Rooms.Select((r, i) => (float)i / floor.Rooms.Count).ToArray();
+    if (floor.Chase?.Kind == "frost")
+    {
+        var frost = new GameObject("Givre").AddComponent<FrostView>();
+        frost.Floor = id;
+        frost.Patches = floor.Rooms.Select(r => { var patch = new GameObject("Givre " + r.Id).AddComponent<MeshRenderer>(); patch.transform.position = Centre(r.Id); patch.sharedMaterial = new Material((Shader)null); return (Renderer)patch; }).ToArray();
+        frost.Thresholds = floor.Rooms.Select((r, i) => (float)i / floor.Rooms.Count).ToArray();
+    }
 }
 foreach (var (id, scene) in ChapterFlow.FloorContent.Zip(ChapterFlow.FloorScenes))
     if (net.FloorJson.FirstOrDefault(a => a.name == id) is { } floorAsset) EngineLoop.RegisterScene(scene, () => FloorViews(id, floorAsset));
