@@ -110,4 +110,16 @@ public class DangersTests : GameRun
         Assert.Equal(0, water[2]);
         Assert.True(water[3] > 0, "the broken leak floods it again");
     }
+
+    [Fact]
+    public void ATrippedBreakerKeepsItsZoneUnpoweredUntilItIsHeldBackOn()
+    {
+        // N−2 seed 3: the breaker trips at the arrival. The conduit's sector refuses to switch on; the breaker, held 6 s
+        // in the conduit's room, is re-armed; the sector then switches on and the breach console's step is ticked.
+        string output = Play(Host("N-2", 3), "wait 1\nhold D 1.056\nhold S 2.056\npress E\nhold D 1.11\nhold W 0.89\nhold E 6\n"
+            + "hold A 1.11\nhold S 0.89\npress E\npress T\nscreen\n");
+        Assert.Contains("secteur.toggle(0) -> Refused", output);
+        Assert.Contains("secteur.toggle(0) -> Done", output);
+        Assert.Contains("label: ■ Alimenter le secteur du conduit", output);
+    }
 }
