@@ -129,10 +129,11 @@ EngineLoop.RegisterScene(ChapterFlow.CoreScene, () =>
 void FloorViews(string id, TextAsset floorAsset)
 {
     var floor = ContentLoader.ParseFloor(floorAsset.text);
-    var puzzles = net.PuzzlesJson.FirstOrDefault(a => a.name == id + ".puzzles");
+    var puzzlesAsset = net.PuzzlesJson.FirstOrDefault(a => a.name == id + ".puzzles");
+    var puzzles = puzzlesAsset != null ? ContentLoader.ParsePuzzles(puzzlesAsset.text) : new Submersion.Model.Puzzles.PuzzleData();
     float height = Array.IndexOf(ChapterFlow.FloorContent, id) * ChapterFlow.FloorHeight;
     Vector3 Centre(string room) => floor.Room(room ?? "")?.Rect is { } r ? new Vector3((float)(r[0] + r[2]) / 2, height, (float)(r[1] + r[3]) / 2) : new Vector3(0, height, 0);
-    foreach (var device in puzzles != null ? ContentLoader.ParsePuzzles(puzzles.text).Devices : new())
+    foreach (var device in puzzles.Devices)
     {
         if (device.Type == "hazard_zone" && device.Text("kind") is "cold" or "warm") continue;
         var view = new GameObject(device.Id);
@@ -148,7 +149,7 @@ void FloorViews(string id, TextAsset floorAsset)
         var shown = view.AddComponent<DeviceView>();
         shown.Device = device.Id; shown.Type = device.Type; shown.Title = device.Title;
     }
-    foreach (var prop in puzzles != null ? ContentLoader.ParsePuzzles(puzzles.text).Props : new())
+    foreach (var prop in puzzles.Props)
     {
         var scripted = new GameObject(prop.Id);
         scripted.SetActive(false);   // the fields are set before Awake, as the inspector does

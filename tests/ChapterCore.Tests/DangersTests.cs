@@ -1,7 +1,3 @@
-using System.Globalization;
-using System.Linq;
-using System.Text.RegularExpressions;
-
 namespace ChapterCore.Tests;
 
 /// <summary>The dangers of N−4 (the boiler room: a fire, a floor clock, a frost front up the cage) and N−2 (the machine room:
@@ -11,9 +7,6 @@ namespace ChapterCore.Tests;
 public class DangersTests : GameRun
 {
     static string Host(string floor, int seed) => "--mode host --floor " + floor + " --seed " + seed + " --no-intro";
-
-    static float[] Water(string output) => Regex.Matches(output, @"water palier: (\S+) m")
-        .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
 
     [Fact]
     public void CarbonDioxideStarvesTheAirOilMistRaisesTheDoseAndTheGasSpreadsThroughTheOpenDoor()
@@ -105,7 +98,7 @@ public class DangersTests : GameRun
         Assert.Contains("CHAPTER_EFFECT incident(\"porte_collee\", \"porte_palier\")", output);
         Assert.Contains("CHAPTER_EFFECT incident(\"conduite_cede\", \"fuite\")", output);
         Assert.Contains("label: ÉCHO — Une conduite cède à nouveau.", output);
-        var water = Water(output);
+        var water = Water(output, "palier");
         Assert.True(water[1] > water[0], "the leak floods the landing");
         Assert.Equal(0, water[2]);
         Assert.True(water[3] > 0, "the broken leak floods it again");

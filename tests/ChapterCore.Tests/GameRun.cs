@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace ChapterCore.Tests;
 
@@ -20,6 +23,10 @@ public abstract class GameRun : IDisposable
         while (!Directory.Exists(Path.Combine(root.FullName, "examples"))) root = root.Parent;
         return Path.Combine(root.FullName, "examples", "ChapterCore", "bin", bin.Parent.Name, bin.Name, "ChapterCore.dll");
     }
+
+    /// <summary>The depths of a room's water that `state` printed, in order.</summary>
+    protected static float[] Water(string output, string room) => Regex.Matches(output, "water " + room + @": (\S+) m")
+        .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
 
     protected string Play(string arguments, string typed)
     {

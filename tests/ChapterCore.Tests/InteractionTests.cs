@@ -10,12 +10,9 @@ public class InteractionTests : GameRun
 {
     const string Host = "--mode host --floor N-7 --seed 3 --no-intro";
 
-    // What `state` printed, in order: the player's positions (x, y, z) and the depth of the hold's water.
+    // What `state` printed, in order: the player's positions (x, y, z).
     static float[][] Positions(string output) => Regex.Matches(output, @"player at (\S+) (\S+) (\S+)")
         .Select(m => new[] { 1, 2, 3 }.Select(g => float.Parse(m.Groups[g].Value, CultureInfo.InvariantCulture)).ToArray()).ToArray();
-    static float[] Water(string output) => Regex.Matches(output, @"water cale: (\S+) m")
-        .Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
-
     [Fact]
     public void MovesWithWasdJumpsWithSpaceAndLooksWithTheMouse()
     {
@@ -81,7 +78,7 @@ public class InteractionTests : GameRun
     public void WaterRisesWithTheFillValveAndFallsWithThePump()
     {
         var water = Water(Play(Host, "wait 1\nhold D 0.7\nhold W 3.9\nstate\npress E\nwait 4\nstate\npress E\nwait 3\n"
-            + "hold W 1\nhold D 1.4\npress E\nwait 1\nstate\nwait 5\nstate\n"));
+            + "hold W 1\nhold D 1.4\npress E\nwait 1\nstate\nwait 5\nstate\n"), "cale");
         Assert.True(water[1] > water[0] + 0.3, "the valve fills the hold");
         Assert.True(water[3] < water[2] - 0.1, "the pump empties it");
     }

@@ -128,7 +128,7 @@ namespace Unity.Netcode
             {
                 var go = Instantiate(NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
                 client.PlayerObject = go.GetComponent<NetworkObject>();
-                client.PlayerObject.SpawnFor(id, true);
+                client.PlayerObject.SpawnFor(id);
             }
             if (id == LocalClientId) IsConnectedClient = true;
             OnClientConnectedCallback?.Invoke(id);
@@ -181,9 +181,9 @@ namespace Unity.Netcode
         public bool? IsSceneObject { get; private set; }
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
-        public void Spawn(bool destroyWithScene = false) => SpawnFor(NetworkManager.ServerClientId, false);
+        public void Spawn(bool destroyWithScene = false) => SpawnFor(NetworkManager.ServerClientId);
 
-        internal void SpawnFor(ulong owner, bool player)
+        internal void SpawnFor(ulong owner)
         {
             var manager = NetworkManager;
             if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening: start a server or host before spawning objects.");
