@@ -40,9 +40,16 @@ public class DangersTests : GameRun
     }
 
     [Fact]
-    public void TheRoomNamedByCondemnIsCondemnedThenReclaimedAtTheShelterTerminal()
+    public void TheRoomNamedByCondemnIsCondemnedThenReclaimedAtTheShelterTerminalWhichLeavesAnOpenRoomAlone()
     {
-        string output = Play(Host("N-2", 3) + " --condemn reserve", "wait 1\nhold S 0.9\nhold A 0.3\npress E\nscreen\nclick Reprendre : Réserve\nwait 0.5\n");
+        // The shelter's terminal on a store room that was never condemned: nothing changes, and ÉCHO says nothing of it.
+        const string reclaim = "wait 1\nhold S 0.9\nhold A 0.3\npress E\nscreen\nclick Reprendre : Réserve\nwait 0.5\nscreen\n";
+        string open = Play(Host("N-2", 3), reclaim);
+        Assert.Contains("terminal.reclaim(0) -> Done", open);
+        Assert.DoesNotContain("condemn(\"reserve\"", open);
+        Assert.DoesNotContain("La réserve est reprise", open);
+
+        string output = Play(Host("N-2", 3) + " --condemn reserve", reclaim);
         Assert.Contains("CHAPTER_WORKSHOP condamnée reserve : oui", output);
         Assert.Contains("CHAPTER_EFFECT condemn(\"reserve\", \"condemned\")", output);
         Assert.Contains("box: Terminal de l'abri\nbutton: Reprendre : Réserve", output);
