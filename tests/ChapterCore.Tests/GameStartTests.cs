@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace ChapterCore.Tests;
 
@@ -45,12 +46,20 @@ public class GameStartTests : GameRun
     }
 
     [Fact]
-    public void AutoplayOnTheLastFloorRunsTheFinale()
+    public void AutoplayOnTheLastFloorPressesThePublishingTerminalEndsTheCampaignWithItsChallengesAndRunsTheFinale()
     {
-        string output = Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\nscreen\n");
+        // F8 presses the hall's terminal, then takes the team to the street: the campaign's end earns its challenges
+        // (no delegation to the AIs), shown in the debrief and kept in the profile; the finale plays and nothing climbs on.
+        string output = Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 1\nscreen\nwait 22\nscreen\nwait 40\nscreen\n");
         Assert.Contains("CHAPTER_AUTOPLAY épilogue Surface", output);
+        Assert.Contains("box: Le poste de publication reste muet : vous n'avez rien à envoyer.", output);
+        Assert.Contains("box: BILAN — Surface · La rue", output);
+        Assert.Matches(@"\nDÉFIS : [^|\n]*Aucune délégation aux IA de toute la campagne\n", output);
+        Assert.Contains("\"no_delegation\"", File.ReadAllText(Path.Combine(data, "profil.json")));
         Assert.Contains("CHAPTER_END ", output);
         Assert.Contains("label: FIN — ", output);
+        Assert.Contains("\"floor\": \"Surface\"", File.ReadAllText(Path.Combine(data, "campagne_1.json")));
+        Assert.Single(Regex.Matches(output, "CHAPTER_LOGIC "));
     }
 
     [Theory]
