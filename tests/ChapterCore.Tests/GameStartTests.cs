@@ -1,5 +1,9 @@
+using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using Submersion.Model;
 
 namespace ChapterCore.Tests;
 
@@ -7,6 +11,10 @@ namespace ChapterCore.Tests;
 public class GameStartTests : GameRun
 {
     const string Host = "--mode host --floor N-7 --seed 3 --no-intro";
+
+    // The game's Unity folder, 002_Submersion, above the tests' folder: its content is what the start reads.
+    static string Game(string dir) => Directory.Exists(Path.Combine(dir, "002_Submersion"))
+        ? Path.Combine(dir, "002_Submersion") : Game(Path.GetDirectoryName(dir.TrimEnd('/', '\\')));
 
     [Fact]
     public void HostOpensALocalSessionAndStartsFloorN7()
@@ -21,8 +29,17 @@ public class GameStartTests : GameRun
     [Fact]
     public void AutoplayEndsN7WithDebriefSaveAndClimbToN6()
     {
-        // F8 plays the solution; then walk to the foot of the ladder, climb it and wait for the ascent to end.
-        string output = Play(Host, "wait 1\npress F8\nwait 12\nhold W 5.6\nhold D 0.67\nwait 1\nhold W 6\nwait 8\nscreen\n");
+        // The team arrives in N−7's arrival room, the sas, whose plan (Tab) shows the exit; F8 plays the solution; then walk
+        // to the foot of the ladder, in the sas, climb it and wait for the ascent to end.
+        string output = Play(Host, "wait 1\nstate\npress Tab\nscreen\npress Tab\npress F8\nwait 12\nhold W 5.6\nhold D 0.67\nwait 1\nstate\n"
+            + "hold W 6\nwait 8\nscreen\n");
+        var n7 = ContentLoader.FromDirectory(ContentLoader.FindContentDirectory(Game(AppContext.BaseDirectory))).Floor("N-7");
+        var at = Regex.Matches(output, @"player at (\S+) \S+ (\S+)").Select(m => new[] { m.Groups[1].Value, m.Groups[2].Value }
+            .Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+        string RoomAt(double[] p) => n7.Rooms.FirstOrDefault(r => r.Rect[0] <= p[0] && p[0] <= r.Rect[2] && r.Rect[1] <= p[1] && p[1] <= r.Rect[3])?.Id;
+        Assert.Equal(n7.Arrival, RoomAt(at[0]));
+        Assert.Equal("sas", RoomAt(at[1]));
+        Assert.Contains("label: Sas d'arrivée\n▲ SORTIE", output);
         Assert.Contains("CHAPTER_AUTOPLAY fin N-7 (étage gagné)", output);
         Assert.Contains("box: BILAN — N−7", output);
         Assert.Contains("\"floor\": \"N-6\"", File.ReadAllText(Path.Combine(data, "campagne_1.json")));

@@ -5,7 +5,8 @@ using System.Text.RegularExpressions;
 namespace ChapterCore.Tests;
 
 /// <summary>Playing a chapter by its keys, from the game's start on N−7 (seed 3: the note's code is 4715). The player arrives
-/// at (2, −17.7) facing +z and walks 4.5 m/s: the sas is x 0–6, z 0–6, the control room east of it, the hold north of it.</summary>
+/// at (2, −17.7) facing +z and walks 4.5 m/s: the sas is x 0–6, z −18.5–12.4 (its ladder at (5, 9.35)), the control room
+/// east of it (z 0–6), the shaft north of the control room, the hold north of both (z 12.8–18.8).</summary>
 public class InteractionTests : GameRun
 {
     const string Host = "--mode host --floor N-7 --seed 3 --no-intro";
@@ -86,8 +87,8 @@ public class InteractionTests : GameRun
     [Fact]
     public void HazardZonesDoseShockAndChill()
     {
-        // The contaminated leak in the shaft, then west across the hold into the live cable.
-        string output = Play(Host, "wait 1\nhold D 2\nhold W 6.45\nwait 1\nscreen\nhold A 2.2\nscreen\nwait 2\nstate\n");
+        // The contaminated leak in the shaft, then north into the hold and west across it into the live cable.
+        string output = Play(Host, "wait 1\nhold D 2\nhold W 6.45\nwait 1\nscreen\nhold W 1.65\nhold A 2.5\nscreen\nwait 2\nstate\n");
         Assert.Contains("label: ⚠ Gaz — ici, 1 m", output);
         Assert.Matches(@"label: DOSE [1-9]\d* / 100", output);
         Assert.Contains("CHAPTER_EFFECT flag(\"decharge\")", output);
@@ -101,8 +102,8 @@ public class InteractionTests : GameRun
     {
         // Open the fill valve, swim in the hold and dive (Ctrl) until out of air; R held: emergency revival at the arrival.
         // Back in, dive again and stay down 20 s: the floor fails; 1 starts it again.
-        string output = Play(Host, "wait 1\nhold D 0.7\nhold W 4.2\npress E\nhold A 0.25\nhold W 1.95\nwait 5\nscreen\n"
-            + "hold LeftCtrl 9\nwait 0.5\nscreen\nhold R 1.5\nwait 0.3\nstate\nhold W 6.5\nwait 1\nhold LeftCtrl 13\nwait 21\nscreen\n"
+        string output = Play(Host, "wait 1\nhold D 0.7\nhold W 4.2\npress E\nhold A 0.25\nhold W 3.4\nwait 5\nscreen\n"
+            + "hold LeftCtrl 9\nwait 0.5\nscreen\nhold R 1.5\nwait 0.3\nstate\nhold W 7.9\nwait 1\nhold LeftCtrl 13\nwait 21\nscreen\n"
             + "press Digit1\nwait 1\nscreen\n");
         Assert.Contains("label: OXYGÈNE · Espace : remonter · Ctrl : plonger", output);
         Assert.Contains("label: À TERRE — un équipier doit vous réanimer (E maintenu)", output);

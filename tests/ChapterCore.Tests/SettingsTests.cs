@@ -110,7 +110,7 @@ public class SettingsTests : GameRun
     [Fact]
     public void HoldToToggleKeepsAHeldActionGoingAndDangerDirectionsShowTheCue()
     {
-        const string downed = "wait 1\nhold D 0.7\nhold W 4.2\npress E\nhold A 0.25\nhold W 1.95\nwait 5\nhold LeftCtrl 9\nwait 0.5\nscreen\npress R\nwait 2\n";
+        const string downed = "wait 1\nhold D 0.7\nhold W 4.2\npress E\nhold A 0.25\nhold W 3.4\nwait 5\nhold LeftCtrl 9\nwait 0.5\nscreen\npress R\nwait 2\n";
         string held = Play(Host, downed);
         Assert.Contains("label: À TERRE", held);
         Assert.Contains("label: ⚠ Tension — ", held);
