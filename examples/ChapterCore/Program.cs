@@ -250,6 +250,8 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
                 Console.WriteLine("text " + size + " px: " + shown);
             foreach (var source in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
                 Console.WriteLine(FormattableString.Invariant($"audio {source.gameObject.name}: {source.volume:0.###}"));
+            foreach (var (clip, count) in EngineLoop.OneShots)
+                Console.WriteLine("one-shot " + clip + ": " + count);
             foreach (var light in UnityEngine.Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
                 Console.WriteLine("light " + light.gameObject.name + (light.enabled ? ": on" : ": off"));
             foreach (var volume in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsSortMode.None))

@@ -54,7 +54,7 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour { public static float volume { get; set; } = 1; }
 
-    /// <summary>Keeps its settings and a play position advanced by the loop's clock; nothing is heard.</summary>
+    /// <summary>Keeps its settings and a play position advanced by the loop's clock, and counts its one-shots by clip name; nothing is heard.</summary>
     public class AudioSource : Behaviour
     {
         float started = -1, offset;
@@ -82,8 +82,8 @@ namespace UnityEngine
         public void Stop() { started = -1; offset = 0; paused = false; }
         public void Pause() { if (started >= 0 && !paused) { offset = Elapsed; paused = true; } }
         public void UnPause() { if (paused) { paused = false; started = Time.unscaledTime; } }
-        public void PlayOneShot(AudioClip c) { }
-        public void PlayOneShot(AudioClip c, float volumeScale) { }
+        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1);
+        public void PlayOneShot(AudioClip c, float volumeScale) { if (c != null) EngineLoop.oneShots[c.name] = EngineLoop.oneShots.GetValueOrDefault(c.name) + 1; }
     }
 
     public class Animator : Behaviour

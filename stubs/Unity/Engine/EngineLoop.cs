@@ -44,6 +44,8 @@ namespace UnityEngine
         public static IReadOnlyList<string> GuiLines => guiLast;
         /// <summary>The font size of each line of GuiLines drawn with a style that sets one.</summary>
         public static IReadOnlyDictionary<string, int> GuiSizes => sizesLast;
+        /// <summary>How many times each clip (by name) was played as a one-shot since the start.</summary>
+        public static IReadOnlyDictionary<string, int> OneShots => oneShots;
         public static bool ClickPending => clickText != null;
         public static bool TypePending => typeText != null;
 
@@ -56,6 +58,7 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> messages = new();
         internal static List<string> guiLines = new(), guiLast = new();
         internal static Dictionary<string, int> guiSizes = new(), sizesLast = new();
+        internal static readonly Dictionary<string, int> oneShots = new();
         internal static string clickText, typeText;
         static int clickAge, typeAge;
         internal static string pendingScene;
