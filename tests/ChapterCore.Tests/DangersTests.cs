@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+
 namespace ChapterCore.Tests;
 
 /// <summary>The dangers of N−4 (the boiler room: a fire, a floor clock, a frost front up the cage) and N−2 (the machine room:
@@ -22,13 +25,15 @@ public class DangersTests : GameRun
     [Fact]
     public void AFireIsPutOutWithTheLandingsExtinguisherOrTheCampaignsPortableOneAndTheDoorBehindItOpens()
     {
-        // N−4: take the extinguisher, try the store room's door behind the fire, hold E at the fire, try the door again.
+        // N−4: take the extinguisher, try the store room's door behind the fire, hold E at the fire, try the door again;
+        // the backpack (B) holds the emptied extinguisher.
         string output = Play(Host("N-4", 3), "wait 1\nhold D 0.5\nhold W 0.45\npress E\nhold D 1.09\nhold S 0.89\npress E\n"
-            + "hold W 0.4\nhold E 4\nwait 0.5\nhold S 0.4\npress E\npress E\nscreen\n");
+            + "hold W 0.4\nhold E 4\nwait 0.5\nhold S 0.4\npress E\npress E\nscreen\npress B\nscreen\n");
         Assert.Contains("porte_reserve.open(0) -> Refused", output);
         Assert.Contains("feu.extinguish(0) -> Done", output);
         Assert.Contains("label: ÉCHO — Le feu est éteint : la porte de la réserve se déverrouille.", output);
         Assert.Contains("porte_reserve.open(0) -> Done", output);
+        Assert.Contains("label: ▶ Extincteur vide\nUn extincteur à CO2, vidé sur le feu. Il ne sert plus.\n", output);
 
         // A finished campaign gives the portable extinguisher: equipped, it puts the fire out without the landing's one.
         Assert.Contains("CHAPTER_END ", Play("--mode host --floor Surface --seed 3 --no-intro", "wait 1\npress F8\nwait 60\n"));
@@ -37,6 +42,19 @@ public class DangersTests : GameRun
             + "hold D 1.59\nhold E 2\nwait 0.5\nscreen\n");
         Assert.Contains("feu.extinguish(0) -> Done", output);
         Assert.Contains("label: Outil : Extincteur portatif (2)", output);
+    }
+
+    [Fact]
+    public void TheAerosolDetectorClicksFasterInTheOilMistThanOnTheLanding()
+    {
+        // N−2: take the detector west of the arrival, listen 8 s on the landing; through the store room's door into the oil
+        // mist, 5 s for the landing's last slow gap to run out, then listen 8 s. `state` counts the clicks played.
+        string output = Play(Host("N-2", 5), "wait 1\nhold S 0.3\nhold A 0.37\npress E\nstate\nwait 8\nstate\n"
+            + "hold D 0.96\nhold W 0.47\npress E\nwait 0.5\nhold D 1.5\nhold W 0.3\nwait 5\nstate\nwait 8\nstate\n");
+        var clicks = Regex.Matches(output, @"one-shot Clic du détecteur: (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+        Assert.Equal(4, clicks.Length);
+        int landing = clicks[1] - clicks[0], mist = clicks[3] - clicks[2];
+        Assert.True(mist > 2 * landing + 10, $"{mist} clicks in the mist, {landing} on the landing");
     }
 
     [Fact]

@@ -29,15 +29,18 @@ public class DeviceKindsTests : GameRun
     [Fact]
     public void TheLockerBadgeOpensTheServiceDoorAndTheStoreroomWheelTurnsTheValveInTwoSteps()
     {
-        // The service door without a badge; the quay's locker gives badge 1, taken; the door again; the wheel in the
-        // storeroom; the word at the shelter's terminal; the wheel onto the valve's stem; two turns of the valve.
-        string output = Play(HostN6, "wait 1\nhold D 0.49\npress E\nhold S 0.45\npress E\nhold S 0.2\npress E\nhold W 0.65\npress E\n"
+        // The service door without a badge; the quay's locker gives badge 1, taken, its inscription in the backpack (B); the
+        // door again; the wheel in the storeroom; the word at the shelter's terminal; the wheel onto the valve's stem; two
+        // turns of the valve.
+        string output = Play(HostN6, "wait 1\nhold D 0.49\npress E\nhold S 0.45\npress E\nhold S 0.2\npress E\npress B\nscreen\npress B\n"
+            + "hold W 0.65\npress E\n"
             + "hold D 1.4\nhold W 0.1\npress E\nhold A 2.2\nhold S 1.52\npress E\ntype SONDE\nclick Valider\npress Escape\n"
             + "hold D 2.2\npress E\nhold S 0.4\npress E\nwait 0.5\npress E\nwait 1\n");
         Assert.Contains("CHAPTER_USE 0 porte_service.open(0) -> Refused", output);
         Assert.Contains("CHAPTER_SAY echo : Lecteur de badge : accès refusé.", output);
         Assert.Contains("CHAPTER_USE 0 casier.search(0) -> Done", output);
         Assert.Contains("CHAPTER_EFFECT spawn(\"badge1\", \"quai\"", output);
+        Assert.Contains("\n« Cne Y. MORVAN — Sûreté » ; le numéro, usé, ne se lit plus.\nbutton: En main", output);
         Assert.Contains("CHAPTER_USE 0 porte_service.open(1) -> Done", output);
         Assert.Contains("CHAPTER_USE 0 axe_vanne.insert(0) -> Done", output);
         Assert.Contains("CHAPTER_SAY echo : Le volant est monté sur l'axe de la vanne de remontée.", output);

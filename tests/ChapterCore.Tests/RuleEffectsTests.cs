@@ -14,8 +14,9 @@ public class RuleEffectsTests : GameRun
 
     static int Second(string output, string effect) => int.Parse(Regex.Match(output, Regex.Escape("CHAPTER_EFFECT " + effect) + @" @(\d+)s").Groups[1].Value);
 
-    /// The code opens both shaft doors; the recall in the store springs its trap: the store's door shuts and locks, the
-    /// siren sounds while the purge counts down its drawn delay, a second press is refused, and the purge fails the floor.
+    /// The code opens the shaft door and unlocks the store's (held shut by ice); the recall in the store springs its trap:
+    /// the store's door shuts and locks, the siren sounds while the purge counts down its drawn delay, a second press is
+    /// refused, and the purge fails the floor.
     /// Sprung then won in time, the purge stops and the debrief counts the trap and ÉCHO's hint.
     [Fact]
     public void TheRecallSpringsItsTrapShutsTheStoreSoundsTheSirenAndItsCountdownFailsTheFloor()
