@@ -2,7 +2,7 @@
 // (the NetworkManager, the session object, the camera, the chapter, player and item prefabs with the content as the
 // inspector's TextAssets), registers the floor scenes, and runs the stand-in's loop. The arguments are the game's own
 // (CommandLine reads Environment.GetCommandLineArgs). Typed lines on standard input are the player's hands and eyes:
-//   press <Key> · hold <Key>[+<Key>…] <seconds> · click <text> · type <text> · set <label> = <value> · mouse <dx> <dy> · screen · state
+//   press <Key> · hold <Key>[+<Key>…] <seconds> · click <text>[ #n] · type <text> · set <label> = <value> · mouse <dx> <dy> · screen · state
 //   · wait <seconds> · quit (end of input: quit)
 // Commands run in order; each lets the loop run a few frames (simulated time), `wait` runs frames for that long.
 // SUBMERSION_DATA names the folder for saves and settings (Application.persistentDataPath); default: the user's
@@ -209,7 +209,9 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
         case "click":
             if (!UIDriver.Click(rest))
             {
-                EngineLoop.ClickButton(rest);   // the next IMGUI button drawn with that text
+                var nth = System.Text.RegularExpressions.Regex.Match(rest, @"^(.+) #(\d+)$");   // `click Placer ici #3`: the third of that text
+                if (nth.Success) EngineLoop.ClickButton(nth.Groups[1].Value, int.Parse(nth.Groups[2].Value));
+                else EngineLoop.ClickButton(rest);   // the next IMGUI button drawn with that text
                 EngineLoop.Frame();
                 if (EngineLoop.ClickPending) Console.WriteLine("No button \"" + rest + "\".");
             }

@@ -74,7 +74,7 @@ public class AdvisorsTests : GameRun
         // lights the lead; placed on its case of the timeline, it solves it.
         string output = Play(N1, "wait 1\npress J\nclick Enquête\nwait 0.5\nscreen\npress J\n" + Keypad
             + "hold D 0.27\nhold W 1.67\nwait 22\npress J\nclick Archives\nwait 0.5\nscreen\nclick Enquête\nwait 0.5\nscreen\n"
-            + "click Chronologie\nwait 0.5\nclick n1_coupure\nclick Placer ici\nwait 0.5\nclick Enquête\nwait 0.5\nscreen\n");
+            + "click Chronologie\nwait 0.5\nclick n1_coupure\nclick Placer ici #11\nwait 0.5\nclick Enquête\nwait 0.5\nscreen\n");
         Assert.Contains("□ Qui a fermé la grille de l'escalier ? — ouverte", output);
         Assert.Contains("CHAPTER_EGIDE_CUT n1_coupure (son)", output);
         Assert.Contains("n1_coupure · Pied de l'escalier · corrompue (ÉCHO peut la restaurer au refuge)", output);

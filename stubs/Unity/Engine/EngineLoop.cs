@@ -9,7 +9,7 @@
 //   MaxSpeed                     0 (default): no pacing; N: at most N simulated seconds per real second (for Task.Delay waits).
 //   Run(seconds)                 frames until that much simulated time has passed or Application.Quit was called.
 //   QuitRequested                set by Application.Quit.
-//   ClickButton(text)            the next GUI.Button / GUILayout.Button drawn with that text returns true (once); ClickPending.
+//   ClickButton(text[, nth])     the next (nth) GUI.Button / GUILayout.Button drawn with that text in a frame returns true (once); ClickPending.
 //   TypeText(text)               the next GUILayout.TextField drawn takes that text as typed keys (once); TypePending.
 //   GuiLines                     what IMGUI drew in the last frame ("label: …", "button: …", "box: …", "toolbar: …", …).
 //   OpenScene(name)              loads a registered scene at once (the first scene).
@@ -60,6 +60,7 @@ namespace UnityEngine
         internal static Dictionary<string, int> guiSizes = new(), sizesLast = new();
         internal static readonly Dictionary<string, int> oneShots = new();
         internal static string clickText, typeText;
+        internal static int clickNth = 1, clickSeen;
         static int clickAge, typeAge;
         internal static string pendingScene;
         static bool initialized;
@@ -67,7 +68,7 @@ namespace UnityEngine
         public static void RegisterScene(string name, Action build) => builders[name] = build;
         public static GameObject NewPrefab(string name) => new(name, true);
         public static void NextFrame(Action action) { lock (nextFrame) nextFrame.Add(action); }
-        public static void ClickButton(string text) { clickText = text; clickAge = 0; }
+        public static void ClickButton(string text, int nth = 1) { clickText = text; clickNth = nth; clickAge = 0; }
         public static void TypeText(string text) { typeText = text; typeAge = 0; }
         /// <summary>Loads a registered scene now (the start's first scene).</summary>
         public static void OpenScene(string name) { SynchronizationContext.SetSynchronizationContext(context); SceneManager.SwitchTo(name); }
@@ -121,7 +122,7 @@ namespace UnityEngine
             Broadcast("LateUpdate");
 
             guiLines = new List<string>(); guiSizes = new Dictionary<string, int>();
-            GUI.BeginFrame();
+            GUI.BeginFrame(); clickSeen = 0;
             Broadcast("OnGUI");
             guiLast = guiLines; sizesLast = guiSizes;
             if (clickText != null && ++clickAge > 1) clickText = null;

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: IMGUI. Nothing is drawn: each call records what it shows into EngineLoop.GuiLines
 // ("label: …", "box: …", "button: …", "toggle [x] …", "toolbar: a | [b] | c", "field: …"), rich-text tags removed; a styled
 // label's font size goes to EngineLoop.GuiSizes.
-// A button returns true when the start asked to click its text (EngineLoop.ClickButton), once; the next text field takes the
+// A button returns true when the start asked to click its text (EngineLoop.ClickButton; the nth one drawn with that text), once; the next text field takes the
 // text the start typed (EngineLoop.TypeText). Text sizes are approximate.
 using System;
 using System.Collections.Generic;
@@ -130,6 +130,7 @@ namespace UnityEngine
         {
             var t = Plain(text).Trim();
             if (!enabled || EngineLoop.clickText == null || !string.Equals(EngineLoop.clickText.Trim(), t, StringComparison.OrdinalIgnoreCase)) return false;
+            if (++EngineLoop.clickSeen < EngineLoop.clickNth) return false;   // a row of buttons with one text: the nth
             EngineLoop.clickText = null;
             return true;
         }
