@@ -11,6 +11,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Submersion;
 using Submersion.Model;
 using Unity.Netcode;
@@ -209,7 +210,7 @@ while (!EngineLoop.QuitRequested && (line = Console.ReadLine()) != null)
         case "click":
             if (!UIDriver.Click(rest))
             {
-                var nth = System.Text.RegularExpressions.Regex.Match(rest, @"^(.+) #(\d+)$");   // `click Placer ici #3`: the third of that text
+                var nth = Regex.Match(rest, @"^(.+) #(\d+)$");   // `click Placer ici #3`: the third of that text
                 if (nth.Success) EngineLoop.ClickButton(nth.Groups[1].Value, int.Parse(nth.Groups[2].Value));
                 else EngineLoop.ClickButton(rest);   // the next IMGUI button drawn with that text
                 EngineLoop.Frame();

@@ -12,12 +12,18 @@ public class DossierTests : GameRun
     const string Stairs = "wait 1\nhold A 1.53\nhold S 0.3\npress E\ntype 2417\nclick Valider\nwait 0.5\nclick Fermer (Échap)\n"
         + "hold D 0.27\nhold W 1.67\nwait 36\n";
 
+    // On N−5, from the landing: its lighting reset pressed twice, 2 s apart, brings back the landing's third archive.
+    const string Reset = "wait 1\nhold D 0.6\nhold S 0.37\npress E\nwait 2\npress E\n";
+
+    // The challenges the floor's end awarded.
+    static string Challenges(string output) => output.Split("CHAPTER_CHALLENGES")[1].Split('\n')[0];
+
     [Fact]
     public void TwelvePiecesWellPlacedProveTheEndingThatTheConsoleVoteChoosesAndTheTwistClipNamesTheCrew()
     {
         // The archives play in the arrival rooms as the autopilot solves each floor (N−5's landing reset is optional).
         Play(Host + " --floor N-6", "wait 1\npress F8\nwait 30\n");
-        Play(Host + " --continue --floor N-5", "wait 1\nhold D 0.6\nhold S 0.37\npress E\nwait 2\npress E\npress F8\nwait 32\n");
+        Play(Host + " --continue --floor N-5", Reset + "press F8\nwait 32\n");
         Play(Host + " --continue --floor N-4", "wait 1\npress F8\nwait 22\n");
         Play(Host + " --continue --floor N-3", "wait 1\npress F8\nwait 22\n");
         string n2 = Play(Host + " --continue --floor N-2", "wait 1\npress F8\nwait 15\nscreen\nwait 8\npress J\nclick Chronologie\nwait 0.5\n"
@@ -49,8 +55,7 @@ public class DossierTests : GameRun
     public void AFloorWinsAllVideosOnceEachOfItsArchivesIsFound()
     {
         // N−5's third archive comes back with the landing's lights, reset by hand; the autopilot alone misses it.
-        Assert.DoesNotContain("all_videos", Play(Host + " --floor N-5", "wait 1\npress F8\nwait 3\n").Split("CHAPTER_CHALLENGES")[1].Split('\n')[0]);
-        string output = Play(Host + " --floor N-5", "wait 1\nhold D 0.6\nhold S 0.37\npress E\nwait 2\npress E\npress F8\nwait 3\n");
-        Assert.Contains("all_videos", output.Split("CHAPTER_CHALLENGES")[1].Split('\n')[0]);
+        Assert.DoesNotContain("all_videos", Challenges(Play(Host + " --floor N-5", "wait 1\npress F8\nwait 3\n")));
+        Assert.Contains("all_videos", Challenges(Play(Host + " --floor N-5", Reset + "press F8\nwait 3\n")));
     }
 }
