@@ -62,6 +62,7 @@ namespace Submersion
             unease = Source("Inquiétude", false);
             // The one placed layer: heard from a point around the listener.
             unease.spatialBlend = 1f;
+            unease.volume = 1f;
             unease.rolloffMode = AudioRolloffMode.Logarithmic;
             unease.minDistance = 8f;
             unease.maxDistance = 60f;

@@ -42,6 +42,8 @@ public class SettingsTests : GameRun
             Assert.Contains("audio Chapter(Clone): 0.1\n", output);
             Assert.Contains("audio Son — Ambiance: 0.2\n", output);
             Assert.Contains("audio Son — Motif: 0.4\n", output);
+            // The unease cue's source stays at full volume: the ambience channel scales each of its one-shots.
+            Assert.Contains("audio Son — Inquiétude: 1\n", output);
             // Brightness on the scene's grade (0.3 + 0.5), carried into the screen effects' own; grain off, motion blur on.
             Assert.Contains("volume Global Volume ColorAdjustments: postExposure 0.8,", output);
             Assert.Contains("volume Post-traitement vivant FilmGrain: intensity 0,", output);
