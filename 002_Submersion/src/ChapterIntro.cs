@@ -303,7 +303,7 @@ namespace Submersion
                     voice.pitch = 1f + (t - Cut) * 1.4f;
                 }
             }
-            else if (muted)
+            else if (muted && !later)
             {
                 foreach (var source in new[] { motor, voice, bed, hum }) { if (source.isPlaying) source.Stop(); }
             }
