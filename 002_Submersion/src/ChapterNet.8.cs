@@ -139,10 +139,10 @@ namespace Submersion
         private void RemoveHeater(int i)
         {
             Heaters.RemoveAt(i); thaw.Remove(i);
-            var above = wornHeaters.Where(kv => kv.Key > i).ToList();
+            var above = wornHeaters.Where(kv => kv.Key > i).OrderBy(kv => kv.Key).ToList();
             wornHeaters.Remove(i);
             foreach (var kv in above) { wornHeaters.Remove(kv.Key); wornHeaters[kv.Key - 1] = kv.Value; }
-            var thawAbove = thaw.Where(kv => kv.Key > i).ToList();
+            var thawAbove = thaw.Where(kv => kv.Key > i).OrderBy(kv => kv.Key).ToList();
             foreach (var kv in thawAbove) { thaw.Remove(kv.Key); thaw[kv.Key - 1] = kv.Value; }
         }
         private readonly HashSet<(ulong, string)> refilled = new();
