@@ -89,9 +89,10 @@ namespace Submersion {
 
         /// <summary>
         /// Unity runs this as a coroutine. Lines before the "present" wait read Flow and
-        /// ChapterNet.Instance directly, so both must already exist when Start begins.
+        /// ChapterNet.Instance directly, so Start first waits until both exist.
         /// </summary>
         IEnumerator Start() {
+            yield return Until(() => Flow != null && ChapterNet.Instance != null, "chapter flow spawned");
             // Partie reprise calée sur le mélange initial des cartes; smoke propose au joueur un bouclier s'il en possède.
             if (Flow.ResumeCampaign && ChapterNet.Instance.Campaign.Shield)
                 ChapterNet.Instance.HostAcceptShield();
@@ -240,7 +241,7 @@ namespace Submersion {
             yield return Until(() => Flow.Floor.Value == 1, "ascendant attend");
             if (role == "smoke") { ping = false; Go("fissure_bureau", "Trop floral.Trop floral.Trop floral.Trop floral.Trop floral.Trop floral.Trop floral.Trop floral.Trop floral"); } // un passage utile triple un cycle inchangé
             yield return Until(() => ping, "ping visually present anomaly");
-            yield return Until(() => Manual.Active!.Contains("V-N6-04"), "vidéo ping réseau");
+            yield return Until(() => Manual.Active && Manual.Active.Contains("V-N6-04"), "vidéo ping réseau");
             ClearPing();
             yield return Until(() => net.Campaign.Found("V-N6-04"), "vidéo N-6 entrée selon présence hôte");
             yield return new WaitForSeconds(0.9f);
