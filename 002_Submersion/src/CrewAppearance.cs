@@ -102,18 +102,18 @@ namespace Submersion
             {
                 // Vitesse mesurée d'une trame à l'autre, lissée ; un saut de plus de 12 m/s
                 // (téléportation, correction de position) compte pour zéro.
-                var delta = transform.position - previous;
+                var step = transform.position - previous;
                 previous = transform.position;
                 // The floor of 1 ms avoids dividing by zero on a frame with no elapsed time.
                 float dt = Mathf.Max(0.001f, Time.deltaTime);
-                var flat = delta; flat.y = 0f;
+                var flat = step; flat.y = 0f;
                 float mesure = flat.magnitude / dt;
                 // The smoothing factor is deltaTime × 10, which Lerp clamps to 1. At 60 fps it is
                 // about 0.17 per frame.
                 speed = Mathf.Lerp(speed, mesure > 12f ? 0f : mesure, Time.deltaTime * 10f);
                 // Signed vertical speed, with jumps over 12 m/s counted as zero like the
                 // horizontal speed.
-                climbSpeed = Mathf.Lerp(climbSpeed, Mathf.Abs(delta.y / dt) > 12f ? 0f : delta.y / dt, Time.deltaTime * 10f);
+                climbSpeed = Mathf.Lerp(climbSpeed, Mathf.Abs(step.y / dt) > 12f ? 0f : step.y / dt, Time.deltaTime * 10f);
                 Animated.SetFloat(SpeedId, down ? 0f : speed);
                 Animated.SetBool(DownId, down);
                 if (Posed)
@@ -137,10 +137,10 @@ namespace Submersion
                     down ? new Vector3(0.6f, 0.25f, 0f) : Vector3.zero, Time.deltaTime * 8f);
             }
             // Même mesure que pour l'Animator : horizontale, plafonnée, lissée.
-            var moved = transform.position - previous;
-            moved.y = 0f;
+            var delta = transform.position - previous;
+            delta.y = 0f;
             previous = transform.position;
-            float measured = moved.magnitude / Mathf.Max(0.001f, Time.deltaTime);
+            float measured = delta.magnitude / Mathf.Max(0.001f, Time.deltaTime);
             speed = Mathf.Lerp(speed, measured > 12f ? 0f : measured, Time.deltaTime * 12f);
             stride += speed * Time.deltaTime * 3f;
             // Swing reaches its full 27° from 2 m/s upward. At 1 m/s it peaks at 13.5°.
