@@ -258,10 +258,13 @@ namespace Submersion
                 if (!Application.isBatchMode)
                 {
                     var modes = Resolutions;
-                    // With three modes, index 5 or -1 keeps Screen.currentResolution.
+                    // With three modes, index 5 or -1 keeps the window's size when windowed,
+                    // otherwise Screen.currentResolution.
                     Resolution r = ResolutionIndex >= 0 && ResolutionIndex < modes.Length
                         ? modes[ResolutionIndex]
-                        : Screen.currentResolution;
+                        : ScreenMode == FullScreenMode.Windowed
+                            ? new Resolution { width = Screen.width, height = Screen.height }
+                            : Screen.currentResolution;
                     // Apply runs after every setting change. This check keeps a volume change from
                     // resetting the display.
                     if (Screen.fullScreenMode != ScreenMode
