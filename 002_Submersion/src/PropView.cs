@@ -33,6 +33,7 @@ namespace Submersion
         float drop = -1;
         Newtonsoft.Json.Linq.JToken when, value;
         float shown = -1;
+        bool posed;
         Vector3[] scales;
         MaterialPropertyBlock block;
         static readonly int Emission = Shader.PropertyToID("_EmissionColor");
@@ -313,7 +314,8 @@ namespace Submersion
             var rustle = direction == 0 ? 3f * Mathf.Sin(Time.time * 0.7f)
                 : 9f * (Mathf.PerlinNoise(Time.time * 3.2f, 0) - 0.5f);
             // 60° a second, so a full 62° tilt takes about 1 s.
-            shown = shown < 0 ? want : Mathf.MoveTowards(shown, want, Time.deltaTime * 60f);
+            shown = !posed ? want : Mathf.MoveTowards(shown, want, Time.deltaTime * 60f);
+            posed = true;
             Pivot.localRotation = Quaternion.Euler(-(shown + rustle), 0, 0);
         }
     }
