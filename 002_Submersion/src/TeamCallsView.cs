@@ -55,7 +55,7 @@ namespace Submersion
                     bool behind = wsp.z < 0f;
                     if (behind)
                     {
-                        wsp = -wsp; // miroir quand c'est derrière
+                        wsp = new Vector3(Screen.width - wsp.x, Screen.height - wsp.y, -wsp.z); // miroir quand c'est derrière
                     }
 
                     float sx = wsp.x / scale;
