@@ -89,7 +89,8 @@ namespace Submersion
 				return;
 			}
 			var at = transform.parent != null ? transform.parent.TransformPoint(transform.localPosition + Impact) : transform.localPosition + Impact;
-			Pool.AddSource(at, 0.7f + strength * 0.9f, strength * 0.8f, Impact, 0.9f);
+			var dir = transform.parent != null ? transform.parent.TransformDirection(Impact) : Impact;
+			Pool.AddSource(at, 0.7f + strength * 0.9f, strength * 0.8f, dir, 0.9f);
 		}
 	}
 }
