@@ -475,18 +475,18 @@ public sealed class FloorRuntime
             if (Expr.True(hint.Until, this.Engine.Get) && hint.Until is not null)
                 continue;
             this.hintLevel.TryGetValue(hint.Id, out int level);
-            if (hint.Levels.Count == 0)
+            if (level >= hint.Levels.Count)
                 continue;
             // The wait runs from the later of the last progress event and the last time this hint
             // fired. For example, 60 seconds at 10 ticks a second is 600 ticks.
             int since = System.Math.Max(this.LastProgressTick, this.hintTick.TryGetValue(hint.Id, out int last) ? last : 0);
             int wait = (int)System.Math.Round((level == 0 ? hint.After : hint.Next) * this.Engine.TickRate);
             if (now - since < wait)
-                return;
-            this.hintLevel[hint.Id] = 1;
+                continue;
+            this.hintLevel[hint.Id] = level + 1;
             this.hintTick[hint.Id] = now;
-            this.pending.Add(new Effect { Name = "say", Args = new JToken[] { "echo", hint.Levels[0] } });
-            this.pending.Add(new Effect { Name = "hint", Args = new JToken[] { hint.Id, 1 } });
+            this.pending.Add(new Effect { Name = "say", Args = new JToken[] { "echo", hint.Levels[level] } });
+            this.pending.Add(new Effect { Name = "hint", Args = new JToken[] { hint.Id, level + 1 } });
             return;
         }
     }

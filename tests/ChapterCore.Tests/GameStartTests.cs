@@ -19,11 +19,14 @@ public class GameStartTests : GameRun
     [Fact]
     public void HostOpensALocalSessionAndStartsFloorN7()
     {
-        string output = Play(Host, "wait 1\nscreen\npress Escape\nscreen\n");
+        string output = Play(Host, "wait 1\nscreen\npress Escape\nscreen\nwait 110\n");
         Assert.Contains("CHAPTER_LOGIC N-7", output);
         Assert.Contains("box: N−7", output);
         Assert.Contains("OBJECTIF — N−7 · Salle des pompes", output);
         Assert.Contains("label: Session locale ouverte · 4 places", output);
+        // With no progress, ÉCHO gives the code hint's pages one after the other.
+        Assert.Contains("CHAPTER_SAY echo : Le code de la porte est noté quelque part dans le sas.", output);
+        Assert.Contains("CHAPTER_SAY echo : Lisez la note froissée du sas, puis tapez son code au clavier du poste.", output);
     }
 
     [Fact]
