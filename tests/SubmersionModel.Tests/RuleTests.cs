@@ -46,11 +46,12 @@ public class RuleTests
             { ""id"": ""v"", ""type"": ""soupape"" } ],
           ""rules"": [
             { ""on"": ""k.opened"", ""do"": [[""open"", ""k""]] },
-            { ""on"": ""k.ok"", ""when"": 1, ""do"": [[""set"", ""tick"", 1], [""danse""]] } ],
+            { ""on"": ""k.ok"", ""when"": 1, ""do"": [[""set"", ""tick"", 1], [""danse""]] },
+            { ""on"": ""k.ok"", ""do"": [[[""event""], ""e""]] } ],
           ""hints"": [ { ""id"": ""h"", ""requires"": ""perdu"" } ] }"));
         foreach (var expected in new[] { "paramètre inconnu « digits »", "paramètre « code » obligatoire", "type inconnu « soupape »",
                                           "événement inconnu « k.opened »", "est un keypad, attendu door", "il faut « on » ou « when »",
-                                          "« tick » est en lecture seule", "action inconnue « danse »", "aucun palier", "variable inconnue « perdu »" })
+                                          "« tick » est en lecture seule", "action inconnue « danse »", "action vide", "aucun palier", "variable inconnue « perdu »" })
             Assert.Contains(errors, e => e.Contains(expected));
     }
 

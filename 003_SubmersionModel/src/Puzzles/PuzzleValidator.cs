@@ -162,7 +162,7 @@ public static class PuzzleValidator
         foreach (var rule in data.Rules)
         {
             foreach (var act in rule.Do.Concat(rule.Else))
-                if (act.Count > 1 && (string?)act[0] == "event" && act[1].Type == JTokenType.String)
+                if (act.Count > 1 && act[0].Type == JTokenType.String && (string?)act[0] == "event" && act[1].Type == JTokenType.String)
                     events.Add((string)act[1]!);
         }
 
