@@ -130,10 +130,9 @@ namespace Submersion.Model
             // a slot.
             HashSet<string> filled = new HashSet<string>(Videos.Values.Where(v => v != null));
             int studio = Videos.Values.Count(v => v == Studio);
-            // A synthesis is reachable when the videos assigned to the Studio plus its cases that
-            // hold at least one video total 2 or more. For example, 1 Studio video and 1 filled
-            // case give 2, so the synthesis is reachable; 0 and 1 give 1, so it is listed.
-            return Syntheses.Where(s => !(studio + s.Cases.Count(c => filled.Contains(c)) >= 2))
+            // A synthesis is reachable when the videos assigned to the Studio number at least its
+            // Studio count and each of its cases holds at least one video.
+            return Syntheses.Where(s => !(studio >= s.Studio && s.Cases.All(c => filled.Contains(c))))
                 .Select(s => s.Id).ToList();
         }
 
