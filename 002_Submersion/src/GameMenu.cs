@@ -464,8 +464,8 @@ namespace Submersion
                 // Cancel presses the first button with the "retour" class. The three button
                 // factories add that class only when the text is exactly "Retour", so a back
                 // button with any other label is not reached by cancel.
-                var go = buttons.FirstOrDefault(b => b.ClassListContains("retour"));
-                if (go != null) Press(go);
+                var backButton = buttons.FirstOrDefault(b => b.ClassListContains("retour"));
+                if (backButton != null) Press(backButton);
             }
         }
 

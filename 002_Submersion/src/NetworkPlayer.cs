@@ -41,7 +41,7 @@ public sealed class NetworkPlayer : NetworkBehaviour {
     private readonly HoldToggle aidLatch = new HoldToggle();
     private float nextAction, nextPush, nextPing;
     internal bool AutomatedInput;
-    private float fHeldSince;
+    private float helpHeldSince;
     private bool countdownSent;
     private float stunnedUntil;
     private Vector3 knockback;
@@ -96,9 +96,9 @@ public sealed class NetworkPlayer : NetworkBehaviour {
         bool wantsRescue = emergencyLatch.Update(Controls.Pressed(Act.Emergency), Controls.Held(Act.Emergency), GameSettings.HoldToggle)
             && !CanAct && !SessionController.Instance.MenuOpen && k != null;
         if (CanAct) emergencyLatch.Reset();
-        bool target = active && Focus != null && Focus.TryGetComponent(out PlayerSurvival targetSurvival) && targetSurvival.Downed.Value;
-        bool wantsAid = target && aidLatch.Update(Controls.Pressed(Act.Interact), Controls.Held(Act.Interact), GameSettings.HoldToggle);
-        if (!target) aidLatch.Reset();
+        bool focusDowned = active && Focus != null && Focus.TryGetComponent(out PlayerSurvival targetSurvival) && targetSurvival.Downed.Value;
+        bool wantsAid = focusDowned && aidLatch.Update(Controls.Pressed(Act.Interact), Controls.Held(Act.Interact), GameSettings.HoldToggle);
+        if (!focusDowned) aidLatch.Reset();
         bool wantsShare = active && Focus != null && Focus.TryGetComponent(out PlayerSurvival teammate)
             && !teammate.Downed.Value && PlayerSurvival.CanShare(survival, teammate);
         wantsShare = Controls.Holding("air", Act.Interact, wantsShare ? Focus : null);
@@ -113,11 +113,11 @@ public sealed class NetworkPlayer : NetworkBehaviour {
         recovering = wantsRescue;
         if (!CanAct && !SessionController.Instance.MenuOpen && Controls.Pressed(Act.Help)) PingRpc(ulong.MaxValue);
         if (!active) return;
-        if (Controls.Pressed(Act.Help)) { fHeldSince = Time.unscaledTime; countdownSent = false; }
-        if (Controls.Held(Act.Help) && !countdownSent && fHeldSince > 0f && Time.unscaledTime - fHeldSince >= 1f) { countdownSent = true; CountdownRpc(); }
-        if (Controls.Released(Act.Help) && fHeldSince > 0f) {
+        if (Controls.Pressed(Act.Help)) { helpHeldSince = Time.unscaledTime; countdownSent = false; }
+        if (Controls.Held(Act.Help) && !countdownSent && helpHeldSince > 0f && Time.unscaledTime - helpHeldSince >= 1f) { countdownSent = true; CountdownRpc(); }
+        if (Controls.Released(Act.Help) && helpHeldSince > 0f) {
             if (!countdownSent) PingRpc(Focus != null ? Focus.NetworkObjectId : ulong.MaxValue);
-            fHeldSince = 0f;
+            helpHeldSince = 0f;
         }
         if (Controls.Pressed(Act.Interact) && Focus != null) InteractRpc(Focus.NetworkObjectId);
         if (Controls.Pressed(Act.Hint) && ChapterNet.Instance != null) ChapterNet.Instance.AskHint();
@@ -485,15 +485,15 @@ public sealed class NetworkPlayer : NetworkBehaviour {
 
     [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
     private void UseRpc(int device, byte action, int value) {
-        ChapterNet session = ChapterNet.Instance;
-        if (session == null || !session.Ready || !CanAct) return;
-        PuzzleData data = session.Data;
+        ChapterNet net = ChapterNet.Instance;
+        if (net == null || !net.Ready || !CanAct) return;
+        PuzzleData data = net.Data;
         if (device < 0 || device >= data.Devices.Count) return;
         DeviceData target = data.Devices[device];
         string actionName = ChapterNet.ActionName(target, action);
         if (actionName == null) return;
         if (target.Type == "door" && actionName == "open") value = BadgeLevel();
-        if (target.Type == "receptacle" && actionName == "insert" && session.Engine.Get(target.Id + ".present") == 0) {
+        if (target.Type == "receptacle" && actionName == "insert" && net.Engine.Get(target.Id + ".present") == 0) {
             ItemKind? kind = ChapterNet.ItemOf(target.Text("item"));
             bool consumed = kind.HasValue ? TryConsume(kind.Value) : TryConsumeItem(target.Text("item"));
             if (!consumed) {
@@ -501,8 +501,8 @@ public sealed class NetworkPlayer : NetworkBehaviour {
                 return;
             }
         }
-        var result = session.HostUse(target.Id, actionName, value, this);
-        Debug.Log($"CHAPTER_USE {OwnerClientId} {target.Id}.{actionName}({value}) -> {result} @{session.FloorSeconds}s");
+        var result = net.HostUse(target.Id, actionName, value, this);
+        Debug.Log($"CHAPTER_USE {OwnerClientId} {target.Id}.{actionName}({value}) -> {result} @{net.FloorSeconds}s");
     }
 
     public void ResetForRound(Vector3 position) {

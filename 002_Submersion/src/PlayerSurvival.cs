@@ -39,9 +39,9 @@ namespace Submersion
         private void LateUpdate()
         {
             if (!IsServer || !IsSpawned || DraggedBy.Value == ulong.MaxValue) return;
-            NetworkObject donor;
-            if (!(Downed.Value && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(DraggedBy.Value, out donor) &&
-                donor != null && donor.TryGetComponent(out NetworkPlayer other) && other.CanAct &&
+            NetworkObject dragger;
+            if (!(Downed.Value && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(DraggedBy.Value, out dragger) &&
+                dragger != null && dragger.TryGetComponent(out NetworkPlayer other) && other.CanAct &&
                 Vector3.Distance(other.transform.position,transform.position)<8f))
                 DraggedBy.Value = ulong.MaxValue;
         }

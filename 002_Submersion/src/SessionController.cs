@@ -77,13 +77,13 @@ public sealed class SessionController : MonoBehaviour {
         // string.
         if (Busy || Network.IsListening || leaving) return; Busy = true; Network.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(CoopRules.Protocol);
         Status = host ? "Ouverture de la session…" : "Connexion à l'équipe…";
-        try { slots.Clear(); var transport = Transport(false); var (address, target) = CoopRules.SplitAddress(ip, port);
+        try { slots.Clear(); var transport = Transport(false); var (address, targetPort) = CoopRules.SplitAddress(ip, port);
             // A client given a host name connects to its first IPv4 address. It throws if that
             // name has none.
             if (!host && !IPAddress.TryParse(address, out _)) address = (Array.Find(await Dns.GetHostAddressesAsync(address), a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString()) ?? throw new InvalidOperationException("No IPv4 address for " + address);
             // A host listens on all interfaces, so other machines can reach it, even though its
             // own client side uses 127.0.0.1.
-            transport.SetConnectionData(address, target, host ? "0.0.0.0" : null);
+            transport.SetConnectionData(address, targetPort, host ? "0.0.0.0" : null);
             if (!(host ? Network.StartHost() : Network.StartClient())) throw new InvalidOperationException("Transport failed to start."); await WaitForConnection();
             Status = host ? "Session locale ouverte · 4 places" : "Équipe rejointe"; SetMenu(false);
         } catch (Exception ex) {
@@ -124,10 +124,10 @@ public sealed class SessionController : MonoBehaviour {
             UnityEngine.Debug.Log("SESSION_CODE " + JoinCode);
             Status = "Équipe connectée"; SetMenu(false);
         } catch (Exception ex) {
-            var transport = Network != null ? Network.DisconnectReason : "";
+            var disconnectReason = Network != null ? Network.DisconnectReason : "";
             string refused = HostRefusal();
-            UnityEngine.Debug.LogWarning("SESSION_FAIL " + relayPath + " " + Describe(ex) + (string.IsNullOrEmpty(transport) ? "" : (refused.Length > 0 ? " | refus de l'hôte : " : " | transport : ") + transport));
-            LastError = "Submersion " + UnityEngine.Application.version + " · en ligne " + relayPath + " · " + (host ? "hôte" : "code " + joinCode) + " · " + Describe(ex) + (string.IsNullOrEmpty(transport) ? "" : " | " + transport);
+            UnityEngine.Debug.LogWarning("SESSION_FAIL " + relayPath + " " + Describe(ex) + (string.IsNullOrEmpty(disconnectReason) ? "" : (refused.Length > 0 ? " | refus de l'hôte : " : " | transport : ") + disconnectReason));
+            LastError = "Submersion " + UnityEngine.Application.version + " · en ligne " + relayPath + " · " + (host ? "hôte" : "code " + joinCode) + " · " + Describe(ex) + (string.IsNullOrEmpty(disconnectReason) ? "" : " | " + disconnectReason);
             await CleanupSession();
             Status = InternetFailure(ex, refused, host);
             UnityEngine.Debug.LogWarning("SESSION_STATUS " + Status);

@@ -54,10 +54,10 @@ namespace Submersion
 			}
 			// A and B may be in either order; only the absolute difference and the higher level
 			// matter.
-			var low = A.Level;
-			var high = B.Level;
-			var head = Mathf.Abs(low - high);
-			var full = Mathf.Max(low, high);
+			var levelA = A.Level;
+			var levelB = B.Level;
+			var head = Mathf.Abs(levelA - levelB);
+			var full = Mathf.Max(levelA, levelB);
 			// No water to move, a sealed door, or nothing standing against it.
 			var wanted = passage && head > 0.03f && full > 0.05f ? Mathf.Clamp01(head / 0.35f) : 0f;
 			// Eases at 1.5 per second, so a sealed door to full flow takes about 0.67 s, and the
@@ -65,7 +65,7 @@ namespace Submersion
 			flow = Mathf.MoveTowards(flow, wanted, dt * 1.5f);
 
 			// The deeper pool is the source. On equal levels A counts as the source.
-			var source = low < high ? B : A;
+			var source = levelA < levelB ? B : A;
 			var sink = source == A ? B : A;
 			// Head pushes it, so it drops where the sea comes from and lands on the far side and rises there.
 			var pushed = (source == A ? Normal : -Normal).normalized;
