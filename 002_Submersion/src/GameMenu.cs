@@ -768,7 +768,7 @@ namespace Submersion
             if (slotsOpen)
             {
                 VisualElement slots = Box(col, "choix-ligne");
-                for (int i = 1; i <= 3; i++)
+                for (int i = 1; i <= SaveSlots.Count; i++)
                 {
                     // The loop variable is shared by all the closures in a for loop, so each
                     // button captures its own copy.
@@ -809,7 +809,7 @@ namespace Submersion
             if (journal || (save?.Challenges?.Count ?? 0) > 0)
                 MenuButton("Chronique", () => Show(Screen.Chronicle), col, "ce qui s'est passé, étage par étage");
             if (ChapterNet.Slots.MostRecent() != null || ChapterNet.TeamCopies.List().Count > 0)
-                MenuButton("Parties sauvegardées", () => Show(Screen.Slots), col, string.Format(Loc.L("{0} emplacements"), 3));
+                MenuButton("Parties sauvegardées", () => Show(Screen.Slots), col, string.Format(Loc.L("{0} emplacements"), SaveSlots.Count));
             CosmeticCatalog catalog = CosmeticsStore.Catalog;
             MenuButton("Profil", () => Show(Screen.Profile), col,
                 string.Format(Loc.L("{0} cosmétiques sur {1}"), catalog.Items.Count(CosmeticsStore.Profile.Unlocked), catalog.Items.Count));
@@ -1019,7 +1019,7 @@ namespace Submersion
             VisualElement col = Column("CONTINUER", save != null ? string.Format(Loc.L("emplacement {0} · étage {1} · {2}"), ChapterNet.Slot, Pretty(save.Floor), SaveDate()) : null);
             MenuButton("Reprendre la partie", () => Continue(Pending.HostInternet), col, "en ligne · un code à donner à l'équipe", enabled: !session.Busy && save != null, kind: "bouton-principal detail-visible");
             if (ChapterNet.Slots.MostRecent() != null || ChapterNet.TeamCopies.List().Count > 0)
-                MenuButton("Autre sauvegarde", () => Show(Screen.Slots), col, string.Format(Loc.L("{0} emplacements"), 3));
+                MenuButton("Autre sauvegarde", () => Show(Screen.Slots), col, string.Format(Loc.L("{0} emplacements"), SaveSlots.Count));
             if (!string.IsNullOrEmpty(session.Status) && session.Busy) Text(session.Status, "statut", col);
             VisualElement liens = Box(col, "liens");
             Link("Réseau local ou VPN…", () => Continue(Pending.HostLocal), liens, enabled: !session.Busy && save != null);

@@ -83,7 +83,7 @@ namespace Submersion
             if (!found) { Destroy(model); model = null; return; }
             // Taille manquante : envergure de 20 cm par défaut.
             float envelope = size == null ? .20f
-                : Mathf.Max(.05f, (float)Mathf.Max((float)size[0], Mathf.Max((float)size[1], (float)size[2])));
+                : Mathf.Max(.05f, Mathf.Max((float)size[0], Mathf.Max((float)size[1], (float)size[2])));
             // A 2 m model with a 0.20 envelope gives a scale of 0.1. The floor avoids dividing by
             // zero for flat bounds.
             float scale = envelope / Mathf.Max(.0001f,

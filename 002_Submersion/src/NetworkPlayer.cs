@@ -179,9 +179,9 @@ public sealed class NetworkPlayer : NetworkBehaviour {
             verticalSpeed = Mathf.Max(-25f, verticalSpeed - 18f * Time.deltaTime);
         }
         int coldLevel = survival != null ? survival.Cold.Value : 0;
-        if (coldLevel >= 100) sprint = false;
+        if (coldLevel >= ColdMeter.Max) sprint = false;
         Vector3 v = transform.TransformDirection(new Vector3(input.x, 0f, input.y).normalized) * (sprint && !Dragging ? 7f : 4.5f);
-        if (coldLevel >= 50) v *= 0.8f;
+        if (coldLevel >= ColdMeter.Slow) v *= 0.8f;
         if (Swimming) v *= 0.55f;
         if (Dragging) v *= DragFactor;
         else if (!float.IsNaN(surface)) v *= Mathf.Lerp(1f, DragFactor, Mathf.Clamp01((surface - transform.position.y) / 1.05f));
@@ -223,9 +223,9 @@ public sealed class NetworkPlayer : NetworkBehaviour {
         if (target.TryGetComponent(out item) && item.Portable && item.Holder.Value == ulong.MaxValue)
             prompt = "Prendre " + item.Label;
         else if (target.TryGetComponent(out PlayerSurvival wounded) && wounded.Downed.Value)
-            prompt = string.Format(Loc.L("Maintenir E · Réanimer {0} %"), wounded.RescueProgress.Value * 100 / 8) + (wounded.DraggedBy.Value == ulong.MaxValue ? string.Format(Loc.L("   ·   {0} : le tirer"), Controls.Display(Act.Drop)) : "");
+            prompt = string.Format(Loc.L("Maintenir E · Réanimer {0} %"), wounded.RescueProgress.Value * 100 / SurvivalState.RescueRequired) + (wounded.DraggedBy.Value == ulong.MaxValue ? string.Format(Loc.L("   ·   {0} : le tirer"), Controls.Display(Act.Drop)) : "");
         else if (target.TryGetComponent(out PlayerSurvival teammate) && PlayerSurvival.CanShare(survival, teammate))
-            prompt = string.Format(Loc.L("Maintenir E · Partager ton air (équipier à {0} %)"), teammate.Air.Value * 100 / 80);
+            prompt = string.Format(Loc.L("Maintenir E · Partager ton air (équipier à {0} %)"), teammate.Air.Value * 100 / SurvivalState.MaxAir);
         if (prompt == null) return false;
         Prompt = "E  ·  " + prompt;
         Focus = target;
@@ -457,7 +457,7 @@ public sealed class NetworkPlayer : NetworkBehaviour {
         Transform lead = dragger.transform;
         ChapterFlow flow = ChapterFlow.Instance;
         bool ascending = flow != null && flow.Phase.Value == ChapterFlow.Stage.Ascending
-            && lead.position.y > flow.Floor.Value * 8f + 0.6f && lead.position.y < (flow.Floor.Value + 1) * 8f - 0.3f;
+            && lead.position.y > flow.Floor.Value * ChapterFlow.FloorHeight + 0.6f && lead.position.y < (flow.Floor.Value + 1) * ChapterFlow.FloorHeight - 0.3f;
         Vector3 forward = lead.forward;
         forward.y = 0f;
         Vector3 goal = ascending ? lead.position - Vector3.up * 0.9f

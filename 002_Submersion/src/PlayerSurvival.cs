@@ -10,7 +10,7 @@ namespace Submersion
     public sealed class PlayerSurvival : NetworkBehaviour
     {
         internal static readonly List<PlayerSurvival> All = new();
-        public readonly NetworkVariable<int> Air = new(80);
+        public readonly NetworkVariable<int> Air = new(SurvivalState.MaxAir);
         public readonly NetworkVariable<int> RescueProgress = new();
         public readonly NetworkVariable<int> EmergencyProgress = new();
         public readonly NetworkVariable<bool> Downed = new();
@@ -68,7 +68,7 @@ namespace Submersion
             if (!IsServer) return;
             if (shower)
                 dose.Shower();
-            else if (!Model.Downed && dose.Tick(seconds, exposed, 5d))
+            else if (!Model.Downed && dose.Tick(seconds, exposed, DoseMeter.Rate))
             {
                 Model.Downed = true;
                 Note("dose_max", Name);
@@ -157,7 +157,7 @@ namespace Submersion
                 {
                     // The transfer is the donor's kit share units, or 3 without a kit, capped so
                     // the receiver never passes 80 air; at 78 air only 2 move.
-                    var move = System.Math.Min(gift.player.TryGetComponent(out PlayerKit giveKit) ? SpecialtyTools.ShareUnits(giveKit.Kit) : 3, 80 - Model.Air);
+                    var move = System.Math.Min(gift.player.TryGetComponent(out PlayerKit giveKit) ? SpecialtyTools.ShareUnits(giveKit.Kit) : 3, SurvivalState.MaxAir - Model.Air);
                     other.Model.Air -= move; Model.Air += move;
                     other.Publish();
                 }
@@ -168,7 +168,7 @@ namespace Submersion
             // The emergency window is open for 0.6 s after the last accepted request.
             var revived = Model.Tick(danger, helpingNow, Time.unscaledTime - emergencyAt <= 0.6f, hold: hold);
             // A frozen diver who is not downed is held at no more than 25 air.
-            if (cold.Frozen && !Model.Downed && Model.Air > 25) Model.Air = 25;
+            if (cold.Frozen && !Model.Downed && Model.Air > ColdMeter.FrozenAir) Model.Air = ColdMeter.FrozenAir;
             if (!wasDown && Model.Downed) OnDown();
             else if (wasDown && !Model.Downed)
             {

@@ -257,7 +257,7 @@ namespace Submersion
                 {
                     // Measured in server time from the shared ascent start, so every client blends
                     // alike. The blend spans 12 s and then holds at 1.
-                    float along = Mathf.Clamp01((float)(NetworkManager.Singleton.ServerTime.Time - chapter.AscentStart.Value) / 12f);
+                    float along = Mathf.Clamp01((float)(NetworkManager.Singleton.ServerTime.Time - chapter.AscentStart.Value) / ChapterFlow.AscentSeconds);
                     want = Grade.Lerp(want, For(ChapterFlow.FloorContent[floor + 1]), Mathf.SmoothStep(0f, 1f, along));
                 }
             }
@@ -277,7 +277,7 @@ namespace Submersion
 
             // Air is taken as a fraction of 80. lowAir starts below 40% and reaches 1 at empty:
             // air 16 gives 0.2, so lowAir is 0.5.
-            float airFrac = has ? (float)surv.Air.Value / 80f : 1f;
+            float airFrac = has ? (float)surv.Air.Value / SurvivalState.MaxAir : 1f;
             bool downed = has && surv.Downed.Value;
 
             // A collapse sets the same vignette a real drowning does.

@@ -116,7 +116,7 @@ public sealed class SessionController : MonoBehaviour {
             // The host always allocates over DTLS. Only a joining client may fall back to
             // WebSockets.
             if (host) { Transport(false); relayPath = "dtls";
-                session = await MultiplayerService.Instance.CreateSessionAsync(new SessionOptions { MaxPlayers = 4, IsPrivate = true, Name = "Submersion · Expédition" }.WithRelayNetwork()); }
+                session = await MultiplayerService.Instance.CreateSessionAsync(new SessionOptions { MaxPlayers = CoopRules.MaxPlayers, IsPrivate = true, Name = "Submersion · Expédition" }.WithRelayNetwork()); }
             else session = await JoinAsync(joinCode.Trim().ToUpperInvariant());
             // The join code is only shown once a connection is made. A failed attempt leaves it
             // empty.
