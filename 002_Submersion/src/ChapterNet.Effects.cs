@@ -200,7 +200,7 @@ namespace Submersion
                 if (d.Type != "gather") continue;
                 double[] rect = runtime.Floor.Room(d.Room ?? "")?.Rect;
                 if (rect == null) continue;
-                int here = 0;
+                int inRoom = 0;
                 foreach (var player in NetworkManager.ConnectedClients.Values)
                 {
                     // A player with no object is placed far below any floor, so it is never
@@ -210,11 +210,11 @@ namespace Submersion
                     // height band keeps players on another floor above the same rectangle from
                     // counting.
                     if (pos.x >= rect[0] && pos.x <= rect[2] && pos.z >= rect[1] && pos.z <= rect[3] && Mathf.Abs(pos.y - Lift) < 3f)
-                        here++;
+                        inRoom++;
                 }
                 // The engine is told only when the count changes, not on every recount.
-                if (runtime.Engine.Get(d.Id + ".count") != here)
-                    runtime.Use(d.Id, "count", here);
+                if (runtime.Engine.Get(d.Id + ".count") != inRoom)
+                    runtime.Use(d.Id, "count", inRoom);
             }
         }
 
@@ -248,14 +248,14 @@ namespace Submersion
                 case "video":
                     if (effect.Str(0) != "unlock") break;
                     string clip = effect.Str(1);
-                    VideoData td = Content().Data.Videos.FirstOrDefault(v => v.Id == clip);
-                    double[] rect = runtime.Floor.Room(td?.Room ?? "")?.Rect;
+                    VideoData video = Content().Data.Videos.FirstOrDefault(v => v.Id == clip);
+                    double[] rect = runtime.Floor.Room(video?.Room ?? "")?.Rect;
                     // With no known room, the clip plays at head height above the floor's origin.
                     Vector3 at = rect != null ? new Vector3((float)(rect[0] + rect[2]) / 2, Lift + 1.6f, (float)(rect[1] + rect[3]) / 2) : Vector3.up * (Lift + 1.6f);
                     // La découverte alimente le carnet (§17).
                     bool corrupted = Content().Data.Videos.FirstOrDefault(v => v.Id == clip)?.Discovery == "corrupted";
                     // The campaign is saved only when Add reports a new entry.
-                    if (Campaign != null && Campaign.Notebook.Add(clip, runtime.Floor.Id, td?.Room, corrupted, Finder(at)))
+                    if (Campaign != null && Campaign.Notebook.Add(clip, runtime.Floor.Id, video?.Room, corrupted, Finder(at)))
                     {
                         SaveCampaign();
                     }
@@ -265,10 +265,10 @@ namespace Submersion
                     // Only a warned condemnation speaks, and only while something useful is still
                     // in the room.
                     if (effect.Str(1) != "warned" || !HoldsSomethingUseful(effect.Str(0))) break;
-                    string[] did = { "echo.salle_utile.1", "echo.salle_utile.2", "echo.salle_utile.3" };
+                    string[] usefulRoomLines = { "echo.salle_utile.1", "echo.salle_utile.2", "echo.salle_utile.3" };
                     // The line is picked from the room id's hash on the host; only the chosen key
                     // goes out to the players.
-                    SayRpc(SpeakerCode("echo"), did[Mathf.Abs((effect.Str(0) ?? "").GetHashCode()) % did.Length]);
+                    SayRpc(SpeakerCode("echo"), usefulRoomLines[Mathf.Abs((effect.Str(0) ?? "").GetHashCode()) % usefulRoomLines.Length]);
                     break;
                 case "end_chapter":
                     Completed.Value = true;
@@ -550,10 +550,9 @@ namespace Submersion
             StartCoroutine(HoldRoomsDuringAutoplay());
             Debug.Log($"CHAPTER_AUTOPLAY début {id}");
             ChapterVoice.Instance?.Say("echo", "Pilotage automatique : je résous l'étage pour vous.", null);
-            PuzzleEngine engine0 = runtime.Engine;
             // One step is one engine tick of real time, taken from the engine at the start of the
             // replay.
-            var step = new WaitForSeconds(1f / engine0.TickRate);
+            var step = new WaitForSeconds(1f / runtime.Engine.TickRate);
             foreach (SolutionStep s in chosen.Steps)
             {
                 // The replay stops if the runtime is gone or another floor has loaded.

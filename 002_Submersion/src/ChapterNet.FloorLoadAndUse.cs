@@ -31,9 +31,9 @@ namespace Submersion
             if (CampaignJson == null)
                 throw new ContentException("ChapterNet : campaign.json non référencé (régénérer les scènes)");
             return campaign = ContentLoader.FromJson(CampaignJson.text,
-                id => ik(FloorJson, id) ?? throw new ContentException("étage " + id + " non référencé"),
-                id => ik(PuzzlesJson, id + ".puzzles"),
-                id => ik(SolutionsJson, id + ".solution"),
+                id => AssetText(FloorJson, id) ?? throw new ContentException("étage " + id + " non référencé"),
+                id => AssetText(PuzzlesJson, id + ".puzzles"),
+                id => AssetText(SolutionsJson, id + ".solution"),
                 AdvisorJson != null ? AdvisorJson.text : null);
         }
 
@@ -209,7 +209,7 @@ namespace Submersion
             airlocks = null;
             runtime = new FloorRuntime(content.Floor(floorId), Data,
                     ChapterState.FloorSeed(seed, floorId), players,
-                    content.Data.Rules.OpeningFloor, (Difficulty)((int?)Campaign?.Difficulty ?? 0),
+                    content.Data.Rules.OpeningFloor, Campaign?.Difficulty ?? Difficulty.Standard,
                     Campaign?.Memory);
             runtime.UseRetries(Campaign?.Retries);
             if (Campaign?.NgPlus == true && runtime.Incidents != null)
@@ -291,38 +291,38 @@ namespace Submersion
             // slot 1.
             runtime.Actor = actor != null ? Crew.Short((int)(actor.OwnerClientId % 4)) : null;
             var kit = actor != null ? actor.GetComponent<PlayerKit>() : null;
-            bool aqualung = false;
-            string holdToken = null, holdSubject = null;
+            bool passkeyReady = false;
+            string overrideDoor = null, passkeyLeak = null;
             if (dev?.Type == "leak" && action == "repair" && actor != null
                 && dev.Params.ContainsKey("keySeconds"))
             {
-                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
-                value = aqualung ? 1 : 0;
-                if (aqualung) holdSubject = dev.Id;
+                passkeyReady = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
+                value = passkeyReady ? 1 : 0;
+                if (passkeyReady) passkeyLeak = dev.Id;
             }
-            // The leak's ".fixed" value is read before the use, so the aqualung is spent only when
+            // The leak's ".fixed" value is read before the use, so the passkey is spent only when
             // this call turns it from 0 to nonzero. A repair that fails or repeats costs nothing.
-            int leakBefore = holdSubject != null ? runtime.Engine.Get(holdSubject + ".fixed") : 0;
+            int leakBefore = passkeyLeak != null ? runtime.Engine.Get(passkeyLeak + ".fixed") : 0;
             if (dev?.Type == "manual_override" && action == "hold" && actor != null)
             {
-                aqualung = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
-                value = aqualung ? 1 : 0;
-                holdToken = dev.Text("door");
+                passkeyReady = kit != null && kit.ServerReady(SpecialtyTool.Passkey);
+                value = passkeyReady ? 1 : 0;
+                overrideDoor = dev.Text("door");
             }
-            // Same rule for the held door: the aqualung is spent only when this hold opens a
+            // Same rule for the held door: the passkey is spent only when this hold opens a
             // closed door.
-            int doorBefore = holdToken != null ? runtime.Engine.Get(holdToken + ".open") : 0;
+            int doorBefore = overrideDoor != null ? runtime.Engine.Get(overrideDoor + ".open") : 0;
             // Read before the use so that the CO2 charge and the empty-extinguisher conversion
             // apply only to a fire that was burning when the gesture came in.
             bool burning = dev?.Type == "fire" && runtime.Engine.Get(device + ".burning") != 0;
             /// La lance est le geste d'éteindre un feu allumé, pas un préalable décoratif.
-            bool extinct = false;
+            bool extinguisherReady = false;
             if (dev?.Type == "fire" && action == "extinguish" && actor != null)
             {
-                extinct = kit != null && kit.ServerReady(SpecialtyTool.Extinguisher);
+                extinguisherReady = kit != null && kit.ServerReady(SpecialtyTool.Extinguisher);
                 // Without a ready CO2 kit, the actor must carry "extincteur". The actor is cleared
                 // before the early return so no later use is attributed to this player.
-                if (!extinct && !actor.Carries("extincteur"))
+                if (!extinguisherReady && !actor.Carries("extincteur"))
                 {
                     runtime.Actor = null;
                     return UseResult.Refused;
@@ -331,13 +331,13 @@ namespace Submersion
             var result = actor == null
                 ? runtime.Use(device, action, value)
                 : runtime.Use(device, action, value, actor.OwnerClientId.ToString());
-            if (aqualung && holdToken != null
-                && doorBefore == 0 && runtime.Engine.Get(holdToken + ".open") != 0)
+            if (passkeyReady && overrideDoor != null
+                && doorBefore == 0 && runtime.Engine.Get(overrideDoor + ".open") != 0)
                 kit.ServerSpend(SpecialtyTool.Passkey);
-            if (holdSubject != null
-                && leakBefore == 0 && runtime.Engine.Get(holdSubject + ".fixed") != 0)
+            if (passkeyLeak != null
+                && leakBefore == 0 && runtime.Engine.Get(passkeyLeak + ".fixed") != 0)
                 kit.ServerSpend(SpecialtyTool.Passkey);
-            if (extinct && burning)
+            if (extinguisherReady && burning)
             {
                 kit.ServerSpend(SpecialtyTool.Extinguisher);
                 CloudHold(device, kit);
@@ -348,8 +348,7 @@ namespace Submersion
             if (result == UseResult.Done && actor != null
                 && dev?.Type == "advisor_station" && action == "accept")
             {
-                int m = (int)(actor.OwnerClientId % 4);
-                tally.Accepted(m);
+                tally.Accepted((int)(actor.OwnerClientId % 4));
             }
             else if (result == UseResult.Done && actor != null
                 && dev?.Type == "advisor_station" && action == "cancel")

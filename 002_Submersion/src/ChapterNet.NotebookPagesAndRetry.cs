@@ -236,12 +236,11 @@ namespace Submersion
                 // Returning here skips the plain text view.
                 return;
             }
-            var body2 = body;
-            var h = body2.CalcHeight(new GUIContent(notebookText), area.width - 24) + 12;
+            var h = body.CalcHeight(new GUIContent(notebookText), area.width - 24) + 12;
             // The content is at least as tall as the view, so short text doesn't leave a shrunken
             // scroll area.
             notebookScroll = GUI.BeginScrollView(area, notebookScroll, new Rect(0, 0, area.width - 20, Mathf.Max(h, area.height)));
-            GUI.Label(new Rect(0, 0, area.width - 24, h), notebookText, body2);
+            GUI.Label(new Rect(0, 0, area.width - 24, h), notebookText, body);
             GUI.EndScrollView();
         }
 
@@ -349,11 +348,11 @@ namespace Submersion
                 // The campaign is saved before the floor is reset or left, which is how the
                 // notebook survives the restart.
                 if (Campaign != null) SaveCampaign();
-                var restart = ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value : 0;
-                var target = RestartTarget(restart);
+                var authored = ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value : 0;
+                var target = RestartTarget(authored);
                 // With no ChapterFlow there is nothing to jump to, so the current floor is
                 // restarted instead.
-                if (target >= restart || ChapterFlow.Instance == null) { HostRestartFloor(); return; }
+                if (target >= authored || ChapterFlow.Instance == null) { HostRestartFloor(); return; }
                 // Inventories and floor items are cleared and survival state reset before the
                 // jump, so nothing from the failed floor carries over.
                 ClearFloorItems();

@@ -19,7 +19,7 @@ namespace Submersion
             var from = rpcParams.Receive.SenderClientId;
             // A sender without a player object is treated as standing at the origin.
             var position = NetworkManager.ConnectedClients.TryGetValue(from, out var cc) && cc.PlayerObject != null
-                ? (Vector3)cc.PlayerObject.transform.position : default;
+                ? cc.PlayerObject.transform.position : default;
             var current = runtime?.Floor.Room(runtime.RoomAt(position.x, position.z) ?? "");
             string message;
             // ÉCHO restores an archive only at a refuge terminal, within the floor's budget.
@@ -54,7 +54,7 @@ namespace Submersion
             var from = rpcParams.Receive.SenderClientId;
             var timeline = TimelineData();
             var position = NetworkManager.ConnectedClients.TryGetValue(from, out var cc) && cc.PlayerObject != null
-                ? (Vector3)cc.PlayerObject.transform.position : default;
+                ? cc.PlayerObject.transform.position : default;
             var current = runtime?.Floor.Room(runtime.RoomAt(position.x, position.z) ?? "");
             string message;
             if (Campaign == null || timeline == null) message = Loc.L("Compilation impossible.");

@@ -21,7 +21,7 @@ namespace Submersion
         /// <summary>
         /// Returns the text of the first non-null asset with that name, or null when none matches.
         /// </summary>
-        internal static string ik(TextAsset[] list, string name) => list.FirstOrDefault(t => t != null && t.name == name)?.text;
+        internal static string AssetText(TextAsset[] list, string name) => list.FirstOrDefault(t => t != null && t.name == name)?.text;
         public readonly NetworkVariable<bool> NgPlusOn = new(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         public readonly NetworkVariable<bool> AltForms = new(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         private readonly HashSet<(ulong, string)> insideZones = new();

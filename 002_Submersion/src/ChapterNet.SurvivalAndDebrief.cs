@@ -6,7 +6,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using Unity.Services.Multiplayer;
 using UnityEngine;
-using NetLoc = Submersion.Loc;
 
 namespace Submersion
 {
@@ -136,8 +135,8 @@ namespace Submersion
                 // spots.
                 survival.ServerCold(1d / runtime.Engine.TickRate,
                     refuge ? 0 : Zone(room, "cold"), refuge || Zone(room, "warm") > 0 || Heated(player.transform.position), Huddled(player));
-                var net = Electrified(room, player.transform.position);
-                survival.ServerShock(1d / runtime.Engine.TickRate, net != null, net ?? Vector3.zero);
+                var shockAt = Electrified(room, player.transform.position);
+                survival.ServerShock(1d / runtime.Engine.TickRate, shockAt != null, shockAt ?? Vector3.zero);
                 // ChapterFlow.Instance is only dereferenced when underFront is true, and
                 // underFront already required Instance to be non-null.
                 bool frontDown = underFront && AirBudget.DrainNow(runtime.Engine.Get("tick"),
@@ -307,8 +306,8 @@ namespace Submersion
                 int rank = board.Add(floor, score, players, System.DateTime.Now);
                 SaveFreeBoard(board);
                 weeklyLine = rank > 0
-                    ? string.Format(NetLoc.L("SCORE DU CHAPITRE LIBRE : {0} — rang {1} sur {2}"), score, rank, 10)
-                    : string.Format(NetLoc.L("SCORE DU CHAPITRE LIBRE : {0} (hors classement)"), score);
+                    ? string.Format(Loc.L("SCORE DU CHAPITRE LIBRE : {0} — rang {1} sur {2}"), score, rank, FreeRunBoard.Size)
+                    : string.Format(Loc.L("SCORE DU CHAPITRE LIBRE : {0} (hors classement)"), score);
                 UnityEngine.Debug.Log(string.Format("CHAPTER_FREE_SCORE {0} {1} rang {2}", floor, score, rank));
             }
             if (Weekly != null && Weekly.Floor == floor)
@@ -321,8 +320,8 @@ namespace Submersion
                     PlayerPrefs.Save();
                 }
                 weeklyLine = done
-                    ? NetLoc.L("DÉFI DE LA SEMAINE : réussi.")
-                    : NetLoc.L("DÉFI DE LA SEMAINE : manqué (une contrainte n'a pas tenu).");
+                    ? Loc.L("DÉFI DE LA SEMAINE : réussi.")
+                    : Loc.L("DÉFI DE LA SEMAINE : manqué (une contrainte n'a pas tenu).");
                 UnityEngine.Debug.Log("CHAPTER_WEEKLY " + Weekly.Seed.ToString() + " " + (done ? "OK" : "manqué"));
             }
             if (unlockedNow.Count > 0)
@@ -335,7 +334,7 @@ namespace Submersion
         string BuildDebrief()
         {
             var floor = runtime.Floor;
-            var lines = new List<string> { string.Format(NetLoc.L("BILAN — {0}"), floor.Title), "" };
+            var lines = new List<string> { string.Format(Loc.L("BILAN — {0}"), floor.Title), "" };
             if (Campaign != null)
             {
                 var story = Debrief.FloorLines(Campaign, floor.Id);
@@ -350,7 +349,7 @@ namespace Submersion
             // story lines.
             if (stats.EgideExecuted + stats.EgideCancelled + stats.EchoExecuted + stats.EchoCancelled > 0)
                 lines.Insert(lines.Count - 1, string.Format(
-                    NetLoc.L("Propositions : ÉGIDE {0} suivie(s), {1} annulée(s) ; ÉCHO {2} suivie(s), {3} annulée(s)"),
+                    Loc.L("Propositions : ÉGIDE {0} suivie(s), {1} annulée(s) ; ÉCHO {2} suivie(s), {3} annulée(s)"),
                     stats.EgideExecuted, stats.EgideCancelled, stats.EchoExecuted, stats.EchoCancelled));
             var events = runtime.Chronicle.Selected();
             foreach (var ev in events)
@@ -365,16 +364,16 @@ namespace Submersion
                 };
                 lines.Add(Chronicle.Line(readable, RawText));
             }
-            if (events.Count == 0) lines.Add(NetLoc.L("Aucun événement marquant."));
+            if (events.Count == 0) lines.Add(Loc.L("Aucun événement marquant."));
             lines.Add("");
             if (runtime.Reinforced.Count > 0)
             {
-                lines.Add(string.Format(NetLoc.L("Renfort de la station pris ({0} section(s))."), runtime.Reinforced.Count));
+                lines.Add(string.Format(Loc.L("Renfort de la station pris ({0} section(s))."), runtime.Reinforced.Count));
                 lines.Add("");
             }
             if (unlockedNow.Count > 0)
             {
-                lines.Add(string.Format(NetLoc.L("DÉFIS : {0}"),
+                lines.Add(string.Format(Loc.L("DÉFIS : {0}"),
                     string.Join(" · ", unlockedNow.Select(id => RawText("defi." + id) ?? id))));
                 lines.Add("");
             }
@@ -426,16 +425,16 @@ namespace Submersion
             // unknown room is looked up as "".
             var here = runtime?.Floor.Room(runtime.RoomAt(at.x, at.z) ?? "");
             string text;
-            if (Campaign == null || runtime == null) text = NetLoc.L("Relecture impossible.");
-            else if (here == null || !here.HasTag("refuge")) text = NetLoc.L("On ne revoit une archive qu'au terminal d'un refuge.");
+            if (Campaign == null || runtime == null) text = Loc.L("Relecture impossible.");
+            else if (here == null || !here.HasTag("refuge")) text = Loc.L("On ne revoit une archive qu'au terminal d'un refuge.");
             else if (!Campaign.Notebook.Entries.Any(e => e != null && e.Clip == clip.ToString() && (e.Flags & EntryFlags.Seen) != 0))
-                text = NetLoc.L("Cette archive n'a pas encore été vue.");
+                text = Loc.L("Cette archive n'a pas encore été vue.");
             else
             {
                 string key = clip.ToString();
                 // Playback is placed 1.6 units above the requesting player.
                 ChapterVideo.HostRequest(key, at + Vector3.up * 1.6f);
-                text = string.Format(NetLoc.L("Relecture de {0} au terminal du refuge."), key);
+                text = string.Format(Loc.L("Relecture de {0} au terminal du refuge."), key);
                 UnityEngine.Debug.Log("CHAPTER_REPLAY " + key);
             }
             // The reply goes only to the sender, after notebook page 0.

@@ -52,11 +52,9 @@ namespace Submersion
             int id = ++relayId;
             for (int i = 0; i < chunks.Count; i++)
             {
-                int fi = id, index = i, total = chunks.Count;
-                var part = chunks[i];
                 // With no target, every client except the host gets the copy. Otherwise only the
                 // asking client does.
-                SaveChunkRpc(fi, index, total, part, to == null ? RpcTarget.NotServer : RpcTarget.Single(to.Value, RpcTargetUse.Temp));
+                SaveChunkRpc(id, i, chunks.Count, chunks[i], to == null ? RpcTarget.NotServer : RpcTarget.Single(to.Value, RpcTargetUse.Temp));
             }
             Debug.Log($"CHAPTER_SAVE copie d'équipe envoyée ({chunks.Count} morceau(x)) à {(to == null ? "tous" : "client " + to)}");
         }
