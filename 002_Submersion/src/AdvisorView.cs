@@ -83,13 +83,13 @@ namespace Submersion
                     if (p.Station == nearby.Device)
                         return true;
 
-                    var egide = net.Data.Devices.FirstOrDefault(
+                    var door = net.Data.Devices.FirstOrDefault(
                         d => d.Id == nearby.Device);
-                    var room = net.Data.Devices.FirstOrDefault(
+                    var stationDevice = net.Data.Devices.FirstOrDefault(
                         d => d.Id == p.Station);
 
-                    return nearby.Type == "door" && room != null &&
-                        egide?.Between()?.Contains(room.Room)
+                    return nearby.Type == "door" && stationDevice != null &&
+                        door?.Between()?.Contains(stationDevice.Room)
                             == true;
                 });
             bool consoleNear = nearby != null &&

@@ -623,11 +623,11 @@ namespace Submersion
             // Nothing reaches the kit until Équiper is pressed; ticking only edits the local pick.
             if (GUILayout.Button(Loc.L("Équiper"), GUILayout.Width(120))) kit.Choose(pick.ToArray());
             // Unlocked variants, each on its own line beside its base tool.
-            var open = net.VariantsUnlocked.Value.ToString().Split(',');
+            var unlockedVariants = net.VariantsUnlocked.Value.ToString().Split(',');
             net.EnsureVariants();
             // Variants are listed for the tools the kit carries now, not for the unsaved pick.
             foreach (var tool in kitTools.Tools)
-                foreach (var v in Loadout.Catalog?.Variants.Where(x => x.Tool == tool && open.Contains(x.Id)) ?? Enumerable.Empty<SpecialtyToolVariant>())
+                foreach (var v in Loadout.Catalog?.Variants.Where(x => x.Tool == tool && unlockedVariants.Contains(x.Id)) ?? Enumerable.Empty<SpecialtyToolVariant>())
                 {
                     bool on = kitTools.Variant(tool)?.Id == v.Id;
                     if (GUILayout.Toggle(on, string.Format(Loc.L("Variante : {0} — {1}"), net.Text(v.Name), net.Text(v.Description))) != on)

@@ -471,15 +471,15 @@ namespace Submersion {
 			// background.
 			if (cue == null && !MutedAt(at)) return;
 			style.fontSize = Mathf.RoundToInt(18 * GameSettings.SubtitleScale);
-			Rect and = fullScreen || onScreen ? new Rect(Screen.width / 2f - 420, Screen.height - 150, 840, 70) : new Rect(r.x, r.yMax + 4, r.width, 64);
+			Rect subtitleBox = fullScreen || onScreen ? new Rect(Screen.width / 2f - 420, Screen.height - 150, 840, 70) : new Rect(r.x, r.yMax + 4, r.width, 64);
 			GUI.color = new Color(0, 0, 0, 0.6f);
-			GUI.DrawTexture(and, Texture2D.whiteTexture);
+			GUI.DrawTexture(subtitleBox, Texture2D.whiteTexture);
 			GUI.color = Color.white;
 			// While muted the notice replaces the cue text.
-			if (MutedAt(at)) { GUI.Label(and, Loc.L("[son coupé]"), style); return; }
+			if (MutedAt(at)) { GUI.Label(subtitleBox, Loc.L("[son coupé]"), style); return; }
 			string text = (cue.Speaker != null ? "<b>" + cue.Speaker + "</b> — " : "") + TwistSubject.Apply(cue.Text,
 				ChapterNet.Instance != null ? ChapterNet.Instance.TwistSlot.Value : -1);
-			GUI.Label(and, text, style);
+			GUI.Label(subtitleBox, text, style);
 		}
 	}
 }

@@ -47,20 +47,20 @@ namespace Submersion
                 if (zoneOf.TryGetValue(kv.Key, out var z) && !refuges.Contains(kv.Key) && net.Get(z + ".on") == 0)
                     scale *= 0.08f;
                 // Disjoncteur de la pièce déclenché.
-                if (breakerOf.TryGetValue(kv.Key, out var bv) && net.Get(bv + ".tripped") != 0) scale *= 0.05f;
+                if (breakerOf.TryGetValue(kv.Key, out var breaker) && net.Get(breaker + ".tripped") != 0) scale *= 0.05f;
                 // Obscurité voulue tant que sa condition tient.
                 foreach (var (room, cond) in darkness)
                     if (room == kv.Key && Expr.True(cond, net.Get)) scale *= 0.04f;
                 // Incident en cours dans la pièce : baisse progressive, avec un léger tremblement.
                 const int IncidentTicks = 120;
-                // ib counts up to IncidentTicks × TickRate for full dimming. At 30 ticks/s, ib =
+                // dimTicks counts up to IncidentTicks × TickRate for full dimming. At 30 ticks/s, dimTicks =
                 // 1800 gives f = 0.5 and a factor of 0.61, and Lerp clamps anything past f = 1 at
                 // 0.22.
-                int ib = net.Get(IncidentDirector.DimVar(kv.Key));
-                if (ib > 0)
+                int dimTicks = net.Get(IncidentDirector.DimVar(kv.Key));
+                if (dimTicks > 0)
                 {
                     // TickRate peut valoir 0 avant la fin de l'initialisation du moteur.
-                    float f = ib / (IncidentTicks * (float)Mathf.Max(1, net.Engine?.TickRate ?? 1));
+                    float f = dimTicks / (IncidentTicks * (float)Mathf.Max(1, net.Engine?.TickRate ?? 1));
                     scale *= Mathf.Lerp(1f, 0.22f, f) * (GameSettings.ReduceFlashes ? 1f : 0.92f + 0.08f * Mathf.PerlinNoise(Time.time * 3f, 0f));
                 }
                 foreach (var (light, baseIntensity) in kv.Value)
@@ -78,7 +78,7 @@ namespace Submersion
             zoneOf.Clear(); refuges.Clear(); breakerOf.Clear(); darkness.Clear();
             foreach (var p in net.Data.Props)
                 if (p.Kind == "dark" && p.Room != null && p.While != null) darkness.Add((p.Room, p.While));
-            foreach (var d in net.Data.Devices) if (d.Type == "breaker") { var rr = d.Text("room"); if (rr != null) breakerOf[rr] = d.Id; }
+            foreach (var d in net.Data.Devices) if (d.Type == "breaker") { var breakerRoom = d.Text("room"); if (breakerRoom != null) breakerOf[breakerRoom] = d.Id; }
             foreach (var d in net.Data.Devices)
                 if (d.Type == "power_zone") foreach (var r in d.List("rooms")) zoneOf[r] = d.Id;
             foreach (var r in floorData.Rooms) if (r.HasTag("refuge")) refuges.Add(r.Id);

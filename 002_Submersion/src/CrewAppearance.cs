@@ -49,17 +49,17 @@ namespace Submersion
                 if (player.Gesture.Value != (int)g) player.Gesture.Value = (byte)g;
             }
             // Pendant la montée : sur l'échelle de l'étage, et le passage qu'on franchit.
-            var climb = ChapterFlow.Instance;
+            var flow = ChapterFlow.Instance;
             string passage = null;
-            if (climb != null && climb.IsSpawned && climb.Phase.Value == ChapterFlow.Stage.Ascending)
+            if (flow != null && flow.IsSpawned && flow.Phase.Value == ChapterFlow.Stage.Ascending)
             {
-                var cf = climb.Floor.Value;
-                var dock = ChapterFlow.LadderAt(cf);
+                var floor = flow.Floor.Value;
+                var ladder = ChapterFlow.LadderAt(floor);
                 // Climbing means within 0.35 m horizontally of the ladder and more than 0.3 m
                 // above its base.
-                climbing = new Vector2(p.x - dock.x, p.z - dock.z).magnitude < 0.35f
-                    && p.y > ChapterFlow.LadderBaseAt(cf).y + 0.3f;
-                passage = ChapterFlow.Passage(cf);
+                climbing = new Vector2(p.x - ladder.x, p.z - ladder.z).magnitude < 0.35f
+                    && p.y > ChapterFlow.LadderBaseAt(floor).y + 0.3f;
+                passage = ChapterFlow.Passage(floor);
             }
             bool upright = false;
             if (ChapterNet.Instance != null)

@@ -113,18 +113,18 @@ namespace Submersion
         {
             const int rate = 44100;
             // Samples per note: 0.09 s is 3969, so a two-note chirp is 7938 samples.
-            var each2 = (int)(rate * each);
-            var total = each2 * notes.Length;
+            var samplesPerNote = (int)(rate * each);
+            var total = samplesPerNote * notes.Length;
             var data = new float[total];
             for (var i = 0; i < total; i++)
             {
-                // t restarts at each note, and i / each2 picks which note is playing.
-                var t = (float)(i % each2) / rate;
+                // t restarts at each note, and i / samplesPerNote picks which note is playing.
+                var t = (float)(i % samplesPerNote) / rate;
                 // The envelope ramps up over the first 1/80 s (12.5 ms) and fades over the last
                 // 1/30 s (about 33 ms), so the notes don't click.
                 var env = Mathf.Min(1f, t * 80f) * Mathf.Clamp01((each - t) * 30f);
                 // The sign of the sine gives a square wave, with peak 0.45 × 0.5 = 0.225.
-                data[i] = 0.45f * env * Mathf.Sign(Mathf.Sin(2f * Mathf.PI * notes[i / each2] * t)) * 0.5f;
+                data[i] = 0.45f * env * Mathf.Sign(Mathf.Sin(2f * Mathf.PI * notes[i / samplesPerNote] * t)) * 0.5f;
             }
             var clip = AudioClip.Create(name, total, 1, rate, false);
             clip.SetData(data, 0);
