@@ -280,7 +280,7 @@ namespace Submersion
             if (ChapterIntro.Playing) return true;
 
             // Floors are 8 m apart, so the top is the next floor's base: floor 2 gives 24 m.
-            int floor = Floor.Value; float top = (floor + 1) * 8f;
+            int floor = Floor.Value; float top = (floor + 1) * FloorHeight;
             Vector3 ladder = LadderAt(floor), foot = LadderBaseAt(floor);
             if (Phase.Value != Stage.Ascending || player.transform.position.y >= top - 0.01f)
             {
@@ -373,7 +373,7 @@ namespace Submersion
         {
             // Floor 0 uses fixed coordinates. Other floors fall back to the origin at floor height
             // when no plan or room is found.
-            if (floor > 0) { var plan = Plan(floor); var hole = plan?.Exits.FirstOrDefault(); return Centre(plan, hole?.Room, floor * 8f); }
+            if (floor > 0) { var plan = Plan(floor); var hole = plan?.Exits.FirstOrDefault(); return Centre(plan, hole?.Room, floor * FloorHeight); }
             return new Vector3(5, 0, 9.35f);
         }
 
@@ -409,7 +409,7 @@ namespace Submersion
             if (floor == 0) return new Vector3(2 + slot % 2 * 1.5f, .1f, -17.7f + slot / 2 * 1.5f);
             if (floor == 1) return new Vector3(7 + slot % 2 * 1.5f, 8 + .1f, 13 + slot / 2 * 1.5f);
             var plan = Plan(floor);
-            return Centre(plan, plan?.Arrival, floor * 8f + .1f) + new Vector3(slot % 2 * 1.5f - .75f, 0, slot / 2 * 1.5f - .75f);
+            return Centre(plan, plan?.Arrival, floor * FloorHeight + .1f) + new Vector3(slot % 2 * 1.5f - .75f, 0, slot / 2 * 1.5f - .75f);
         }
         static Vector3 Centre(FloorData plan, string room, float y)
         {
@@ -579,7 +579,7 @@ namespace Submersion
             }
 
             // Ascent time over and every able player on top: bring the others along and unload the finished floor.
-            float top = (Floor.Value + 1) * 8f;
+            float top = (Floor.Value + 1) * FloorHeight;
             if (Phase.Value == Stage.Ascending)
             {
                 // The ascent cannot end before its 12 s plus one.
@@ -608,7 +608,7 @@ namespace Submersion
                 // at one floor. For example, with a delay of 10, a speed of 0.5 and 14 s after the
                 // ascent start, it sits 2 m above the base. The value is -1 whenever there is no
                 // front.
-                Front.Value = chase != null && Phase.Value == Stage.Ascending && elapsed > 0 ? Floor.Value * 8f + Mathf.Min(FloorHeight, elapsed * (float)chase.Speed) : -1;
+                Front.Value = chase != null && Phase.Value == Stage.Ascending && elapsed > 0 ? Floor.Value * FloorHeight + Mathf.Min(FloorHeight, elapsed * (float)chase.Speed) : -1;
             }
             // Created lazily on every peer.
             if (frontView == null) { frontView = new GameObject("Front de poursuite").AddComponent<FrontView>(); frontView.Mote = FrontMote; frontView.Spark = FrontSpark; }
@@ -646,7 +646,7 @@ namespace Submersion
             if (Front.Value < 0 || Chase(Floor.Value)?.Suffocates != true) return false;
             Vector3 ladder = LadderAt(Floor.Value);
             // The head is taken as 1.6 m above the feet, within 3 m of the axis.
-            return new Vector2(feet.x - ladder.x, feet.z - ladder.z).magnitude < 3 && feet.y + 1.6f < Front.Value;
+            return new Vector2(feet.x - ladder.x, feet.z - ladder.z).magnitude < 3 && feet.y + NetworkPlayer.HeadHeight < Front.Value;
         }
 
         /// <summary>True while the player's whole body is inside the spill cloud on the ladder.</summary>

@@ -187,7 +187,7 @@ namespace Submersion
         /// Each floor sits 8 units above the last: floor 3 is at y = 24. With no ChapterFlow, floor
         /// 0 is assumed.
         /// </summary>
-        static float Lift => ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value * 8f : 0f;
+        static float Lift => ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value * ChapterFlow.FloorHeight : 0f;
 
         /// <summary>
         /// Recompte les joueurs présents dans chaque salle d'un dispositif « rassemblement »
@@ -251,7 +251,7 @@ namespace Submersion
                     VideoData video = Content().Data.Videos.FirstOrDefault(v => v.Id == clip);
                     double[] rect = runtime.Floor.Room(video?.Room ?? "")?.Rect;
                     // With no known room, the clip plays at head height above the floor's origin.
-                    Vector3 at = rect != null ? new Vector3((float)(rect[0] + rect[2]) / 2, Lift + 1.6f, (float)(rect[1] + rect[3]) / 2) : Vector3.up * (Lift + 1.6f);
+                    Vector3 at = rect != null ? new Vector3((float)(rect[0] + rect[2]) / 2, Lift + NetworkPlayer.HeadHeight, (float)(rect[1] + rect[3]) / 2) : Vector3.up * (Lift + NetworkPlayer.HeadHeight);
                     // La découverte alimente le carnet (§17).
                     bool corrupted = Content().Data.Videos.FirstOrDefault(v => v.Id == clip)?.Discovery == "corrupted";
                     // The campaign is saved only when Add reports a new entry.

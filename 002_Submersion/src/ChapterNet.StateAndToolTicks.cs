@@ -93,7 +93,7 @@ namespace Submersion
                     // While holds adds dt on the same tick, so two such ice props reach 20 s in 10
                     // s.
                     thaw[i] = (thaw.TryGetValue(i, out var t) ? t : 0) + dt;
-                    if (thaw[i] >= 20) // vingt secondes de chauffe
+                    if (thaw[i] >= SpecialtyTools.HeaterThawSeconds) // vingt secondes de chauffe
                     {
                         // Only a While of the form ["=", name, integer] is flipped. 0 becomes 1
                         // and any other value becomes 0, so the condition goes false and this ice
@@ -152,7 +152,7 @@ namespace Submersion
             var kit = p.GetComponent<PlayerKit>();
             if (kit == null || !danger || survival.Model.Downed) return false;
             int before = survival.Model.Air;
-            int after = SpecialtyTools.MaskRefill(before, 80, true, kit.Kit);
+            int after = SpecialtyTools.MaskRefill(before, SurvivalState.MaxAir, true, kit.Kit);
             // An unchanged air value means the kit had nothing to give, so nothing is synced or
             // announced.
             if (after == before) return false;
@@ -189,6 +189,6 @@ namespace Submersion
         /// <summary>
         /// The fourth component is the end time, set 40 s after now.
         /// </summary>
-        internal void TestHeater(Vector3 at) => Heaters.Add(new Vector4(at.x, at.y, at.z, (float)(NetworkManager.ServerTime.Time + 40)));
+        internal void TestHeater(Vector3 at) => Heaters.Add(new Vector4(at.x, at.y, at.z, (float)(NetworkManager.ServerTime.Time + SpecialtyTools.HeaterSeconds)));
     }
 }

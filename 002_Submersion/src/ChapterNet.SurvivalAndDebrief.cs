@@ -116,7 +116,7 @@ namespace Submersion
                 float surface = SurfaceAt(player.transform.position);
                 // NaN means no surface was found. The player counts as under the floor when the
                 // surface is more than 1.6 units above them.
-                bool underFloor = !float.IsNaN(surface) && surface > player.transform.position.y + 1.6f;
+                bool underFloor = !float.IsNaN(surface) && surface > player.transform.position.y + NetworkPlayer.HeadHeight;
 
                 string room = runtime.RoomAt(player.transform.position.x, player.transform.position.z);
                 bool stale = room != null && runtime.Condemn != null && runtime.Condemn.Air(room) <= 0;
@@ -433,7 +433,7 @@ namespace Submersion
             {
                 string key = clip.ToString();
                 // Playback is placed 1.6 units above the requesting player.
-                ChapterVideo.HostRequest(key, at + Vector3.up * 1.6f);
+                ChapterVideo.HostRequest(key, at + Vector3.up * NetworkPlayer.HeadHeight);
                 text = string.Format(Loc.L("Relecture de {0} au terminal du refuge."), key);
                 UnityEngine.Debug.Log("CHAPTER_REPLAY " + key);
             }

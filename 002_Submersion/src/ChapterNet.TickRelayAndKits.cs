@@ -323,7 +323,7 @@ namespace Submersion
                         break;
                     }
                     kit.ServerSpend(tool);
-                    Heaters.Add(new Vector4(at.x, at.y, at.z, (float)(NetworkManager.ServerTime.Time + 40)));
+                    Heaters.Add(new Vector4(at.x, at.y, at.z, (float)(NetworkManager.ServerTime.Time + SpecialtyTools.HeaterSeconds)));
                     kit.Tell("Chaufferette posée : 40 s de chaleur.");
                     break;
                 case SpecialtyTool.Beacons:
@@ -361,7 +361,7 @@ namespace Submersion
             double now = NetworkManager.ServerTime.Time;
             foreach (var heater in Heaters)
                 if (heater.w > now && Mathf.Abs(heater.y - at.y) < 3f
-                    && new Vector2(heater.x - at.x, heater.z - at.z).magnitude <= 2) return true;
+                    && new Vector2(heater.x - at.x, heater.z - at.z).magnitude <= SpecialtyTools.HeaterRadius) return true;
             return false;
         }
     }

@@ -200,11 +200,11 @@ namespace Submersion
                 // gives 1, and a non-number falls back to the most recent slot.
                 if (slot == 0)
                     slot = int.TryParse(CommandLine.Value("--slot"), out var chosen)
-                        ? Mathf.Clamp(chosen, 1, 3)
+                        ? Mathf.Clamp(chosen, 1, SaveSlots.Count)
                         : Slots.MostRecent()?.Index ?? 1;
                 return slot;
             }
-            set => slot = Mathf.Clamp(value, 1, 3);
+            set => slot = Mathf.Clamp(value, 1, SaveSlots.Count);
         }
 
         public static string SavePath => Slots.PathOf(Slot);
@@ -442,8 +442,8 @@ namespace Submersion
             var clipPath = clip == null ? null : Path.Combine(Application.streamingAssetsPath, "Video", clip + ".webm");
             // Videos appear at head height of the first acting player, or above the lift level if
             // there is none.
-            var at = ActingPlayers().FirstOrDefault()?.transform.position + Vector3.up * 1.6f
-                ?? Vector3.up * (Lift + 1.6f);
+            var at = ActingPlayers().FirstOrDefault()?.transform.position + Vector3.up * NetworkPlayer.HeadHeight
+                ?? Vector3.up * (Lift + NetworkPlayer.HeadHeight);
             var played = false;
             // Both the ending clip and the NG+ surface clip can be started. Either one being
             // played adds the 4 s pause before the lines.

@@ -90,7 +90,7 @@ namespace Submersion
 
             // Floors are 8 m apart. Lights more than 7 m from this floor's height belong to
             // another floor.
-            float floorY = ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value * 8f : 0f;
+            float floorY = ChapterFlow.Instance != null ? ChapterFlow.Instance.Floor.Value * ChapterFlow.FloorHeight : 0f;
             foreach (var l in Object.FindObjectsByType<Light>(FindObjectsSortMode.None))
             {
                 if (l.type == LightType.Directional) continue;
