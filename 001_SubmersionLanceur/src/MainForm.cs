@@ -202,7 +202,7 @@ namespace Submersion.Lanceur
                 {
                     var yes = MessageBox.Show(this,
                         "Project ECHO va être installé dans :" + "\n" + updater.GameDir + "\n\n" +
-                        "Téléchargement : " + Updater.Format_(plan.DownloadBytes) + " (" + Updater.Format_(plan.WrittenBytes) + " sur le disque)." + "\n\n" +
+                        "Téléchargement : " + Updater.FormatBytes(plan.DownloadBytes) + " (" + Updater.FormatBytes(plan.WrittenBytes) + " sur le disque)." + "\n\n" +
                         "Pour l'installer ailleurs, choisissez Annuler, déplacez le lanceur dans le dossier voulu et relancez-le.",
                         "Installer Project ECHO", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
                     if (yes != DialogResult.OK)

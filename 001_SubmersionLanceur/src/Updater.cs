@@ -156,7 +156,7 @@ namespace Submersion.Lanceur
         {
             var free = new DriveInfo(Path.GetPathRoot(GameDir)).AvailableFreeSpace;
             if (free < plan.WrittenBytes)
-                throw new UpdaterException("Espace disque insuffisant : " + Format_(plan.WrittenBytes) + " nécessaires, " + Format_(free) + " libres.");
+                throw new UpdaterException("Espace disque insuffisant : " + FormatBytes(plan.WrittenBytes) + " nécessaires, " + FormatBytes(free) + " libres.");
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Submersion.Lanceur
         /// </summary>
         public async Task ApplyAsync(UpdatePlan plan, IProgress<Step> progress, CancellationToken token, Action<FileEntry> onFileReceived)
         {
-            var text = "Téléchargement de " + Format_(plan.DownloadBytes) + "…";
+            var text = "Téléchargement de " + FormatBytes(plan.DownloadBytes) + "…";
             long done = 0;
 
             foreach (var group in plan.Download.GroupBy(f => f.Sha256, StringComparer.OrdinalIgnoreCase))
@@ -196,7 +196,7 @@ namespace Submersion.Lanceur
         /// <summary>
         /// Formats a byte count with French units, e.g. 1,5 Mo.
         /// </summary>
-        public static string Format_(long bytes)
+        public static string FormatBytes(long bytes)
         {
             var units = new[] { "o", "Ko", "Mo", "Go", "To" };
             double value = bytes;

@@ -43,13 +43,13 @@ namespace Submersion.Model
         {
             Dictionary<ProposalState, int> c;
             if (!_counts.TryGetValue(ai, out c)) return 0.0;
-            int e = c.TryGetValue(ProposalState.Executed, out e) ? e : 0,
-                k = c.TryGetValue(ProposalState.Cancelled, out k) ? k : 0,
-                x = c.TryGetValue(ProposalState.Expired, out x) ? x : 0;
-            int total = e + k + x;
+            int executed = c.TryGetValue(ProposalState.Executed, out executed) ? executed : 0,
+                cancelled = c.TryGetValue(ProposalState.Cancelled, out cancelled) ? cancelled : 0,
+                expired = c.TryGetValue(ProposalState.Expired, out expired) ? expired : 0;
+            int total = executed + cancelled + expired;
             // Executed over all resolved outcomes: 3 executed, 1 cancelled and 0 expired give
             // 0.75. No outcomes give 0.
-            return total == 0 ? 0.0 : (double)e / total;
+            return total == 0 ? 0.0 : (double)executed / total;
         }
     }
 }

@@ -71,34 +71,34 @@ namespace Submersion.Model
             double x = link.X.Value, z = link.Z.Value;
             double cut = Width / 2.0;
             double[] r = room.Rect;
-            var map = new Airlock { Vent = vent, Link = link, Room = room.Id, Other = other };
+            var airlock = new Airlock { Vent = vent, Link = link, Room = room.Id, Other = other };
             // For axis "x" the shaft is Width wide across x and runs along z from the room's wall,
             // not from link.Z.
             if (link.Axis == "x")
             {
-                map.Inward = (r[1] + r[3]) / 2.0 > z ? 1 : -1;           // centre lies above, so inward is +z
-                double outerZ = map.Inward > 0 ? r[1] : r[3];
+                airlock.Inward = (r[1] + r[3]) / 2.0 > z ? 1 : -1;           // centre lies above, so inward is +z
+                double outerZ = airlock.Inward > 0 ? r[1] : r[3];
                 // For example, room z 0..10 and a doorway at (5, 0) give inward +1, outerZ 0, Rect
                 // 3.2,0,6.8,2.8 and an inner door at (5, 2.8).
-                map.Rect = map.Inward > 0
+                airlock.Rect = airlock.Inward > 0
                     ? new[] { x - cut, outerZ, x + cut, outerZ + Depth }
                     : new[] { x - cut, outerZ - Depth, x + cut, outerZ };
-                map.InnerX = x;
-                map.InnerZ = outerZ + map.Inward * Depth;
+                airlock.InnerX = x;
+                airlock.InnerZ = outerZ + airlock.Inward * Depth;
             }
             else
             {
                 // As above with the axes swapped: the shaft runs along x, centred on the doorway's
                 // z.
-                map.Inward = (r[0] + r[2]) / 2.0 > x ? 1 : -1;
-                double outerX = map.Inward > 0 ? r[0] : r[2];
-                map.Rect = map.Inward > 0
+                airlock.Inward = (r[0] + r[2]) / 2.0 > x ? 1 : -1;
+                double outerX = airlock.Inward > 0 ? r[0] : r[2];
+                airlock.Rect = airlock.Inward > 0
                     ? new[] { outerX, z - cut, outerX + Depth, z + cut }
                     : new[] { outerX - Depth, z - cut, outerX, z + cut };
-                map.InnerX = outerX + map.Inward * Depth;
-                map.InnerZ = z;
+                airlock.InnerX = outerX + airlock.Inward * Depth;
+                airlock.InnerZ = z;
             }
-            return map;
+            return airlock;
         }
     }
 }

@@ -87,8 +87,7 @@ namespace Submersion.Model
 
         private static string Mo(long bytes)
         {
-            // 1048576 equals Megabyte, so displayed sizes match the caps.
-            return (bytes / 1048576.0).ToString("0.0", French);
+            return (bytes / (double)Megabyte).ToString("0.0", French);
         }
     }
 }

@@ -24,8 +24,7 @@ namespace Submersion.Model
             }
             else if (name == "trap_avoided" && effect.Args.Length >= 1)
             {
-                string room = effect.Str(0);
-                chronicle.Add(seconds, "trap_avoided", room);
+                chronicle.Add(seconds, "trap_avoided", effect.Str(0));
             }
             else if (name == "condemn" && effect.Args.Length >= 2)
             {
@@ -66,23 +65,20 @@ namespace Submersion.Model
             }
             else if (name == "cancel_late" && effect.Args.Length >= 1)
             {
-                string kind = effect.Str(0);
-                chronicle.Add(seconds, "cancel_late", kind);
+                chronicle.Add(seconds, "cancel_late", effect.Str(0));
             }
             else if (name == "restore" && effect.Args.Length >= 1)
             {
-                string what = effect.Str(0);
-                chronicle.Add(seconds, "archive_restored", what);
+                chronicle.Add(seconds, "archive_restored", effect.Str(0));
             }
             else if (name == "down" && effect.Args.Length >= 1)
             {
-                string ai = effect.Str(0);
-                chronicle.Add(seconds, "player_down", ai);
+                chronicle.Add(seconds, "player_down", effect.Str(0));
             }
             else if (name == "revive" && effect.Args.Length >= 2)
             {
-                string ai = effect.Str(0), by = effect.Str(1);
-                chronicle.Add(seconds, "player_revived", ai, by);
+                string player = effect.Str(0), rescuer = effect.Str(1);
+                chronicle.Add(seconds, "player_revived", player, rescuer);
             }
         }
     }

@@ -229,16 +229,16 @@ namespace Submersion.Model
 
             // All action kinds are used here, so a room counts as reachable if any action path
             // leads there.
-            var roomsAtKey = Reachability.Closure(f, f.Arrival, f.InitialFlags, Options(null, null)).Rooms;
+            var reachable = Reachability.Closure(f, f.Arrival, f.InitialFlags, Options(null, null)).Rooms;
             foreach (var r in f.Rooms)
             {
                 if (r.HasTag("sealed"))
                 {
-                    if (roomsAtKey.Contains(r.Id)) Err(f.Id, "pièce scellée atteignable : " + r.Id);
+                    if (reachable.Contains(r.Id)) Err(f.Id, "pièce scellée atteignable : " + r.Id);
                     if (!f.Windows.Any(w => w.A == r.Id || w.B == r.Id)) Err(f.Id, "pièce scellée sans hublot : " + r.Id);
                     if (f.Actions.Any(a => a.Room == r.Id)) Err(f.Id, "action dans la pièce scellée " + r.Id);
                 }
-                else if (!roomsAtKey.Contains(r.Id))
+                else if (!reachable.Contains(r.Id))
                     Err(f.Id, "pièce inatteignable : " + r.Id);
             }
             foreach (var w in f.Windows) { Unknown("hublot vers une pièce", w.A); Unknown("hublot vers une pièce", w.B); }
@@ -404,26 +404,26 @@ namespace Submersion.Model
             // Protégées : pièces dont la perte, en plus des candidates, ferme la montée depuis une pièce atteinte.
             var achievable = Reachability.Closure(f, f.Arrival, f.InitialFlags, Options(ReachOptions.KeyOnly, cand)).Flags;
             achievable.UnionWith(f.InitialFlags);
-            var exitPassages = new HashSet<string>(f.Exits.Select(e => e.Room));
-            var protectedMagma = new List<string>();
+            var exitRooms = new HashSet<string>(f.Exits.Select(e => e.Room));
+            var protectedRooms = new List<string>();
             // Each room that is neither candidate, refuge nor arrival is removed in turn, together
             // with all candidates. It is listed when the ascent then closes from at least one room
             // reached at the start; the first such start is enough.
-            foreach (var magma in f.Rooms.Select(r => r.Id).Where(x => !cand.Contains(x) && !refuges.Contains(x) && x != f.Arrival)
+            foreach (var room in f.Rooms.Select(r => r.Id).Where(x => !cand.Contains(x) && !refuges.Contains(x) && x != f.Arrival)
                                          .OrderBy(s => s, StringComparer.Ordinal))
             {
-                var gone = new HashSet<string>(cand) { magma };
+                var gone = new HashSet<string>(cand) { room };
                 foreach (var start in reached.Where(s => !gone.Contains(s)))
                 {
                     var reach = Reachability.Closure(f, start, achievable, Options(ReachOptions.KeyOnly, gone));
                     // Ascent foot rooms are never listed as protected, even when removing them
                     // closes the ascent.
-                    if (!Reachability.ExitOpen(f, reach.Rooms, reach.Flags) && !exitPassages.Contains(magma)) { protectedMagma.Add(magma); break; }
+                    if (!Reachability.ExitOpen(f, reach.Rooms, reach.Flags) && !exitRooms.Contains(room)) { protectedRooms.Add(room); break; }
                 }
             }
             report.Info.Add($"{f.Id} : candidates [{string.Join(", ", cand.OrderBy(s => s, StringComparer.Ordinal))}]" +
-                            $" ; protégées (seul chemin) [{string.Join(", ", protectedMagma)}]" +
-                            $" ; pieds de montée [{string.Join(", ", exitPassages.OrderBy(s => s, StringComparer.Ordinal))}]");
+                            $" ; protégées (seul chemin) [{string.Join(", ", protectedRooms)}]" +
+                            $" ; pieds de montée [{string.Join(", ", exitRooms.OrderBy(s => s, StringComparer.Ordinal))}]");
         }
 
         /// <summary>
@@ -580,10 +580,9 @@ namespace Submersion.Model
                 if (v.Dossier && candidate && SimpleAccess(v)) Err(f.Id, "pièce du dossier en accès simple " + v.Id + " en salle candidate");
                 if (v.Type == "rare" && v.Discovery == "open") Err(f.Id, "rare " + v.Id + " en clair (une rare n'est jamais en évidence)");
             }
-            // Here "expected" holds the count found. Types missing from the targets are not
-            // checked.
-            foreach (var (type, expected) in counts)
-                if (targets.TryGetValue(type, out var target) && expected != target) Err("vidéos", $"{expected} vidéos « {type} » ({target} attendues)");
+            // Types missing from the targets are not checked.
+            foreach (var (type, found) in counts)
+                if (targets.TryGetValue(type, out var target) && found != target) Err("vidéos", $"{found} vidéos « {type} » ({target} attendues)");
             if (targets.TryGetValue("total", out var total) && placed.Count != total) Err("vidéos", $"{placed.Count} vidéos ({total} attendues)");
             foreach (var (floor, n) in rules.VideosPerFloor)
             {

@@ -92,12 +92,12 @@ public sealed class FloorRuntime
         }
         // Incident and condemnation variables have to be listed before the engine is built,
         // because the engine only receives them through its constructor.
-        var advisorNames = AdvisorDirector.Variables(this.data.Advisors).ToList();
+        var extraVars = AdvisorDirector.Variables(this.data.Advisors).ToList();
         if (!floor.Final)
-            advisorNames.AddRange(IncidentDirector.Variables(floor));
+            extraVars.AddRange(IncidentDirector.Variables(floor));
         if (floor.CondemnationCycle != null)
-            advisorNames.AddRange(CondemnDirector.Variables(floor));
-        this.Engine = new PuzzleEngine(this.data, seed, players, advisorNames, memory);
+            extraVars.AddRange(CondemnDirector.Variables(floor));
+        this.Engine = new PuzzleEngine(this.data, seed, players, extraVars, memory);
         this.Advisor = new AdvisorDirector(this.Engine, this.data.Advisors);
         if (!floor.Final)
             this.Incidents = new IncidentDirector(floor, this.data, this.Engine, seed,
@@ -110,7 +110,7 @@ public sealed class FloorRuntime
         // The plan's opening levels, clamped; rooms it doesn't name still start dry.
         foreach (KeyValuePair<string, int> start in this.Engine.StartWater())
             if (this.Water.ContainsRoom(start.Key))
-                this.Water.SetWater(start.Key, System.Math.Max(0, System.Math.Min(400, start.Value)));
+                this.Water.SetWater(start.Key, System.Math.Max(0, System.Math.Min(HydraulicGraph.Capacity, start.Value)));
         // A door between two rooms that exist here becomes a hydraulic gate and drops
         // out when the mechanism reports it open; one to another floor isn't wired up.
         foreach (DeviceData door in (puzzles ?? new PuzzleData()).Devices.Where(d => d.Type == "door" && d.Params["between"] is Newtonsoft.Json.Linq.JArray))
@@ -571,7 +571,7 @@ public sealed class FloorRuntime
             // Progress is scaled so 1,000,000 stands for the whole budget. A 30 second page on a
             // 600 second clock adds 1000000 * 30 / 600 = 50000. The cap holds it one short of
             // 1,000,000.
-            int progress = this.Engine.Get(clock.Id + ".progress") + (int)System.Math.Round(1000000 * seconds / budget);
+            int progress = this.Engine.Get(clock.Id + ".progress") + (int)System.Math.Round(FloorClock.Full * seconds / budget);
             this.Engine.Set(clock.Id + ".progress", System.Math.Min(999999, progress));
         }
     }

@@ -227,8 +227,8 @@ namespace Submersion.Model
             int needed = Math.Max(1, (int)Math.Round(seconds * engine.TickRate));
             // Counted from the start of the unbroken hold, so time already held counts toward the
             // shorter two-pusher requirement.
-            int frames = now - hold.first;
-            if (frames >= needed)
+            int heldTicks = now - hold.first;
+            if (heldTicks >= needed)
             {
                 // Clearing both maps makes the next block on this device start from zero.
                 engine.Set(stuck, 0);
@@ -238,7 +238,7 @@ namespace Submersion.Model
             }
             // Stuck then holds progress: 1 plus the percentage capped at 99, so it stays nonzero
             // while blocked. For example, 30 of 60 ticks stores 51.
-            engine.Set(stuck, 1 + Math.Min(99, frames * 100 / needed));
+            engine.Set(stuck, 1 + Math.Min(99, heldTicks * 100 / needed));
             return true;
         }
     }

@@ -160,9 +160,9 @@ namespace Submersion.Model
                         // from that room.
                         bool passable = link.Requires.All(have.Contains) || link.FreeFrom == here;
                         // True when the target is not on fire or the fire flag is held.
-                        bool burns = !options.Fire.Contains(there) ||
+                        bool fireClear = !options.Fire.Contains(there) ||
                                      have.Contains(options.FireRequiresFlag);
-                        if (!passable || !burns)
+                        if (!passable || !fireClear)
                         {
                             continue;
                         }

@@ -134,9 +134,9 @@ namespace Submersion.Model.Puzzles
                 result.Ticks++;
                 Collect();
                 if (runtime.Condemn != null)
-                    foreach (var zone in runtime.Floor.Rooms)
-                        if (runtime.Condemn.State(zone.Id) == Condemnation.Warned)
-                            runtime.Condemn.Cancel(zone.Id);
+                    foreach (var room in runtime.Floor.Rooms)
+                        if (runtime.Condemn.State(room.Id) == Condemnation.Warned)
+                            runtime.Condemn.Cancel(room.Id);
             }
 
             ReplayResult Stop(ReplayStatus status, string why)
@@ -240,16 +240,16 @@ namespace Submersion.Model.Puzzles
                 if (step.Use == null || step.Until != null || step.Action != "submit") continue;
                 // A fresh runtime for each trial, since a replay changes the runtime it plays on.
                 var runtime = make();
-                var device = runtime.Engine.DeviceType(step.Use);
+                var deviceType = runtime.Engine.DeviceType(step.Use);
                 // The list is copied so that the insertion leaves the solution unchanged; the
                 // steps themselves are shared.
                 var test = new FloorSolution { Steps = new List<SolutionStep>(solution.Steps) };
-                bool word = device == "keypad" || device == "word_keypad";
+                bool keypad = deviceType == "keypad" || deviceType == "word_keypad";
                 // For a keypad, an answer of 42 is preceded by a submit of 43; a missing value
                 // becomes 0 + 1. Other devices get the empty submit before their first use in the
                 // solution.
-                int at = word ? i : solution.Steps.FindIndex(s => s.Use == step.Use);
-                test.Steps.Insert(at, word
+                int at = keypad ? i : solution.Steps.FindIndex(s => s.Use == step.Use);
+                test.Steps.Insert(at, keypad
                     ? new SolutionStep { Use = step.Use, Action = "submit", Value = new JArray("+", step.Value ?? new JValue(0L), 1) }
                     : new SolutionStep { Use = step.Use, Action = "submit" });
                 var result = Replay(runtime, test, null, -1);

@@ -216,7 +216,7 @@ namespace Submersion.Model.Puzzles {
       // Every random value depends on the order of draws: pools are shuffled first, then variables
       // are drawn in declaration order. Reordering either changes all seeded codes for a given
       // seed.
-      var rng = new SeededRandom(seed, unchecked((uint)0x9E3779B9));
+      var rng = new SeededRandom(seed, 0x9E3779B9u);
       var pools = new Dictionary<string, Queue<int>>();
       // Ordinal sorting makes the shuffle order independent of dictionary enumeration and culture.
       foreach (string key in data.Pools.Keys.OrderBy(k => k, StringComparer.Ordinal)) {

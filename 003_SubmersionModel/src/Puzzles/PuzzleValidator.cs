@@ -109,22 +109,22 @@ public static class PuzzleValidator
             if (!types.TryGetValue(d.Id ?? "", out var t)) continue;
             // A trailing "!" on a type parameter marks it as mandatory; the name is compared
             // without it.
-            var known_ = t.Params.Select(p => p.TrimEnd('!')).ToHashSet();
+            var paramNames = t.Params.Select(p => p.TrimEnd('!')).ToHashSet();
             foreach (var p in d.Params.Properties())
-                if (!known_.Contains(p.Name)) Err($"dispositif « {d.Id} » ({t.Name}) : paramètre inconnu « {p.Name} »");
+                if (!paramNames.Contains(p.Name)) Err($"dispositif « {d.Id} » ({t.Name}) : paramètre inconnu « {p.Name} »");
             foreach (var p in t.Params.Where(p => p.EndsWith("!")).Select(p => p.TrimEnd('!')))
                 if (!d.Params.ContainsKey(p)) Err($"dispositif « {d.Id} » ({t.Name}) : paramètre « {p} » obligatoire");
             // The solo variant is only checked for unknown names, not for mandatory ones.
             if (d.Solo is { } solo)
             {
                 foreach (var p in solo.Properties())
-                    if (!known_.Contains(p.Name)) Err($"dispositif « {d.Id} » : variante solo, paramètre inconnu « {p.Name} »");
+                    if (!paramNames.Contains(p.Name)) Err($"dispositif « {d.Id} » : variante solo, paramètre inconnu « {p.Name} »");
             }
             if (t.Cooperative(d) && d.Solo is null) Err($"dispositif coopératif « {d.Id} » sans variante « solo »");
             foreach (var (field, refType) in t.DeviceRefs)
             {
                 // A missing field gives null and is skipped.
-                var target = ((JToken)d.Params).Value<string>(field);
+                var target = d.Params.Value<string>(field);
                 if (target is null) continue;
                 if (!types.TryGetValue(target, out var tt)) Err($"dispositif « {d.Id} » : {field} « {target} » inconnu");
                 else if (tt.Name != refType) Err($"dispositif « {d.Id} » : {field} « {target} » n'est pas un {refType}");
@@ -132,14 +132,14 @@ public static class PuzzleValidator
             // A word keypad answer may be a word, which is wrapped as a "word" expression, an
             // expression, or an integer word code.
             foreach (var jo in t is WordKeypad ? new[] { d.Params, d.Solo } : Array.Empty<JObject?>())
-                if (jo is not null && jo.TryGetValue("answer", out var big))
+                if (jo is not null && jo.TryGetValue("answer", out var answer))
                 {
                     var label = "dispositif « " + d.Id + " » (answer)";
-                    if (big.Type == JTokenType.String)
-                        CheckExpr(new JArray("word", big.DeepClone()), label, known, errors, where); // un mot
-                    else if (big.Type == JTokenType.Array)
-                        CheckExpr(big, label, known, errors, where); // une expression
-                    else if (big.Type != JTokenType.Integer || (long)big < 1 || (long)big > WordCode.MaxCode || !WordCode.IsValid((int)big))
+                    if (answer.Type == JTokenType.String)
+                        CheckExpr(new JArray("word", answer.DeepClone()), label, known, errors, where); // un mot
+                    else if (answer.Type == JTokenType.Array)
+                        CheckExpr(answer, label, known, errors, where); // une expression
+                    else if (answer.Type != JTokenType.Integer || (long)answer < 1 || (long)answer > WordCode.MaxCode || !WordCode.IsValid((int)answer))
                         Err($"{label} : réponse de mot invalide");
                 }
             foreach (var field in t.ExprParams.Concat(new[] { "conditions" }))
@@ -219,7 +219,7 @@ public static class PuzzleValidator
                 string? a = b is { Count: 2 } ? (string?)b[0] : null, z = b is { Count: 2 } ? (string?)b[1] : null;
                 if (a is null || !floor.Links.Any(l => l.Joins(a, z)))
                     Err($"porte « {d.Id} » : « between » ne désigne aucune liaison de l'étage");
-                var ff = ((JToken)d.Params).Value<string>("freeFrom");
+                var ff = d.Params.Value<string>("freeFrom");
                 // When "between" is invalid, a and z are null, so any freeFrom is reported too.
                 if (ff != null && ff != a && ff != z)
                     Err($"porte « {d.Id} » : « freeFrom » doit être l'une des deux salles de « between »");
