@@ -12,7 +12,7 @@ using UnityEngine.InputSystem;
 namespace Submersion
 {
     /// <summary>
-    /// Le pont entre la logique pure et le monde (§18). L'hôte exécute le moteur d'étage et notifie
+    /// Le pont entre la logique pure et le monde. L'hôte exécute le moteur d'étage et notifie
     /// chaque changement ; les clients jouent les effets (annonces, événements, objets à faire
     /// apparaître). Rien de spécifique à un étage n'est écrit ici : le contenu est dans les données.
     /// </summary>
@@ -35,7 +35,7 @@ namespace Submersion
             }
         }
 
-        /// <summary>L'étage où ramener une épreuve ratée, selon le mode (§18 errata 4.1). Le téléportage
+        /// <summary>L'étage où ramener une épreuve ratée, selon le mode. Le téléportage
         /// et le redémarrage tirent ici, pour que jeu solo et partie en réseau se comportent pareil.</summary>
         int RestartTarget(int here)
         {
@@ -94,7 +94,7 @@ namespace Submersion
             HudSkin.Use();
             EpilogueGUI();
             NotebookGUI();
-            // Le verdict d'échec (§18) : il suspend la partie, il ne la finit pas.
+            // Le verdict d'échec : il suspend la partie, il ne la finit pas.
             if (!string.IsNullOrEmpty(failureText) && !GameMenu.Visible)
             {
                 var failStyle = new GUIStyle(GUI.skin.box) { alignment = TextAnchor.MiddleCenter, wordWrap = true,
@@ -120,7 +120,7 @@ namespace Submersion
                 }
                 if (failureOffer)
                 {
-                    // Le renfort d'Ariane : proposé une fois (§18).
+                    // Le renfort d'Ariane : proposé une fois.
                     verb += Loc.L("    [2] Reprendre avec le renfort de la station (+25 % d'horloge, une fois)");
                 }
                 string message = failureText + "\n\n" + verb;
@@ -142,7 +142,7 @@ namespace Submersion
         }
 
         /// <summary>
-        /// Résout une référence .item du JSON des objets (§18) ; null s'il n'y a pas de clef.
+        /// Résout une référence .item du JSON des objets ; null s'il n'y a pas de clef.
         /// Les listes des étages sont fusionnées dans le catalogue, dans l'ordre de leur nom ;
         /// une entrée plus tardive remplace celle de même clef.
         /// </summary>
@@ -230,7 +230,7 @@ namespace Submersion
             RestoreRpc(clip);
         }
 
-        // ------------- Effets déclenchés par le moteur (§17) -------------
+        // ------------- Effets déclenchés par le moteur -------------
 
         void Handle(Effect effect)
         {
@@ -252,7 +252,7 @@ namespace Submersion
                     double[] rect = runtime.Floor.Room(video?.Room ?? "")?.Rect;
                     // With no known room, the clip plays at head height above the floor's origin.
                     Vector3 at = rect != null ? new Vector3((float)(rect[0] + rect[2]) / 2, Lift + NetworkPlayer.HeadHeight, (float)(rect[1] + rect[3]) / 2) : Vector3.up * (Lift + NetworkPlayer.HeadHeight);
-                    // La découverte alimente le carnet (§17).
+                    // La découverte alimente le carnet.
                     bool corrupted = Content().Data.Videos.FirstOrDefault(v => v.Id == clip)?.Discovery == "corrupted";
                     // The campaign is saved only when Add reports a new entry.
                     if (Campaign != null && Campaign.Notebook.Add(clip, runtime.Floor.Id, video?.Room, corrupted, Finder(at)))
@@ -272,7 +272,7 @@ namespace Submersion
                     break;
                 case "end_chapter":
                     Completed.Value = true;
-                    // Le bilan du joueur (§17, §20) part avant l'avancement : il compare à ses tentatives
+                    // Le bilan du joueur part avant l'avancement : il compare à ses tentatives
                     // précédentes, pas celles d'après — ChapterFlow les remettrait déjà à zéro.
                     if (Campaign != null && runtime != null)
                     {
@@ -280,7 +280,7 @@ namespace Submersion
                         Campaign.SaveFloorStats(runtime.Floor.Id, runtime.Stats);
                         UnlockChallenges();
                         DebriefRpc(BuildDebrief());
-                        // La station périt avec son étage (§18) : avant d'avancer.
+                        // La station périt avec son étage : avant d'avancer.
                         CampaignBridge.Leave(Campaign, runtime);
                         Campaign.Advance(Content());
                         SaveCampaign();
@@ -288,7 +288,7 @@ namespace Submersion
                     break;
                 case "whisper":
                     // Le chuchotement va au joueur qui a le plus annulé, sinon à un joueur tiré
-                    // de la graine et du temps (§19), dès qu'il y a au moins deux joueurs.
+                    // de la graine et du temps, dès qu'il y a au moins deux joueurs.
                     List<ulong> ids = NetworkManager.ConnectedClientsIds.OrderBy(id => id).ToList();
                     if (ids.Count >= 2)
                     {
@@ -320,8 +320,8 @@ namespace Submersion
         }
 
         /// <summary>
-        /// « L'un de vous emporte quelque chose d'utile » (§17) : un objet utile posé dans la salle,
-        /// ou une fouille encore en réserve contenant un objet utile (§18).
+        /// « L'un de vous emporte quelque chose d'utile » : un objet utile posé dans la salle,
+        /// ou une fouille encore en réserve contenant un objet utile.
         /// </summary>
         bool HoldsSomethingUseful(string room)
         {
@@ -385,7 +385,7 @@ namespace Submersion
             go.GetComponent<NetworkObject>().Spawn();
         }
 
-        /// <summary>Un appareil vient de répondre : bon ou mauvais feedback (§17). Quasi-instantané (§12).</summary>
+        /// <summary>Un appareil vient de répondre : bon ou mauvais feedback. Quasi-instantané.</summary>
         void SendFeedback()
         {
             foreach (GameEvent ev in runtime.Engine.EventsSince(feedbackSerial))
@@ -423,7 +423,7 @@ namespace Submersion
             }
         }
 
-        /// <summary>Un extrait de témoignage touche Égide : sa ligne de coupure, à l'image (§17). Hôte seulement.</summary>
+        /// <summary>Un extrait de témoignage touche Égide : sa ligne de coupure, à l'image. Hôte seulement.</summary>
         public void HostEgideCut(string clip, string kind = "pause")
         {
             if (!IsServer)
@@ -452,7 +452,7 @@ namespace Submersion
             ChapterVoice.Instance?.Say(SpeakerName(speaker), Text(key.ToString()), key.ToString());
         }
 
-        /// <summary>L'annonce marquée d'Égide (§07-3) : affichée le temps indiqué, sous-titrée.</summary>
+        /// <summary>L'annonce marquée d'Égide : affichée le temps indiqué, sous-titrée.</summary>
         [Rpc(SendTo.Everyone)]
         void NoticeRpc(byte speaker, FixedString64Bytes key, float seconds)
         {
@@ -487,7 +487,7 @@ namespace Submersion
         void ChapterUpdate()
         {
             NotebookInput();
-            // Le verdict d'échec (§18) propose de reprendre : [1] l'aide de reprise du mode de l'étage, [2] le renfort d'Ariane.
+            // Le verdict d'échec propose de reprendre : [1] l'aide de reprise du mode de l'étage, [2] le renfort d'Ariane.
             if (!string.IsNullOrEmpty(failureText) && !GameMenu.Visible && !NotebookOpen)
             {
                 Keyboard kb = Keyboard.current;
@@ -526,7 +526,7 @@ namespace Submersion
         }
 
         /// <summary>
-        /// Pilotage automatique de l'étage en cours (§18, crochet de test) : rejoue sa solution dans
+        /// Pilotage automatique de l'étage en cours (crochet de test) : rejoue sa solution dans
         /// le jeu réseau (touche F8). Les pauses « wait » passent au rythme réel ; les manipulations
         /// répétées suivent la cadence du moteur.
         /// </summary>

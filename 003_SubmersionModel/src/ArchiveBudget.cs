@@ -6,7 +6,7 @@ namespace Submersion.Model
     using System.Globalization;
     using System.Linq;
 
-    /// <summary>Budget de l'archive (cf. Appendix E.5 et Appendix K).</summary>
+    /// <summary>Budget de l'archive.</summary>
     public static class ArchiveBudget
     {
         public const long Megabyte = 1024 * 1024;
@@ -17,7 +17,7 @@ namespace Submersion.Model
         /// <summary>Plafond d'une vidéo marquée rare.</summary>
         public const long MaxRareFileBytes = 16 * Megabyte;
 
-        /// <summary>Plafond total de l'archive (cf. Appendix E.5).</summary>
+        /// <summary>Plafond total de l'archive.</summary>
         public const long MaxTotalBytes = 600 * Megabyte;
 
         /// <summary>Problèmes de taille de l'archive ; liste vide si valide. Les variantes finales

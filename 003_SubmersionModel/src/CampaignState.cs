@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace Submersion.Model
 {
     /// <summary>
-    /// T-2.1 : état mutable de la campagne. Flags nommés, chiffrés, additifs.
+    /// État mutable de la campagne. Flags nommés, chiffrés, additifs.
     /// SaveVersion bumpe quand la forme change — pas quand on ajoute un flag.
     /// </summary>
     public sealed class CampaignState
@@ -93,7 +93,7 @@ namespace Submersion.Model
                 TrustEcho = Math.Max(0, Math.Min(10, TrustEcho + delta));
         }
 
-        /// <summary>T-2.5 : étage suivant. Null après le dernier étage ou pour un étage inconnu.</summary>
+        /// <summary>Étage suivant. Null après le dernier étage ou pour un étage inconnu.</summary>
         public string NextFloor(Campaign campaign)
         {
             var order = campaign.Data.FloorOrder;
@@ -102,7 +102,7 @@ namespace Submersion.Model
             return i < 0 || i + 1 >= order.Count ? null : order[i + 1];
         }
 
-        /// <summary>T-2.5 : true si l'étage suivant est chargé, false si la campagne est finie.</summary>
+        /// <summary>True si l'étage suivant est chargé, false si la campagne est finie.</summary>
         public bool Advance(Campaign campaign)
         {
             string next = NextFloor(campaign);
@@ -112,7 +112,7 @@ namespace Submersion.Model
             return true;
         }
 
-        /// <summary>T-2.6 : marque une vidéo vue. Retourne true si elle n'avait pas encore été vue.</summary>
+        /// <summary>Marque une vidéo vue. Retourne true si elle n'avait pas encore été vue.</summary>
         public bool MarkSeen(CampaignData data, string video)
         {
             // A null or empty id changes nothing, not even the notebook.
@@ -129,7 +129,7 @@ namespace Submersion.Model
             return added;
         }
 
-        /// <summary>T-2.7 : pose une vidéo dans une case, ou retire (slot=null).</summary>
+        /// <summary>Pose une vidéo dans une case, ou retire (slot=null).</summary>
         public void Place(Timeline timeline, string video, string slot)
         {
             // Removal skips the timeline check; removing a video that was never placed does
@@ -142,7 +142,7 @@ namespace Submersion.Model
             Placements[video] = slot;
         }
 
-        /// <summary>T-2.7 : piège déclenché ou évité dans un étage — première trace gagne.</summary>
+        /// <summary>Piège déclenché ou évité dans un étage — première trace gagne.</summary>
         public void RecordTrap(string floor, string id, bool sprung, string witness)
         {
             // A repeated floor and id pair is ignored, so a later outcome never overwrites the
@@ -200,7 +200,7 @@ namespace Submersion.Model
             return true;
         }
 
-        /// <summary>La fin de la saison, déterminée par la console et le dossier final (T-2.9).</summary>
+        /// <summary>La fin de la saison, déterminée par la console et le dossier final.</summary>
         public Ending Ending(Timeline timeline)
         {
             if (Root < 0) throw new InvalidOperationException("la console racine de N−1 n'a pas encore été utilisée");

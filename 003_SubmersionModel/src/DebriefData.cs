@@ -1,6 +1,6 @@
 namespace Submersion.Model
 {
-    /// <summary>T-2.9 : débriefing narratif.</summary>
+    /// <summary>Débriefing narratif.</summary>
     public sealed class DebriefData
     {
         /// <summary>

@@ -8,7 +8,7 @@ namespace Submersion.Model
     using Puzzles;
 
     /// <summary>Règles du catalogue d'objets, partagées par le contrôle de
-    /// contenu (cf. Appendix G) et les tests d'intégrité (cf. Appendix K).</summary>
+    /// contenu et les tests d'intégrité.</summary>
     public static class ItemCatalogRules
     {
         /// <summary>
@@ -97,7 +97,7 @@ namespace Submersion.Model
         public string FireRequiresFlag = "extincteur";
     }
 
-    /// <summary>Clôture de la progression entre salles (cf. Appendix B).</summary>
+    /// <summary>Clôture de la progression entre salles.</summary>
     public static class Reachability
     {
         /// <summary>Clé canonique d'un lien, indépendante de son sens dans <c>links.yaml</c>.</summary>

@@ -6,15 +6,15 @@ namespace Submersion.Model
     using System.Globalization;
     using System.Linq;
 
-    /// <summary>Règles pures de la lecture vidéo partagée (cf. Appendix F.6 et F.12).
+    /// <summary>Règles pures de la lecture vidéo partagée.
     /// Le temps est en secondes, fourni par l'appelant : ce module ne lit pas
     /// l'horloge, il calcule la position et décide des transitions.</summary>
     public static class PlaybackClock
     {
-        /// <summary>Recale les postes qui s'écartent de plus de 0,3 s (cf. Appendix F.6).</summary>
+        /// <summary>Recale les postes qui s'écartent de plus de 0,3 s.</summary>
         public const double Resync = 0.3;
 
-        /// <summary>Rayon d'audition d'une vidéo partagée (cf. Appendix F.12).</summary>
+        /// <summary>Rayon d'audition d'une vidéo partagée.</summary>
         public const double HearingRange = 6.0;
 
         /// <summary>Démarre une vidéo depuis <paramref name="from"/>, bornée à sa durée.</summary>
@@ -61,7 +61,7 @@ namespace Submersion.Model
             return p;
         }
 
-        /// <summary>Reprend une pause sans saut (cf. Appendix F.6).</summary>
+        /// <summary>Reprend une pause sans saut.</summary>
         public static Playback Resume(Playback p, double now)
         {
             if (p.State != PlaybackState.Paused)
@@ -114,20 +114,20 @@ namespace Submersion.Model
             return p.State == PlaybackState.Playing && Position(p, now) >= p.Duration;
         }
 
-        /// <summary>Cale le poste local lorsqu'il s'écarte de plus de 0,3 s (cf. Appendix F.6).</summary>
+        /// <summary>Cale le poste local lorsqu'il s'écarte de plus de 0,3 s.</summary>
         public static bool NeedsSeek(double local, Playback p, double now)
         {
             // Exactly 0.3 s apart needs no seek.
             return Math.Abs(local - Position(p, now)) > Resync;
         }
 
-        /// <summary>Vrai si <paramref name="client"/> est le poste de contrôle (cf. Appendix F.12).</summary>
+        /// <summary>Vrai si <paramref name="client"/> est le poste de contrôle.</summary>
         public static bool CanControl(Playback p, ulong client)
         {
             return p.Controller == client;
         }
 
-        /// <summary>En lecture partagée (cf. Appendix F.12) : met en pause / reprend selon que le
+        /// <summary>En lecture partagée : met en pause / reprend selon que le
         /// plus proche est hors ou dans le rayon d'audition de 6 m, en ancrant sur
         /// la position courante.</summary>
         public static Playback ByDistance(Playback p, double nearest, double now)
@@ -146,7 +146,7 @@ namespace Submersion.Model
 
         /// <summary>
         /// Passe le contrôle à l'audible le plus proche quand le poste de contrôle n'est plus
-        /// audible (cf. Appendix F.12). Sans audible, le contrôle est conservé.
+        /// audible. Sans audible, le contrôle est conservé.
         /// </summary>
         public static Playback HandOver(Playback playback,
             IReadOnlyDictionary<ulong, double> distances)
@@ -200,7 +200,7 @@ namespace Submersion.Model
             return Math.Max(0, Math.Min(1, Position(p, now) / p.Duration));
         }
 
-        /// <summary>Horodate d'affichage, <c>"M:SS"</c> (cf. Appendix F.6).</summary>
+        /// <summary>Horodate d'affichage, <c>"M:SS"</c>.</summary>
         public static string Clock(double seconds)
         {
             // Negative and NaN give "0:00"; minutes are not capped at 59, so 3725.9 s reads

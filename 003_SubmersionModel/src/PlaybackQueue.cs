@@ -5,7 +5,7 @@ namespace Submersion.Model
     using System.Collections.Generic;
     using System.Linq;
 
-    /// <summary>File des vidéos à jouer en série (cf. Appendix F.6).
+    /// <summary>File des vidéos à jouer en série.
     /// Les doublons sont ignorés tant que la vidéo attend dans la file ; la
     /// capacité est bornée.</summary>
     public sealed class PlaybackQueue

@@ -7,7 +7,7 @@ namespace Submersion.Model
 
     /// <summary>
     /// Note d'intention d'une scène : titre, source, date, texte de la scène et répliques
-    /// (locuteur, texte), d'où se tirent des sous-titres (cf. Appendix F.11).
+    /// (locuteur, texte), d'où se tirent des sous-titres.
     /// </summary>
     public sealed class Storyboard
     {

@@ -8,7 +8,7 @@ namespace Submersion.Model
     using System.Text.RegularExpressions;
 
     /// <summary>
-    /// Sous-titres d'une vidéo, format SubRip (cf. Appendix F.9). Un même fichier sert à l'incrustation
+    /// Sous-titres d'une vidéo, format SubRip. Un même fichier sert à l'incrustation
     /// dans l'image, au sidecar pour les lecteurs externes et au terminal.
     /// </summary>
     public sealed class Subtitles
@@ -121,7 +121,7 @@ namespace Submersion.Model
 
         /// <summary>
         /// Les même répliques décalées de <paramref name="offset"/> secondes : c'est le déplacement
-        /// d'une vidéo recadrée, dont le fichier recommence à 0 (cf. Appendix F.3).
+        /// d'une vidéo recadrée, dont le fichier recommence à 0.
         /// </summary>
         public Subtitles Shifted(double offset)
         {
@@ -178,8 +178,7 @@ namespace Submersion.Model
             return result;
         }
 
-        /// <summary>Répliques à plat, préfixées du locuteur : ce que le joueur lit au terminal
-        /// (cf. Appendix F.9).</summary>
+        /// <summary>Répliques à plat, préfixées du locuteur : ce que le joueur lit au terminal.</summary>
         public string Transcript()
         {
             var lines = new List<string>();

@@ -4,7 +4,7 @@ namespace Submersion.Model
 {
     using System.Collections.Generic;
 
-    /// <summary>clips.json : la durée de chaque vidéo (cf. Appendix F.8).</summary>
+    /// <summary>manifest.json : la durée de chaque vidéo.</summary>
     public static class VideoManifest
     {
         public static Dictionary<string, double> Parse(string json)

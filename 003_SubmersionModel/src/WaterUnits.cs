@@ -5,7 +5,7 @@ namespace Submersion.Model
     using System.Globalization;
 
     /// <summary>
-    /// Le montant d'eau est un nombre entier d'unités (cf. Appendix E.8), affiché en mètres,
+    /// Le montant d'eau est un nombre entier d'unités, affiché en mètres,
     /// en français.
     /// </summary>
     public static class WaterUnits
@@ -27,7 +27,7 @@ namespace Submersion.Model
         }
 
         /// <summary>Libellé d'affichage en mètres, virgule décimale ; zéro pour un montant
-        /// négatif (cf. Appendix F.5).</summary>
+        /// négatif.</summary>
         public static string Label(int units)
         {
             if (units < 0)

@@ -5,7 +5,7 @@ namespace Submersion.Model
     using System.Collections.Generic;
     using System.Linq;
 
-    /// <summary>Départ d'atelier (cf. Appendix D.11) : refuge, confiance des IA et
+    /// <summary>Départ d'atelier : refuge, confiance des IA et
     /// condamnés posés d'avance.</summary>
     public sealed class WorkshopStart
     {

@@ -17,7 +17,7 @@ namespace Submersion.Model.Puzzles
         /// BFS déterministe d'une énigme. Les candidats fournissent les
         /// commandes explorées (hors attentes) ; les attentes sont résolues
         /// en saturation vers le prochain changement observable. Un résultat
-        /// Solved est reproductible par le seul moteur [W. §1.4].
+        /// Solved est reproductible par le seul moteur.
         /// </summary>
         public static SolverResult Solve(
             PuzzleData data,

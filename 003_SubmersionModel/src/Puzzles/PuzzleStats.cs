@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace Submersion.Model.Puzzles
 {
-    /// <summary>Métriques de complexité d'une énigme [D2 §3].</summary>
+    /// <summary>Métriques de complexité d'une énigme.</summary>
     public sealed class PuzzleStatsData
     {
         [JsonProperty("devices")] public int Devices;

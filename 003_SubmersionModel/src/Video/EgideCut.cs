@@ -1,6 +1,6 @@
 namespace Submersion.Model.Video
 {
-    /// <summary>L'interruption d'Égide (cf. Appendix F.11) : une ligne de voix, rendue selon le
+    /// <summary>L'interruption d'Égide : une ligne de voix, rendue selon le
     /// genre choisi au montage — pause, son coupé ou saut.</summary>
     public static class EgideCut
     {
