@@ -65,8 +65,8 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleEnum<T>(StyleKeyword k) => new() { keyword = k };
     }
 
-    /// The inline style values an element was given (UI Toolkit's IStyle).
-    public class InlineStyle
+    /// The inline style values an element was given.
+    public class IStyle
     {
         public StyleBackground backgroundImage { get; set; }
         public StyleColor borderTopColor { get; set; }
@@ -80,9 +80,9 @@ namespace UnityEngine.UIElements
         public StyleFontDefinition unityFontDefinition { get; set; }
     }
 
-    public class ResolvedStyle
+    public class IResolvedStyle
     {
-        internal ResolvedStyle(DisplayStyle display) { this.display = display; }
+        internal IResolvedStyle(DisplayStyle display) { this.display = display; }
         public DisplayStyle display { get; }
     }
 
@@ -180,27 +180,27 @@ namespace UnityEngine.UIElements
 
     // ---- scheduling ----
 
-    public class ScheduledItem
+    public class IVisualElementScheduledItem
     {
         internal readonly VisualElement element;
         internal readonly Action action;
         internal float next, interval = -1;
-        internal ScheduledItem(VisualElement element, Action action) { this.element = element; this.action = action; }
+        internal IVisualElementScheduledItem(VisualElement element, Action action) { this.element = element; this.action = action; }
         /// Repeats the action every intervalMs milliseconds of loop time.
-        public ScheduledItem Every(long intervalMs) { interval = intervalMs / 1000f; return this; }
+        public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs / 1000f; return this; }
     }
 
     /// Runs scheduled actions at the end of each frame, while their element is in a live document; a detached element's items end.
-    public class VisualElementScheduler
+    public class IVisualElementScheduler
     {
-        static readonly List<ScheduledItem> items = new();
-        static VisualElementScheduler() { EngineLoop.AfterFrame += Tick; }
+        static readonly List<IVisualElementScheduledItem> items = new();
+        static IVisualElementScheduler() { EngineLoop.AfterFrame += Tick; }
         readonly VisualElement element;
-        internal VisualElementScheduler(VisualElement element) { this.element = element; }
+        internal IVisualElementScheduler(VisualElement element) { this.element = element; }
 
-        public ScheduledItem Execute(Action action)
+        public IVisualElementScheduledItem Execute(Action action)
         {
-            var item = new ScheduledItem(element, action) { next = Time.unscaledTime };
+            var item = new IVisualElementScheduledItem(element, action) { next = Time.unscaledTime };
             items.Add(item);
             return item;
         }
@@ -229,10 +229,10 @@ namespace UnityEngine.UIElements
         public string name { get; set; } = "";
         public VisualElement parent { get; private set; }
         public IEnumerable<VisualElement> Children() => children;
-        public InlineStyle style { get; } = new();
-        public ResolvedStyle resolvedStyle => new(style.display.keyword == StyleKeyword.Undefined ? style.display.value : DisplayStyle.Flex);
+        public IStyle style { get; } = new();
+        public IResolvedStyle resolvedStyle => new(style.display.keyword == StyleKeyword.Undefined ? style.display.value : DisplayStyle.Flex);
         public VisualElementStyleSheetSet styleSheets { get; } = new();
-        public VisualElementScheduler schedule => new(this);
+        public IVisualElementScheduler schedule => new(this);
         public PickingMode pickingMode { get; set; }
         public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
