@@ -178,7 +178,7 @@ namespace Submersion
                     if (holdClock <= 0)
                     {
                         // A freezing player strains to keep turning: ticks a quarter slower.
-                        bool ice = player.TryGetComponent<PlayerSurvival>(out var s) && s.Cold.Value >= 50;
+                        bool ice = player.TryGetComponent<PlayerSurvival>(out var s) && s.Cold.Value >= ColdMeter.Slow;
                         // Example: 0.5 s between ticks normally, 0.625 s once Cold reaches 50.
                         holdClock = HoldPeriod * (ice ? 1.25f : 1f);
                         Send(near, action);
