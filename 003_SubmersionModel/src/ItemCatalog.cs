@@ -100,7 +100,7 @@ namespace Submersion.Model
     /// <summary>Clôture de la progression entre salles.</summary>
     public static class Reachability
     {
-        /// <summary>Clé canonique d'un lien, indépendante de son sens dans <c>links.yaml</c>.</summary>
+        /// <summary>Clé canonique d'un lien, indépendante de son sens dans le fichier de l'étage.</summary>
         public static string LinkKey(string a, string b)
         {
             // Ordinal order gives both directions one key: LinkKey("b", "a") and LinkKey("a", "b")
