@@ -79,7 +79,7 @@ namespace UnityEngine.Networking
         {
             if (b.Length > 44 && b[0] == 'R' && b[1] == 'I' && b[8] == 'W')
             {
-                int rate = BitConverter.ToInt32(b, 28), bytesPerSecond = BitConverter.ToInt32(b, 28 + 4);
+                int rate = BitConverter.ToInt32(b, 24), bytesPerSecond = BitConverter.ToInt32(b, 28);
                 return rate > 0 && bytesPerSecond > 0 ? (b.Length - 44) / (float)bytesPerSecond : 0;
             }
             if (b.Length < 64 || b[0] != 'O' || b[1] != 'g' || b[2] != 'g' || b[3] != 'S') return 0;
