@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Submersion
 {
-    /// <summary>Logique du chapitre (ia_data_spec_v3), pour le chef de salle et ses invités.
+    /// <summary>Logique du chapitre, pour le chef de salle et ses invités.
     ///
     /// Chaque geste remonte en demande côté serveur (<see cref="HostUse"/>) ; les invités
     /// reconstruisent l'étage localement et appliquent l'état répliqué
