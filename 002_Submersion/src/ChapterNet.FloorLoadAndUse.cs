@@ -253,15 +253,17 @@ namespace Submersion
                 {
                     // Hold timing on server time: the hold restarts when the action or value
                     // changes or no ping arrived for over 0.9 s, and the gesture completes only
-                    // after 3 s of continuous pings. Example: pings at 0, 0.5 … 3.0 s complete it,
-                    // but a 1 s gap at 2 s restarts the count.
+                    // after 3 s of continuous pings, once per hold. Example: pings at 0, 0.5 … 3.0 s
+                    // complete it, but a 1 s gap at 2 s restarts the count.
                     double now = NetworkManager.ServerTime.Time;
                     if (!advisorHolds.TryGetValue(key, out var hold) || hold.Action != action
                         || hold.Value != value || now - hold.Ping > 0.9)
-                        hold = (action, value, now, now);
+                        hold = (action, value, now, now, false);
                     hold.Ping = now;
+                    bool due = !hold.Credited && now - hold.Start >= 3.0;
+                    hold.Credited |= due;
                     advisorHolds[key] = hold;
-                    if (now - hold.Start < 3.0) return UseResult.Done;
+                    if (!due) return UseResult.Done;
                 }
                 if (dev.Type == "access_console")
                 {

@@ -33,7 +33,7 @@ namespace Submersion
         public readonly NetworkVariable<bool> Completed = new(false, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         public readonly NetworkVariable<int> Failure = new(0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         private int[] sent = Array.Empty<int>();
-        private readonly Dictionary<(ulong, string), (string Action, int Value, double Start, double Ping)> advisorHolds = new();
+        private readonly Dictionary<(ulong, string), (string Action, int Value, double Start, double Ping, bool Credited)> advisorHolds = new();
         private readonly Dictionary<(ulong, string), (double Start, double Ping, bool Credited)> voteHolds = new();
         private readonly PlayerTally tally = new();
         public readonly NetworkVariable<byte> FailureMode = new(1, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
