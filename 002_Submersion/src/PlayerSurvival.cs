@@ -213,6 +213,7 @@ namespace Submersion
             shock.Reset();
             cold.Reset();
             Cold.Value = 0;
+            dose.Shower(); Dose.Value = 0;
             helpers.Clear(); donors.Clear(); emergencyAt = -10f; nextEmergency = 0;
             Publish();
         }

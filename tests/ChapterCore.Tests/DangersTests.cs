@@ -15,11 +15,16 @@ public class DangersTests : GameRun
     public void CarbonDioxideStarvesTheAirOilMistRaisesTheDoseAndTheGasSpreadsThroughTheOpenDoor()
     {
         // N−2: open the store room's door from the landing, walk into its CO2 by the oil mist; the gas reaches the landing.
-        string output = Play(Host("N-2", 5), "wait 1\nhold W 0.17\nhold D 0.6\npress E\nwait 0.5\nhold D 1.5\nwait 3\nscreen\nwait 13\n");
+        // Down, R revives at the arrival; back in the gas, down again: the floor fails, and 1 restarts with no dose left.
+        string output = Play(Host("N-2", 5), "wait 1\nhold W 0.17\nhold D 0.6\npress E\nwait 0.5\nhold D 1.5\nwait 3\nscreen\nwait 16\n"
+            + "hold R 1.5\nwait 0.3\nhold W 0.17\nhold D 2.1\nwait 40\npress Digit1\nwait 1\nscreen\n");
         Assert.Contains("porte_palier.open(0) -> Done", output);
         Assert.Contains("label: OXYGÈNE\n", output);
         Assert.Matches(@"label: DOSE [1-9]\d* / 100", output);
         Assert.Contains("CHAPTER_EFFECT spread(\"co2_palier\", \"palier\")", output);
+        Assert.Contains("CHAPTER_EFFECT fail(\"downed\")", output);
+        string restarted = output.Substring(output.IndexOf("CHAPTER_JUMP N-2 → N-3"));
+        Assert.DoesNotContain("label: DOSE", restarted);
     }
 
     [Fact]
