@@ -160,7 +160,10 @@ namespace Submersion
         public static ScreenEffects Preview(string floorId)
         {
             var go = new GameObject("Effets d'image (aperçu)");
+            var live = Instance;
             var f = go.AddComponent<ScreenEffects>();
+            // Awake made the preview the instance; the live effects keep that place.
+            Instance = live;
             f.previewOnly = true;
             f.FloorOverride = floorId;
             f.Init();
